@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(BrutalistickModMenu.ModMenuMod), "ModMenu", "1.0.0", "BrutalistickModMenu")]
+
 namespace BrutalistickModMenu
 {
     public class ModMenuMod : MelonMod
@@ -84,7 +86,7 @@ namespace BrutalistickModMenu
             float heldSeconds = Time.unscaledTime - _holdStartTime;
             float dynamicStep = CalculateDynamicStep(_activeHold.Entry, heldSeconds);
 
-            ModConfigManager.StepNumericEntry(_activeHold.Entry, dynamicStep * _activeHold.Direction, fine: false);
+            ModConfigManager.StepNumericEntry(_activeHold.Entry, dynamicStep * _activeHold.Direction, saveImmediately: false);
             
             if (_activeHold.ValueLabel != null)
             {
@@ -230,7 +232,7 @@ namespace BrutalistickModMenu
 
                 // Single tap first step
                 float initialStep = hold.Entry.GetReflectedType() == typeof(int) ? 1f : 0.1f;
-                ModConfigManager.StepNumericEntry(hold.Entry, initialStep * hold.Direction, fine: true);
+                ModConfigManager.StepNumericEntry(hold.Entry, initialStep * hold.Direction, saveImmediately: true);
                 if (hold.ValueLabel != null) hold.ValueLabel.text = ModConfigManager.FormatValue(hold.Entry);
             }
         }

@@ -37,10 +37,8 @@ namespace EvraNo
 {
     public sealed partial class Schedule1MenuMod : MelonMod
     {
-        private static Schedule1MenuMod Instance;
 
         private string quantity = "10";
-        private string status = "Ready.";
 
         // Product creator state
         private int creatorDrugIndex = 0;
@@ -64,8 +62,6 @@ namespace EvraNo
         /// </summary>
         private bool creatorRegistrationPending;
 
-        private const float MinMenuVisibility = 0.2f;
-        private const float ThirdPersonMaxInteractionRange = 10f;
         private const int StandaloneMapCalibrationAttemptCount = 12;
         private const float RemoteHirePropertyDistance = 80f;
         private static readonly string[] CreatorDrugNames = { "Meth", "Cocaine", "Weed", "Lime", "Chili", "Coca", "Shrooms", "DMT" };

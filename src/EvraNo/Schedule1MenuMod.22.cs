@@ -17,7 +17,6 @@ public sealed partial class Schedule1MenuMod : MelonMod
     private bool hostCommandDirectPlaceAwaitingHost;
 
     private Vector2 worldScroll;
-    private const float ThirdPersonMaxInteractionRange = 10.0f;
     private bool worldNpcEsp;
     private bool worldPlayerEsp;
     private bool worldFreezeTime;
@@ -54,7 +53,6 @@ public sealed partial class Schedule1MenuMod : MelonMod
     private float nextFurnitureExperimentalGridResolveAt;
     private int cachedFurnitureExperimentalGridMethod;
     private string hostCommandDirectPlacePendingItemId;
-    private string status;
     private readonly List<GameObject> nativeRvRepairHiddenFurniture;
     private readonly HashSet<nint> furnitureTestFreePointers;
     private readonly List<GridItem> furnitureTestFreeItems;

@@ -10,10 +10,6 @@ namespace EvraNo
     {
         private bool menuOpen;
 
-        private const float MinMenuVisibility = 0.2f;
-        private const float ThirdPersonMaxInteractionRange = 10f;
-        private const int FT_FALLBACK_GRID = 16;
-        private const float RemoteHirePropertyDistance = 80f;
         private const float SharedWorldPollInterval = 1.25f;
         private GameObject nativeWorldModelGhost;
         private NativeWorldModelEntry nativeWorldModelPlacementEntry;
@@ -23,7 +19,6 @@ namespace EvraNo
         private bool nativeWorldModelNoSnapRotation;
         private bool nativeWorldModelGhostRed;
         private bool nativeWorldModelGhostMaterialApplied;
-        private string status;
         private readonly List<NativeWorldPlacedStaticDrawPart> nativeWorldPlacedStaticDrawParts =
             new List<NativeWorldPlacedStaticDrawPart>();
 
