@@ -15,7 +15,7 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude, Include }
     public enum Space { World, Self }
 
-    public partial class Object : Il2CppObjectBase
+    public partial class Object : Il2CppSystem.Object
     {
         private static int _nextId = 1000;
         internal int _instanceId;

@@ -42,6 +42,14 @@ namespace BrutalistickModMenu.Tests
         }
 
         [Fact]
+        public void TabIsBuiltAgainAfterTheMenuSceneReloads()
+        {
+            string output = Run("wait 3\nscene MainMenu\nscreen\nwait 100\nclick \"MODS [CFG]\"\nscreen\n");
+            Assert.DoesNotContain("MODS [CFG]", GameRun.Section(output, "[screen]", 0));
+            Assert.Contains("ACTIVE MODS & CONFIG EDITOR", GameRun.Section(output, "[screen]", 1));
+        }
+
+        [Fact]
         public void PanelOpensClosesWithXAndHidesWhenGameChangesTab()
         {
             string output = Run(Open + "screen\nclick \"X\"\nscreen\n" + "click \"MODS [CFG]\"\nclick \"CONTROLS\"\nscreen\nstate\n");
