@@ -220,8 +220,8 @@ namespace EvraNo
                 miniStyle.normal.textColor = Color.white;
                 GUI.Label(new Rect(selectedItemPanel.x + 18f, selectedItemPanel.y + 74f, selectedItemPanel.width - 36f, 18f), "<b>Packaging</b>", miniStyle);
                 float optionGap = 4f;
-                // The width is split into four equal columns with three gaps.
-                float optionW = (selectedItemPanel.width - 36f - (optionGap * 3f)) / 4f;
+                // One equal column per packaging name, with a gap between each pair.
+                float optionW = (selectedItemPanel.width - 36f - (optionGap * (CreatorPackagingNames.Length - 1))) / CreatorPackagingNames.Length;
                 for (int i = 0; i < CreatorPackagingNames.Length; i++)
                 {
                     Rect r = new Rect(selectedItemPanel.x + 18f + i * (optionW + optionGap), selectedItemPanel.y + 94f, optionW, 28f);
@@ -230,8 +230,8 @@ namespace EvraNo
                 }
                 GUI.Label(new Rect(selectedItemPanel.x + 18f, selectedItemPanel.y + 128f, selectedItemPanel.width - 36f, 18f), "<b>Quality</b>", miniStyle);
                 float qualityGap = 3f;
-                // Five columns with four gaps.
-                float qualityW = (selectedItemPanel.width - 36f - (qualityGap * 4f)) / 5f;
+                // One column per quality name, with a gap between each pair.
+                float qualityW = (selectedItemPanel.width - 36f - (qualityGap * (CreatorQualityNames.Length - 1))) / CreatorQualityNames.Length;
                 for (int i = 0; i < CreatorQualityNames.Length; i++)
                 {
                     Rect r = new Rect(selectedItemPanel.x + 18f + i * (qualityW + qualityGap), selectedItemPanel.y + 148f, qualityW, 28f);

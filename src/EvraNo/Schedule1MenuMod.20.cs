@@ -53,8 +53,8 @@ namespace EvraNo
         /// PropertyUtility.AllProperties. While a row is drawn its quantity is kept at 1 when
         /// selected and 0 otherwise, so both arrays must be cleared together.
         /// </summary>
-        private readonly bool[] creatorEffectSelected;
-        private readonly int[] creatorEffectQuantity;
+        private readonly bool[] creatorEffectSelected = new bool[64];
+        private readonly int[] creatorEffectQuantity = new int[64];
         private Vector2 creatorPresetScroll;
         /// <summary>
         /// While this is true, the create button is replaced by a "Registering product..." label,

@@ -53,15 +53,15 @@ public sealed partial class Schedule1MenuMod : MelonMod
     private float nextFurnitureExperimentalGridResolveAt;
     private int cachedFurnitureExperimentalGridMethod;
     private string hostCommandDirectPlacePendingItemId;
-    private readonly List<GameObject> nativeRvRepairHiddenFurniture;
-    private readonly HashSet<nint> furnitureTestFreePointers;
-    private readonly List<GridItem> furnitureTestFreeItems;
+    private readonly List<GameObject> nativeRvRepairHiddenFurniture = new List<GameObject>();
+    private readonly HashSet<nint> furnitureTestFreePointers = new HashSet<nint>();
+    private readonly List<GridItem> furnitureTestFreeItems = new List<GridItem>();
     private string pendingDirectPlaceRearmItemId;
     private int pendingDirectPlaceRearmSlotIndex;
     private int activeDirectPlaceHotbarSlotIndex;
     private string activeDirectPlaceItemId;
     private nint furnitureTacoUnlockEnsuredPropertyPointer;
-    private readonly HashSet<nint> furnitureTestFreeSurfacePointers;
+    private readonly HashSet<nint> furnitureTestFreeSurfacePointers = new HashSet<nint>();
     private int furnitureWhiteGhostInstanceId;
     private string worldEspRangeText;
     private string worldTimeScaleText;
@@ -425,8 +425,8 @@ public sealed partial class Schedule1MenuMod : MelonMod
 
         DrawCleanSectionLabel("FURNITURE PLACEMENT");
 
-        // Both role flags come from the same call.
-        bool nonHostBridgeRole = IsUglyMenuNonHostRole();
+        // A non-host without the host-command lobby cannot relay; one with it can request.
+        bool nonHostBridgeRole = IsUglyMenuNonHostRole() && !TryGetHostCommandLobbyCached(out _, out _, out _);
         bool nonHostRequestRole = IsUglyMenuNonHostRole();
         bool hostVisibleButNotActive = nonHostRequestRole && !IsHostUglyMenuAvailableForClient();
         if (nonHostBridgeRole)

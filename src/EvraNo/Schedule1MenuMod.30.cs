@@ -290,8 +290,12 @@ namespace EvraNo
                 + " -> world=" + world.x.ToString("0.0") + ", " + world.y.ToString("0.0") + ", " + world.z.ToString("0.0"));
             TeleportTo(world, "map location");
             status = "Teleported to map location.";
-            standaloneMapPostTeleportCalibrationPending = false;
-            standaloneMapAutoCloseAt = 0f;
+            // Once the player has landed, the clicked point is paired with where they stand, and
+            // the map closes shortly after the teleport.
+            standaloneMapPostTeleportCalibrationPending = true;
+            standaloneMapPostTeleportCalibrationVisual = rawVisibleMapLocal;
+            standaloneMapPostTeleportCalibrationAt = Time.unscaledTime + 0.5f;
+            standaloneMapAutoCloseAt = Time.unscaledTime + 0.25f;
         }
 
         /// <summary>
@@ -502,7 +506,7 @@ namespace EvraNo
             mapInfoStyle.wordWrap = false;
             mapInfoStyle.clipping = TextClipping.Clip;
             mapInfoStyle.normal.textColor = Color.white;
-            string mapInfoText = "CLICK MAP TO TELEPORT  |  PRESS C TO CLOSE";
+            string mapInfoText = "CLICK MAP TO TELEPORT  |  PRESS " + GetKeybindDisplayName(mapTeleportToggleKey).ToUpperInvariant() + " TO CLOSE";
             float maxInfoWidth = Mathf.Max(320f, Screen.width - 40f);
             while (mapInfoStyle.fontSize > 18 && mapInfoStyle.CalcSize(new GUIContent(mapInfoText)).x > maxInfoWidth - 28f) mapInfoStyle.fontSize--;
             Rect infoRect = new Rect(20f, Mathf.Max(6f, standaloneMapScreenRect.yMin - 42f), maxInfoWidth, 36f);

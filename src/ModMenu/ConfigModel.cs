@@ -31,6 +31,59 @@ namespace ModMenu
         public List<ConfigEntryBase> Entries = new List<ConfigEntryBase>();
     }
 
+    /// <summary>
+    /// One plugin as the menu lists it: its main config (Sections) and, once looked for, its
+    /// other config files (Extras).
+    /// </summary>
+    internal class ModEntry
+    {
+        public string Guid;
+        public string Name;
+        public string Version;
+        public string DllPath;
+        public string Package;
+        public bool Loaded;
+        public ConfigFile Config;
+        public object PluginObject;
+        public List<SectionModel> Sections = new List<SectionModel>();
+        public int RelatedFileCount;
+        public bool ExtrasLoaded;
+        public List<ConfigGroup> Extras = new List<ConfigGroup>();
+
+        /// <summary>The main file (no title) first, then the extra files.</summary>
+        public List<ConfigGroup> Groups
+        {
+            get
+            {
+                List<ConfigGroup> groups = new List<ConfigGroup>
+                {
+                    new ConfigGroup
+                    {
+                        Title = null,
+                        Path = Config != null ? Config.ConfigFilePath : null,
+                        File = Config,
+                        Sections = Sections
+                    }
+                };
+                groups.AddRange(Extras);
+                return groups;
+            }
+        }
+
+        public IEnumerable<ConfigEntryBase> AllEntries
+        {
+            get { return Groups.SelectMany(g => g.Sections).SelectMany(s => s.Entries); }
+        }
+
+        public int SettingCount { get { return AllEntries.Count(); } }
+
+        /// <summary>True for an entry of a file read from disk rather than held by the running mod.</summary>
+        public bool IsFromFile(ConfigEntryBase e)
+        {
+            return Extras.Any(g => g.Offline && g.Sections.Any(s => s.Entries.Contains(e)));
+        }
+    }
+
     internal static class ConfigModel
     {
         // A folder directly under BepInEx/plugins that isn't a package is loose
@@ -164,7 +217,7 @@ namespace ModMenu
             Type t = e.SettingType;
             if (t == typeof(bool)) return EditorKind.Toggle;
             if (t.IsEnum) return t.IsDefined(typeof(FlagsAttribute), false)
-                       ? EditorKind.Flags : EditorKind.Dropdown;
+                       ? EditorKind.Flags : EditorKind.Enum;
             if (IsNumeric(t)) return TryGetRange(e, out double _, out double _)
                        ? EditorKind.Slider : EditorKind.Number;
             if (ChoicesOf(e) != null) return EditorKind.Choice;

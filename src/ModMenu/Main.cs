@@ -850,7 +850,7 @@ namespace ModMenu
                         // Without a Magazine type the feature turns itself off rather than
                         // searching again every tick.
                         _infAmmo = false;
-                        if (_infoAmmo != null) _infoAmmo.text = _ammoInfo;
+                        if (_infoAmmo != null) CombatPage();
                         return;
                     }
                 }
@@ -2178,6 +2178,7 @@ namespace ModMenu
                 // not repeated every frame.
                 Say("Pee: cannot read the B button");
                 _pee = false;
+                if (_page == "player" && _root != null) PlayerPage();
                 return;
             }
             if (button == 0) return;
@@ -2678,7 +2679,7 @@ namespace ModMenu
         {
             Begin("claws", "Claws");
             AddToggle(140, "Claws", () => _claws,
-                () => { _claws = !_claws; if (_claws) _swordFist = false; if (!_claws) { RetractClaw(_clawL); RetractClaw(_clawR); } SetClawInfo(_claws ? "make a FULL fist with an empty hand" : "off"); });
+                () => { _claws = !_claws; if (_claws) _swordFist = false; if (!_claws) { RetractClaw(_clawL); RetractClaw(_clawR); } SetClawInfo(_claws ? "make a FULL fist with an empty hand" : "off"); }, () => ClawsPage());
             AddButton("Blade: " + CurrentBladeName() + "  >", 0, 94, RowW, RowH, RowCol, Color.white, 17, TextAnchor.MiddleLeft, t =>
             {
                 // Changing the blade retracts both claws, so the next fist spawns the new one.
@@ -2692,7 +2693,7 @@ namespace ModMenu
             AddButton("Retract now", 0, 2, RowW, RowH, TabOff, Color.white, 18,
                       TextAnchor.MiddleCenter, _ => { RetractClaw(_clawL); RetractClaw(_clawR); SetClawInfo("retracted"); });
             AddToggle(-44, "Sword fist", () => _swordFist,
-                () => { _swordFist = !_swordFist; if (_swordFist && _claws) { _claws = false; RetractClaw(_clawL); RetractClaw(_clawR); } SetSwordInfo(_swordFist ? "make a fist with an empty hand" : "off"); });
+                () => { _swordFist = !_swordFist; if (_swordFist && _claws) { _claws = false; RetractClaw(_clawL); RetractClaw(_clawR); } SetSwordInfo(_swordFist ? "make a fist with an empty hand" : "off"); }, () => ClawsPage());
             AddButton("Sword: " + CurrentSwordName() + "  >", 0, -90, RowW, RowH, RowCol, Color.white, 17, TextAnchor.MiddleLeft, t =>
             {
                 _swordIdx++; t.text = "Sword: " + CurrentSwordName() + "  >";
@@ -3341,6 +3342,7 @@ namespace ModMenu
             _avatarItems.Clear();
             _spawnItems.Clear();
             _hiddenItems.Clear();
+            _catalogLoaded = false;
             // Projectile candidates are rebuilt from the new lists.
             _voidCandidates = null;
             try

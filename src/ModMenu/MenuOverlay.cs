@@ -175,7 +175,7 @@ public sealed class MenuOverlay : MonoBehaviour
 
         // While a number is being edited, Escape belongs to the edit and cancels it in
         // ProcessNumericInput instead of closing the panel.
-        if (_open && Input.GetKeyDown(KeyCode.Escape) && _numericEditEntry == null)
+        if (_open && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape && _numericEditEntry == null)
             CloseMenu();
 
         if (_open)

@@ -104,7 +104,7 @@ namespace UnityEngine
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public partial struct Quaternion : IEquatable<Quaternion>
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Matrix4x4 as the IMGUI code uses it (GUI.matrix): TRS, Scale, identity, products,
-// inverse and point transforms.
+// Stand-in for UnityEngine.Matrix4x4 as the code uses it (GUI.matrix, transform matrices): TRS, identity, products,
+// inverse and MultiplyPoint3x4.
 using System;
 
 namespace UnityEngine
@@ -8,13 +8,13 @@ namespace UnityEngine
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-        public float this[int row, int col]
+        private float this[int row, int col]
         {
             get => this[row + col * 4];
             set => this[row + col * 4] = value;
         }
 
-        public float this[int i]
+        private float this[int i]
         {
             get => i switch
             {
@@ -36,12 +36,10 @@ namespace UnityEngine
         }
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public static Matrix4x4 zero => new Matrix4x4();
+        private static Matrix4x4 Scale(Vector3 s) => new Matrix4x4 { m00 = s.x, m11 = s.y, m22 = s.z, m33 = 1 };
+        private static Matrix4x4 Translate(Vector3 t) => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1, m03 = t.x, m13 = t.y, m23 = t.z };
 
-        public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4 { m00 = s.x, m11 = s.y, m22 = s.z, m33 = 1 };
-        public static Matrix4x4 Translate(Vector3 t) => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1, m03 = t.x, m13 = t.y, m23 = t.z };
-
-        public static Matrix4x4 Rotate(Quaternion q)
+        private static Matrix4x4 Rotate(Quaternion q)
         {
             float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
             float xx = q.x * x, yy = q.y * y, zz = q.z * z, xy = q.x * y, xz = q.x * z, yz = q.y * z;
@@ -75,20 +73,6 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w != 0f && w != 1f ? v / w : v;
-        }
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
-        public bool isIdentity => Equals(identity);
-
         /// <summary>General 4x4 inverse by Gauss-Jordan elimination; the zero matrix when singular.</summary>
         public Matrix4x4 inverse
         {
@@ -104,7 +88,7 @@ namespace UnityEngine
                 {
                     int pivot = col;
                     for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
-                    if (Math.Abs(a[pivot, col]) < 1e-12) return zero;
+                    if (Math.Abs(a[pivot, col]) < 1e-12) return new Matrix4x4();
                     for (int c = 0; c < 8; c++) (a[col, c], a[pivot, c]) = (a[pivot, c], a[col, c]);
                     double d = a[col, col];
                     for (int c = 0; c < 8; c++) a[col, c] /= d;

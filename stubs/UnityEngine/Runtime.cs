@@ -103,7 +103,7 @@ namespace UnityEngine
         private static void Write(string prefix, object message) => HostRunner.Log("[Unity] " + prefix + message);
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
+    public enum RuntimePlatform { WindowsPlayer = 2, Android = 11, LinuxPlayer = 13 }
 
     public static class Application
     {

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Texture2D (a pixel buffer: SetPixel(s)/GetPixel(s), Apply, raw RGBA32 data,
-// white/black built-ins), its enums, and ImageConversion.LoadImage (decodes 8-bit non-interlaced PNG).
+// Stand-in for UnityEngine.Texture2D (a pixel buffer: SetPixel(s), Apply, raw RGBA32 data, the white
+// built-in), its enums, and ImageConversion.LoadImage (decodes 8-bit non-interlaced PNG).
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -20,15 +20,12 @@ namespace UnityEngine
     {
         private int _width, _height;
         private Color[] _pixels;
-        public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
-        public Texture2D(IntPtr pointer) : this(4, 4) { }
 
         private void Resize(int w, int h)
         {
@@ -39,9 +36,8 @@ namespace UnityEngine
         public override int width { get => _width; set => Resize(value, _height); }
         public override int height { get => _height; set => Resize(_width, value); }
 
-        private static Texture2D _white, _black;
+        private static Texture2D _white;
         public static Texture2D whiteTexture => _white ??= Filled("UnityWhite", Color.white);
-        public static Texture2D blackTexture => _black ??= Filled("UnityBlack", Color.black);
         private static Texture2D Filled(string name, Color c)
         {
             var t = new Texture2D(4, 4) { name = name };
@@ -54,17 +50,14 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= _width || y >= _height) return;
             _pixels[y * _width + x] = c;
         }
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, _height - 1) * _width + Mathf.Clamp(x, 0, _width - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException("SetPixels: wrong number of pixels");
             Array.Copy(colors, _pixels, colors.Length);
         }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
 
         /// <summary>Uploads to the GPU in Unity; here the pixel buffer is already what is drawn.</summary>
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
         /// <summary>Fills the texture from raw RGBA32 bytes, bottom row first.</summary>
         public void LoadRawTextureData(byte[] data)

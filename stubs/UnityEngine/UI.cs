@@ -19,7 +19,13 @@ namespace UnityEngine
     {
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get; set; }
+        private Vector2 _anchoredPosition;
+        /// <summary>As in Unity, moving the anchored position moves the transform's local x and y by the same amount.</summary>
+        public Vector2 anchoredPosition
+        {
+            get => _anchoredPosition;
+            set { Vector2 d = value - _anchoredPosition; _anchoredPosition = value; Vector3 lp = localPosition; localPosition = new Vector3(lp.x + d.x, lp.y + d.y, lp.z); }
+        }
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 offsetMin
