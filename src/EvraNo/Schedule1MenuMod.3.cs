@@ -797,7 +797,10 @@ namespace EvraNo
             // names.
             RefreshWorldEditRegistry(true);
 
-            if (!File.Exists(WorldEditSavePath))
+            // The build lives in the unified store's GLOBAL.WorldEditBuild section; the store
+            // imports the older separate file on first read.
+            string[] lines = UglyMenuUnifiedSaveStore.ReadLines("GLOBAL.WorldEditBuild", WorldEditSavePath);
+            if (lines.Length == 0)
             {
                 status = "No saved World Edit build yet.";
                 return;
@@ -806,10 +809,9 @@ namespace EvraNo
             try
             {
                 // Pass false so clearing does not save first; a save here would overwrite the
-                // build file with an empty list just before it is read.
+                // build with an empty list just before it is read.
                 ClearWorldEditPlacedObjects(false);
 
-                string[] lines = File.ReadAllLines(WorldEditSavePath);
                 int spawned = 0;
                 int missing = 0;
                 for (int i = 0; i < lines.Length; i++)

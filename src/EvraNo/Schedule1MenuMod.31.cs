@@ -200,8 +200,7 @@ namespace EvraNo
             }
             if (text2 == "setquality" && array.Length >= 2)
             {
-                this.SetEquippedProductQuality(array[1]);
-                return true;
+                return this.SetEquippedProductQuality(array[1]);
             }
             if (text2 == "packageproduct" && array.Length >= 2)
             {

@@ -303,7 +303,6 @@ namespace EvraNo
 
         private void MaintainMainMenuPunchBlock()
         {
-            if (worldEditStudioMode) return;
             if ((!menuOpen && !worldEditStudioMode) || gridEditorOpen) return;
 
             try

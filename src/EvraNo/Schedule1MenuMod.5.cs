@@ -395,7 +395,7 @@ namespace EvraNo
             toggleStyle.onActive.textColor = Color.white;
             worldEditStudioCollision = GUI.Toggle(new Rect(x, y, 100f, 24f), worldEditStudioCollision, "Collision", toggleStyle);
             worldEditGridSnap = GUI.Toggle(new Rect(x + 112f, y, 110f, 24f), worldEditGridSnap, "Grid Snap", toggleStyle);
-            if (GUI.Button(new Rect(x + 226f, y - 2f, 102f, 26f), "Save Build", buttonStyle)) { SaveWorldEditBuild(); status = "World Edit build saved."; }
+            if (GUI.Button(new Rect(x + 226f, y - 2f, 102f, 26f), "Save Build", buttonStyle)) { SaveWorldEditBuild(); if (worldEditLastBuildSaveSucceeded) status = "World Edit build saved."; }
             y += 30f;
             GUI.Label(new Rect(x, y, w, 42f), worldEditStudioTool == 1 ? "Rotate: drag the RED / GREEN / BLUE rings.\nHold Shift while dragging to snap to 15 degrees." : "Move: drag the RED / GREEN / BLUE arrows for X / Y / Z.\nGame meshes register by parent/group. Press Unlock before editing.", lbl);
             y += 42f;

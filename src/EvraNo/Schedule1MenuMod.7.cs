@@ -25,7 +25,7 @@ namespace EvraNo
             nextNpcRegistryRefresh = Time.realtimeSinceStartup + 5f;
             try
             {
-                Type managerType = FindLoadedType("ScheduleOne.NPCs.NPCManager", "NPCManager");
+                Type managerType = FindLoadedType("Il2CppScheduleOne.NPCs.NPCManager", "NPCManager");
                 object registry;
                 if (managerType == null || !TryGetStaticMember(managerType, "NPCRegistry", out registry) || registry == null)
                 {
@@ -558,7 +558,7 @@ namespace EvraNo
             }
             try
             {
-                Type managerType = FindLoadedType("ScheduleOne.NPCs.NPCManager", "NPCManager");
+                Type managerType = FindLoadedType("Il2CppScheduleOne.NPCs.NPCManager", "NPCManager");
                 object registry;
                 if (managerType == null || !TryGetStaticMember(managerType, "NPCRegistry", out registry) || registry == null)
                     return null;

@@ -33,7 +33,6 @@ namespace EvraNo
         /// <summary>Which keybind waits for its next key: "menu" or "map"; null when none.</summary>
         private string pendingKeybindCapture;
         private KeyCode menuToggleKey = KeyCode.Insert;
-        private KeyCode mapTeleportToggleKey = KeyCode.C;
         private bool menuDragging;
         private Vector2 menuDragOffset;
         private Vector2 legacyTabScroll;
@@ -259,17 +258,24 @@ namespace EvraNo
             }
         }
 
+        private static Texture2D menuStyleNormalTexture;
+        private static Texture2D menuStyleHoverTexture;
+
         /// <summary>
-        /// The menu's IMGUI skin: flat dark controls, white text, no state backgrounds.
+        /// The menu's IMGUI skin: flat dark controls (lighter on hover and press), white text.
         /// </summary>
         private void ApplyMenuMonochromeSkin()
         {
+            if (menuStyleNormalTexture == null)
+                menuStyleNormalTexture = MakeMenuSolidTexture(new Color(0.12f, 0.12f, 0.12f, 1f));
+            if (menuStyleHoverTexture == null)
+                menuStyleHoverTexture = MakeMenuSolidTexture(new Color(0.19f, 0.19f, 0.19f, 1f));
             GUIStyle[] styles = { GUI.skin.button, GUI.skin.toggle, GUI.skin.textField, GUI.skin.box };
             for (int i = 0; i < styles.Length; i++)
             {
                 if (styles[i] == null)
                     continue;
-                SetMenuStyleBackgrounds(styles[i], new Color(0.12f, 0.12f, 0.12f, 1f), new Color(0.19f, 0.19f, 0.19f, 1f));
+                SetMenuStyleBackgrounds(styles[i], menuStyleNormalTexture, menuStyleHoverTexture, menuStyleHoverTexture);
                 styles[i].normal.textColor = Color.white;
                 styles[i].hover.textColor = Color.white;
                 styles[i].active.textColor = Color.white;
@@ -277,28 +283,21 @@ namespace EvraNo
             GUI.skin.label.normal.textColor = Color.white;
         }
 
-        private static Texture2D menuStyleNormalTexture;
-        private static Texture2D menuStyleHoverTexture;
-
         /// <summary>
-        /// Gives a style solid backgrounds: one colour for normal and focused, one for hover and
-        /// active (textures made once).
+        /// Sets a style's backgrounds: normal (also focused and on-normal), hover (also
+        /// on-hover) and active (also on-active).
         /// </summary>
-        private void SetMenuStyleBackgrounds(GUIStyle style, Color normal, Color hover)
+        private void SetMenuStyleBackgrounds(GUIStyle style, Texture2D normal, Texture2D hover, Texture2D active)
         {
             if (style == null)
                 return;
-            if (menuStyleNormalTexture == null)
-                menuStyleNormalTexture = MakeMenuSolidTexture(normal);
-            if (menuStyleHoverTexture == null)
-                menuStyleHoverTexture = MakeMenuSolidTexture(hover);
-            style.normal.background = menuStyleNormalTexture;
-            style.focused.background = menuStyleNormalTexture;
-            style.onNormal.background = menuStyleHoverTexture;
-            style.hover.background = menuStyleHoverTexture;
-            style.onHover.background = menuStyleHoverTexture;
-            style.active.background = menuStyleHoverTexture;
-            style.onActive.background = menuStyleHoverTexture;
+            style.normal.background = normal;
+            style.focused.background = normal;
+            style.onNormal.background = normal;
+            style.hover.background = hover;
+            style.onHover.background = hover;
+            style.active.background = active;
+            style.onActive.background = active;
         }
 
         private static Texture2D MakeMenuSolidTexture(Color color)
@@ -483,6 +482,38 @@ namespace EvraNo
                 titleKeybindPanelDismissed = true;
                 pendingKeybindCapture = null;
                 SaveMenuSettings();
+            }
+        }
+            /// <summary>
+        /// NPC / Player ESP: a name and distance label above each target in the ESP cache, drawn
+        /// under the menu while either ESP toggle is on.
+        /// </summary>
+        private void RenderWorldEsp()
+        {
+            if (!worldNpcEsp && !worldPlayerEsp)
+                return;
+            RefreshWorldEspCache(false);
+            Camera camera = Camera.main;
+            if (camera == null || worldEspEntries.Count == 0)
+                return;
+            GUIStyle style = new GUIStyle(GUI.skin.label);
+            style.fontSize = 12;
+            style.alignment = TextAnchor.MiddleCenter;
+            for (int i = 0; i < worldEspEntries.Count; i++)
+            {
+                WorldEspEntry entry = worldEspEntries[i];
+                if (entry == null || entry.Target == null)
+                    continue;
+                Vector3 screen = camera.WorldToScreenPoint(entry.Target.position + Vector3.up * 2.1f);
+                if (screen.z <= 0f)
+                    continue;
+                float distance = Vector3.Distance(camera.transform.position, entry.Target.position);
+                string text = entry.Label + "  [" + Mathf.RoundToInt(distance).ToString(CultureInfo.InvariantCulture) + " m]";
+                Rect rect = new Rect(screen.x - 110f, Screen.height - screen.y - 11f, 220f, 22f);
+                style.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
+                GUI.Label(new Rect(rect.x + 1f, rect.y + 1f, rect.width, rect.height), text, style);
+                style.normal.textColor = entry.IsPlayer ? new Color(0.45f, 0.85f, 1f, 1f) : new Color(1f, 0.92f, 0.45f, 1f);
+                GUI.Label(rect, text, style);
             }
         }
     }

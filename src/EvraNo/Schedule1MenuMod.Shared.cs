@@ -1416,7 +1416,8 @@ namespace EvraNo
                         RunCommand(payload);
                         return;
                     default:
-                        ExecuteHostRelayedWorldCommand(command, payload);
+                        if (!ExecuteHostRelayedTabCommand(command, payload))
+                            ExecuteHostRelayedWorldCommand(command, payload);
                         return;
                 }
             }

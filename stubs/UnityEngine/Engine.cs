@@ -32,6 +32,8 @@ namespace StandIn
         public static event Action GuiCallbacks;
         /// <summary>Runs the frame's IMGUI passes; the IMGUI part sets it. Default: one pass.</summary>
         public static Action<Action> GuiFrame = pass => pass();
+        /// <summary>Called before each OnGUI call of a pass (a component's, then the callbacks'); the IMGUI part resets per-call state.</summary>
+        public static Action GuiCallStarting;
         /// <summary>Called at the start of each frame before Update (input bookkeeping).</summary>
         public static event Action FrameStarting;
         /// <summary>Called at the end of each frame.</summary>
@@ -370,7 +372,9 @@ namespace StandIn
             ProcessDestroyQueue();
             GuiFrame(() =>
             {
-                foreach (MonoBehaviour mb in LiveBehaviours()) if (mb.isActiveAndEnabled) InvokeMessage(mb, "OnGUI", null);
+                foreach (MonoBehaviour mb in LiveBehaviours())
+                    if (mb.isActiveAndEnabled && FindMessage(mb.GetType(), "OnGUI") != null) { GuiCallStarting?.Invoke(); InvokeMessage(mb, "OnGUI", null); }
+                GuiCallStarting?.Invoke();
                 Safe(GuiCallbacks);
             });
             RunRoutines(true);

@@ -16,7 +16,6 @@ namespace UnityEngine
             Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
             center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
         }
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 
     public partial struct Quaternion

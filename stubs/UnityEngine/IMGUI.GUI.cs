@@ -116,13 +116,21 @@ namespace UnityEngine
         public static string tooltip { get; set; } = "";
         internal static bool changed;
 
-        /// <summary>Resets the per-call GUI state as Unity does before each OnGUI.</summary>
+        /// <summary>Start of a pass: control ids count from 1 again and no tooltip is set yet.</summary>
         internal static void BeginPass()
         {
-            _skin = null; color = Color.white; backgroundColor = Color.white; contentColor = Color.white;
-            enabled = true; matrix = Matrix4x4.identity; changed = false; tooltip = "";
-            GUIClip.Reset();
+            tooltip = "";
             GUIUtility.BeginPass();
+            BeginCall();
+        }
+
+        /// <summary>Resets the per-call GUI state as Unity does before each OnGUI.</summary>
+        internal static void BeginCall()
+        {
+            _skin = null; color = Color.white; backgroundColor = Color.white; contentColor = Color.white;
+            enabled = true; matrix = Matrix4x4.identity; changed = false;
+            GUIClip.Reset();
+            _openScrolls.Clear();
         }
 
         // ---- Recording what the Repaint pass draws ----
@@ -375,7 +383,5 @@ namespace UnityEngine
                 if (p != state.Position) { state.Position = p; state.Apply = true; e.Use(); }
             }
         }
-
-        internal static void ResetPassState() => _openScrolls.Clear();
     }
 }

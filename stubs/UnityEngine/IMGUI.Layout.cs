@@ -327,7 +327,11 @@ namespace UnityEngine
             _screenRoot = null;
         }
 
-        /// <summary>End of a Layout pass: the top-level entries fill the screen.</summary>
+        /// <summary>Start of an OnGUI call: the previous call's top-level entries are laid out; this call gets
+        /// its own top level, as each OnGUI does in Unity.</summary>
+        internal static void BeginCall() => EndPass();
+
+        /// <summary>End of a call or pass: in the Layout pass, the top-level entries fill the screen.</summary>
         internal static void EndPass()
         {
             if (IsLayout && _screenRoot != null) _screenRoot.Layout(0, 0, Screen.width, Screen.height);

@@ -24,6 +24,7 @@ namespace StandIn
         internal static void Install()
         {
             Engine.GuiFrame = Frame;
+            Engine.GuiCallStarting = () => { GUI.BeginCall(); GUILayoutUtility.BeginCall(); };
             Input.KeyEvent += (k, down) => { lock (_keys) _keys.Add((k, down)); };
             HostRunner.Typed += text => { lock (_typed) _typed.AddRange(text); };
             HostRunner.LabelClickHandlers.Add(ClickLabel);
@@ -104,13 +105,13 @@ namespace StandIn
         {
             Event.current = e;
             GUI.BeginPass();
-            GUI.ResetPassState();
             GUILayoutUtility.BeginPass();
             try { onGui(); }
             finally { GUILayoutUtility.EndPass(); }
         }
 
-        /// <summary>One frame of IMGUI: Layout before every event as Unity does, then Layout and Repaint.</summary>
+        /// <summary>One frame of IMGUI: Layout before every event as Unity does, then Layout and Repaint. Each OnGUI
+        /// call starts from the default GUI state and its own top-level layout (Engine.GuiCallStarting).</summary>
         internal static void Frame(Action onGui)
         {
             try

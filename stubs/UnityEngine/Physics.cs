@@ -159,14 +159,12 @@ namespace UnityEngine
             }
             return hitInfo.collider != null;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => Raycast(origin, direction, out _, maxDistance);
 
         private static (int, int) Pair(Collider a, Collider b)
         {
             int x = a.GetInstanceID(), y = b.GetInstanceID();
             return x < y ? (x, y) : (y, x);
         }
-        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (ignore) _ignored.Add(Pair(collider1, collider2)); else _ignored.Remove(Pair(collider1, collider2));

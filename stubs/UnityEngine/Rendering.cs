@@ -21,13 +21,11 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public partial class Renderer : Component
     {
         private Material _material;
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => _material; set => _material = value; }
         public Material material { get => _material ??= new Material(); set => _material = value; }
     }

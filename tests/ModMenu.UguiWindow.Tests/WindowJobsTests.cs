@@ -61,6 +61,16 @@ namespace ModMenu.UguiWindow.Tests
         }
 
         [Fact]
+        public void MenuWithoutOptionsButtonGetsNoModsButtonAndLogsWhatItHas()
+        {
+            string output = Run("scene Tutorial\nkey Escape\nscreen\n");
+            Assert.Contains("[pause menu] no button calls GoToOptions, Mods button not added. Buttons:\n" +
+                "HUD/PauseUi/Main/ResumeButton -> PlaySfx/Resume\nHUD/PauseUi/Main/QuitButton -> PlaySfx/QuitToMenu\nHierarchy:\n" +
+                "Main [RectTransform, VerticalLayoutGroup]\n  ResumeButton [RectTransform, LayoutElement, Image, MyButton, Button]", output);
+            Assert.DoesNotContain("\"Mods\"", GameRun.Section(output, "[screen]"));
+        }
+
+        [Fact]
         public void WindowClosesWithCloseButtonAndEscape()
         {
             string output = Run(Open + "screen\nclick \"Close  [Esc]\"\nscreen\nclick \"MODS\"\nkey Escape\nscreen\n");

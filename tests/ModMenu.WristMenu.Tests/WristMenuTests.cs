@@ -68,6 +68,14 @@ namespace ModMenu.WristMenu.Tests
         }
 
         [Fact]
+        public void FlapFlightLiftsOnADownStroke()
+        {
+            string output = Run(Open + Touch("Player") + Touch("Flap flight") + "hand left -0.4 0.5 0\nhand right 0.4 0.5 0\nwait 10\n" +
+                                "hand left -0.4 -0.2 0\nhand right 0.4 -0.2 0\nwait 10\nstate\n");
+            Assert.True(PelvisY(output) > 1.5f);
+        }
+
+        [Fact]
         public void StrengthScalesJumpPower()
         {
             string output = Run(Open + Touch("Player") + Touch("Strength", 2, "+") + "screen\nstate\n");
@@ -117,6 +125,14 @@ namespace ModMenu.WristMenu.Tests
                                 "hand right 0.35 0.5 0.1\nwait 30\nhand right 0.35 0.05 0.7\nwait 2\nstate\nscreen\n");
             Assert.True(Number(output, @"Cardboard Box at [^\n]* velocity \([-\d.]+, [-\d.]+, ([-\d.]+)\)") > 2f);
             Assert.Contains("Text \"Punch: hit an object\"", output);
+        }
+
+        [Fact]
+        public void VoidShooterFiresTheProjectileOnTrigger()
+        {
+            string output = Run(Open + Touch("Combat") + Touch("Void shooter") + "trigger left 1\nwait 20\nstate\n");
+            Assert.Contains("[state] spawned 1: Void Energy Ball x1", output);
+            Assert.True(Number(output, @"  Void Energy Ball at [^\n]* velocity \(([-\d.]+),") < -5f);
         }
 
         [Fact]
@@ -201,10 +217,13 @@ namespace ModMenu.WristMenu.Tests
         public void ThemeIsSavedAndComesBackAfterRestart()
         {
             string dir = GameRun.NewRunDir();
-            Run(Open + Touch("Settings") + Touch("Blue"), runDir: dir);
-            Assert.Contains("Theme = 1", File.ReadAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg")));
+            string first = Run(Open + Touch("Settings") + Touch("Show fingertip dots") + Touch("Graffiti") + "screen\nstate\n", runDir: dir);
+            Assert.DoesNotContain("primitives Sphere", first);
+            Assert.Contains("Text \"Theme: Graffiti\"", first);
+            Assert.DoesNotContain("[WARNING]", first);
+            Assert.Contains("Theme = 6", File.ReadAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg")));
             string output = Run(Open + Touch("Settings") + "screen\n", runDir: dir);
-            Assert.Contains("Text \"[Blue]\"", output);
+            Assert.Contains("Text \"[Graffiti]\"", output);
         }
 
         // ---- Rules underneath ----
@@ -243,6 +262,17 @@ namespace ModMenu.WristMenu.Tests
             Assert.Contains("velocity (0.00, 0.00, 0.00)", GameRun.Section(output, "[state] pelvis", 0));
             Assert.Contains("relayed 1, delivered 1", output);
             Assert.DoesNotContain("You got punched!", output);
+        }
+
+        [Fact]
+        public void FlingAimedMoreThanOneAndAHalfMetresAwayIsIgnored()
+        {
+            string output = Run("fusion host\n" + Open + Touch("Player") + Touch("Fly") + "stick left 0 -1\nwait 15\nstick left 0 0\n" + Touch("Fly") +
+                                Touch("< Home") + Touch("Combat") + Touch("Punch fling") + "hand right 0 0.5 1.6\nwait 30\nhand right 0 0.1 2.2\nwait 1\nstate\n" +
+                                Touch("< Home") + Touch("Online") + "screen\n", fusion: true);
+            Assert.True(Number(output, @"pelvis \([-\d.]+, [-\d.]+, ([-\d.]+)\)") < -0.8f);
+            Assert.Contains("velocity (0.00, 0.00, 0.00)", GameRun.Section(output, "[state] pelvis", 0));
+            Assert.Contains("Text \"Got: punch/ping 1 (hit me 0)\"", output);
         }
 
         [Fact]

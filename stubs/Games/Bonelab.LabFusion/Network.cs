@@ -37,7 +37,6 @@ namespace LabFusion.Network
         private readonly byte[] _bytes;
         internal ReceivedMessage(PlayerID sender, byte[] bytes) { Sender = sender; _bytes = bytes; }
         public PlayerID Sender { get; }
-        public int Length => _bytes.Length;
         public T ReadData<T>() where T : INetSerializable, new()
         {
             var data = new T();

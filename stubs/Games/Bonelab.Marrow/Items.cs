@@ -25,7 +25,6 @@ namespace Il2CppSLZ.Marrow.Pool
 {
     public class Poolee : MonoBehaviour
     {
-        public SpawnableCrate SpawnableCrate;
         /// <summary>Returns the object to its pool: it leaves the world until spawned again.</summary>
         public void Despawn() => gameObject.SetActive(false);
     }
@@ -40,7 +39,7 @@ namespace Il2CppSLZ.Marrow.Pool
             GameObject go = Object.Instantiate(crate.Prefab, position, rotation);
             go.name = crate.Title;
             go.transform.localScale = Vector3.Scale(crate.Prefab.transform.localScale, scale);
-            (go.GetComponent<Poolee>() ?? go.AddComponent<Poolee>()).SpawnableCrate = crate;
+            if (go.GetComponent<Poolee>() == null) go.AddComponent<Poolee>();
             go.SetActive(true);
             return go;
         }

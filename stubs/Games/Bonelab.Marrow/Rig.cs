@@ -15,7 +15,6 @@ namespace Il2CppSLZ.Marrow
         public RemapRig remapHeptaRig;
         public Health health;
         public VRMK.Avatar avatar;
-        public Barcode AvatarCrateBarcode;
 
         /// <summary>Puts on the avatar of the crate with this barcode; the callback gets whether it worked.</summary>
         public void SwapAvatarCrate(Barcode barcode, bool commitBarcode = false, Action<bool> callback = null)
@@ -32,7 +31,6 @@ namespace Il2CppSLZ.Marrow
             go.name = crate.Title;
             go.SetActive(true);
             avatar = go.GetComponent<VRMK.Avatar>();
-            AvatarCrateBarcode = crate.Barcode;
             callback?.Invoke(true);
         }
     }
@@ -45,10 +43,7 @@ namespace Il2CppSLZ.Marrow
         public Hand rightHand;
     }
 
-    public class Hand : MonoBehaviour
-    {
-        public bool isLeft;
-    }
+    public class Hand : MonoBehaviour { }
 
     public class ControllerRig : MonoBehaviour
     {
@@ -59,7 +54,6 @@ namespace Il2CppSLZ.Marrow
     /// <summary>A VR controller. Its inputs are the hardware's: the game's input layer writes them each frame.</summary>
     public class BaseController : MonoBehaviour
     {
-        public bool isLeft;
         public Vector2 thumbstickInput;
         public float gripInput;
         public float triggerInput;

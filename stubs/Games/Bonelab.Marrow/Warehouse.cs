@@ -30,7 +30,6 @@ namespace Il2CppSLZ.Marrow.Warehouse
     public class Pallet
     {
         public Barcode Barcode { get; set; }
-        public string Title { get; set; }
         public List<Crate> Crates { get; } = new List<Crate>();
     }
 

@@ -94,7 +94,7 @@ namespace Bonelab
         {
             var warehouse = new AssetWarehouse();
             AssetWarehouse.Instance = _warehouse = warehouse;
-            var stock = new Pallet { Barcode = new Barcode("SLZ.BONELAB.Content"), Title = "BONELAB Content" };
+            var stock = new Pallet { Barcode = new Barcode("SLZ.BONELAB.Content") };
             AddCrate(stock, new SpawnableCrate(), "Spawnable.M1911", "M1911", Gun("M1911", 8, 8), "Gun", "Pistol");
             AddCrate(stock, new SpawnableCrate(), "Spawnable.MP5", "MP5", Gun("MP5", 30, 30), "Gun", "SMG");
             AddCrate(stock, new SpawnableCrate(), "Spawnable.Katana", "Katana", Body("Katana", new Vector3(0.04f, 1f, 0.03f), new Vector3(0f, 0.4f, 0f), 1.4f), "Melee", "Blade");
@@ -106,7 +106,7 @@ namespace Bonelab
             AddCrate(stock, new AvatarCrate(), "Avatar.Light", "Light", AvatarPrefab("Light", 1.6f));
             warehouse.AddPallet(stock);
 
-            var modded = new Pallet { Barcode = new Barcode("Modder.Arsenal"), Title = "Arsenal" };
+            var modded = new Pallet { Barcode = new Barcode("Modder.Arsenal") };
             AddCrate(modded, new SpawnableCrate(), "Spawnable.LaserSword", "Laser Sword", Body("Laser Sword", new Vector3(0.05f, 1.1f, 0.05f), new Vector3(0f, 0.45f, 0f), 1f), "Melee", "Blade");
             AddCrate(modded, new SpawnableCrate(), "Spawnable.EnergyPistol", "Energy Pistol", Gun("Energy Pistol", 12, 12), "Gun");
             AddCrate(modded, new SpawnableCrate(), "Spawnable.ThrowingKnife", "Throwing Knife", Body("Throwing Knife", new Vector3(0.03f, 0.25f, 0.01f), new Vector3(0f, 0.08f, 0f), 0.3f), "Melee");
@@ -126,20 +126,17 @@ namespace Bonelab
             return go.transform;
         }
 
-        private static Hand MakeHand(string name, Transform pelvis, Vector3 local, bool left)
+        private static Hand MakeHand(string name, Transform pelvis, Vector3 local)
         {
             Transform t = Child(name, pelvis, local);
             t.gameObject.AddComponent<Rigidbody>().isKinematic = true;
             t.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
-            var hand = t.gameObject.AddComponent<Hand>();
-            hand.isLeft = left;
-            return hand;
+            return t.gameObject.AddComponent<Hand>();
         }
 
         private static BaseController MakeController(string name, Transform parent, bool left)
         {
             var c = Child(name, parent, Vector3.zero).gameObject.AddComponent<BaseController>();
-            c.isLeft = left;
             c.upperButtonKey = left ? KeyCode.JoystickButton3 : KeyCode.JoystickButton1;
             return c;
         }
@@ -159,8 +156,8 @@ namespace Bonelab
             legs.center = new Vector3(0f, -0.5f, 0f); legs.size = new Vector3(0.4f, 1f, 0.3f);
             rig.m_pelvis = pelvis;
             rig.m_head = Child("Head", pelvis, new Vector3(0f, 0.65f, 0f));
-            rig.leftHand = MakeHand("Hand (left)", pelvis, RestLeft, true);
-            rig.rightHand = MakeHand("Hand (right)", pelvis, RestRight, false);
+            rig.leftHand = MakeHand("Hand (left)", pelvis, RestLeft);
+            rig.rightHand = MakeHand("Hand (right)", pelvis, RestRight);
             Rig.physicsRig = rig;
 
             Transform controllers = Child("ControllerRig", root.transform, Vector3.zero);
