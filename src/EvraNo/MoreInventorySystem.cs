@@ -894,8 +894,8 @@ namespace EvraNo
 
                 // The delegates are kept in static fields so they stay referenced for as long as
                 // the buttons use them.
-                backAction = new Action(delegate { PreviousPage(); });
-                nextAction = new Action(delegate { NextPage(); });
+                backAction = new UnityEngine.Events.UnityAction(delegate { PreviousPage(); });
+                nextAction = new UnityEngine.Events.UnityAction(delegate { NextPage(); });
                 if (!AddButtonListener(backButton, backAction) ||
                     !AddButtonListener(nextButton, nextAction))
                 {
@@ -1399,8 +1399,9 @@ namespace EvraNo
         }
 
         /// <summary>
-        /// The same state text is written to both the per-user persistent file and the copy inside
-        /// the save folder. A blank state or empty scope key writes nothing.
+        /// The state text goes to the save's section of the unified store; the older per-user and
+        /// save-folder page files are passed as legacy paths, so the store removes them. A blank
+        /// state or empty scope key writes nothing.
         /// </summary>
         private static void WritePageState(string state)
         {

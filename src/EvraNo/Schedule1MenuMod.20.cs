@@ -75,6 +75,8 @@ namespace EvraNo
     /// </summary>
     private void RenderModernProductCreatorTab(float width, float height)
     {
+        // Saved creations are read once, before the list below is drawn.
+        EnsureCreatorPresetsLoaded();
         DrawContentTitle("Product Creator", width);
 
         float top = 72f;

@@ -669,6 +669,7 @@ namespace EvraNo
             // unloads or no save is loaded.
             if (!outsideFurnitureFinalRestoreDoneForLoadedSave)
             {
+                ApplyPersistentFurniturePlacementPreferences();
                 ApplyOutsideFurniturePlacements();
                 outsideFurnitureFinalRestoreDoneForLoadedSave = true;
             }

@@ -29,7 +29,7 @@ namespace EvraNo
             EnsureCustomTeleportScopeLoaded();
             DrawCleanSectionLabel("QUICK TELEPORT");
 
-            GUILayout.BeginHorizontal(null);
+            GUILayout.BeginHorizontal();
             if (DrawCleanActionGUILayout("COLLECT DEAD DROP", true, 36f))
             {
                 TeleportToCollectDeadDrop();

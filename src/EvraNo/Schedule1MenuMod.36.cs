@@ -43,12 +43,12 @@ namespace EvraNo
         private string nativeWorldModelLastLoggedPlacementState;
         private string nativeWorldEditLastLogLine;
 
-        private bool nativeWorldLoopLogFlush;
-        private bool nativeWorldLoopPersistence;
-        private bool nativeWorldLoopModelScan;
-        private bool nativeWorldLoopPlacedVisuals;
-        private bool nativeWorldLoopFunctionalBridge;
-        private bool nativeWorldLoopPlacementPreview;
+        private bool nativeWorldLoopLogFlush = true;
+        private bool nativeWorldLoopPersistence = true;
+        private bool nativeWorldLoopModelScan = true;
+        private bool nativeWorldLoopPlacedVisuals = true;
+        private bool nativeWorldLoopFunctionalBridge = true;
+        private bool nativeWorldLoopPlacementPreview = true;
 
         /// <summary>
         /// Picks the game's own build ghost material, red when placement is blocked and white
@@ -206,6 +206,7 @@ namespace EvraNo
                     string stateKey = "STATIC_PREVIEW_DRAW_ERROR|" + i + "|" + e.GetType().Name + "|" + e.Message;
                     if (!string.Equals(nativeWorldModelLastLoggedPlacementState, stateKey, StringComparison.Ordinal))
                     {
+                        nativeWorldModelLastLoggedPlacementState = stateKey;
                         LogNativeWorldEditAction("STATIC_PREVIEW_DRAW_ERROR", "index=" + i + " " + e.GetType().Name + ": " + e.Message);
                     }
                 }

@@ -44,6 +44,7 @@ namespace EvraNo
         private readonly List<GameObject> furnitureVirtualGridLines = new List<GameObject>();
 
         // Grid Editor.
+        private bool gridEditorOpen;
         private bool gridEditorMovementStateCaptured;
         private bool gridEditorOriginalCanMove = true;
         private bool gridEditorOriginalCanJump = true;

@@ -96,12 +96,8 @@ namespace EvraNo
             catch { pressed = false; }
             if (!pressed)
                 return;
-            if (!IsLocalGameplayWorldReady())
-            {
-                titleKeybindPanelDismissed = true;
-                return;
-            }
-            if (gridEditorOpen || standaloneMapOpen)
+            // The menu opens only in a loaded world, and not over the grid editor or the map.
+            if (!IsLocalGameplayWorldReady() || gridEditorOpen || standaloneMapOpen)
                 return;
             ToggleMenu();
         }

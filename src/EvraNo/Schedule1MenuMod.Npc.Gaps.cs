@@ -29,8 +29,8 @@ namespace EvraNo
                 Camera camera = Camera.main;
                 if (camera == null)
                     return false;
-                Vector3 viewport = camera.WorldToViewportPoint(position + Vector3.up);
-                return viewport.z > 0f && viewport.z <= 80f && viewport.x >= 0f && viewport.x <= 1f && viewport.y >= 0f && viewport.y <= 1f;
+                Vector3 screen = camera.WorldToScreenPoint(position + Vector3.up);
+                return screen.z > 0f && screen.z <= 80f && screen.x >= 0f && screen.x <= Screen.width && screen.y >= 0f && screen.y <= Screen.height;
             }
             catch
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Il2CppScheduleOne.Effects;
+using Il2CppScheduleOne.Properties;
 using MelonLoader;
 using UnityEngine;
 
@@ -284,6 +285,15 @@ namespace EvraNo
             {
                 MelonLogger.Warning("Product Creator presets save failed: " + ex.Message);
             }
+        }
+
+        private bool creatorPresetsLoaded;
+
+        private void EnsureCreatorPresetsLoaded()
+        {
+            if (creatorPresetsLoaded) return;
+            creatorPresetsLoaded = true;
+            LoadCreatorPresets();
         }
 
         private void LoadCreatorPresets()

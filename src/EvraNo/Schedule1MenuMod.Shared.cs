@@ -395,7 +395,8 @@ namespace EvraNo
                 object converted;
                 try { converted = ConvertForMember(arg, parameters[0].ParameterType); }
                 catch { continue; }
-                if (converted != null && !parameters[0].ParameterType.IsByRef && !parameters[0].ParameterType.IsInstanceOfType(converted))
+                // An argument that does not fit this overload's parameter tries the next overload.
+                if ((arg != null && converted == null) || (converted != null && !parameters[0].ParameterType.IsByRef && !parameters[0].ParameterType.IsInstanceOfType(converted)))
                     continue;
                 try
                 {

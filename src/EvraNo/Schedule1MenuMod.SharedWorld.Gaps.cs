@@ -10,6 +10,8 @@ namespace EvraNo
     public sealed partial class Schedule1MenuMod : MelonMod
     {
         // Online shared world (host publishes, clients apply).
+        private bool sharedWorldInLobby;
+        private bool sharedWorldIsHost;
         private float nextSharedWorldSyncAt;
         private float sharedWorldNextFurnitureApplyAt;
         private readonly Dictionary<string, MethodInfo> sharedWorldMethodCache = new Dictionary<string, MethodInfo>(StringComparer.Ordinal);

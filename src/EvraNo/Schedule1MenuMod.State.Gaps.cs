@@ -48,6 +48,10 @@ namespace EvraNo
         private bool nativeGridSaveOverrideArmed;
         private bool nativeGridSaveOverrideApplied;
         private int nativeGridSaveOverrideApplyCount;
+        /// <summary>Direct Place furniture outside any property, by item GUID.</summary>
+        private readonly Dictionary<string, OutsideFurniturePlacement> outsideFurniturePlacements = new Dictionary<string, OutsideFurniturePlacement>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>GUIDs of items saved or loaded with the encoded fake-grid coordinate.</summary>
+        private readonly HashSet<string> outsideFurnitureFakeBackingGuids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         #endregion
 
         #region [-------- Vehicles --------]

@@ -138,33 +138,20 @@ namespace EvraNo
 
         #region [-------- Weapon / Region --------]
         /// <summary>
-        /// The menu has a Weapon tab but the code implements no weapon feature, so the page only
-        /// says so.
+        /// The menu has a Weapon tab but the code implements no weapon feature: a titled, empty
+        /// page.
         /// </summary>
         private void RenderModernWeaponTab(float width, float height)
         {
             DrawContentTitle("Weapon", width);
-            DrawEmptyTabNote(width, "No weapon options in this build.");
         }
 
         /// <summary>
-        /// The Region tab has no implemented feature either.
+        /// The Region tab has no implemented feature either: a titled, empty page.
         /// </summary>
         private void RenderModernRegionTab(float width, float height)
         {
             DrawContentTitle("Region", width);
-            DrawEmptyTabNote(width, "No region options in this build.");
-        }
-
-        private void DrawEmptyTabNote(float width, string text)
-        {
-            Rect panel = new Rect(18f, 72f, width - 36f, 56f);
-            DrawFilledRect(panel, new Color(0.075f, 0.075f, 0.075f, 1f));
-            GUIStyle style = new GUIStyle(GUI.skin.label);
-            style.fontSize = 14;
-            style.alignment = TextAnchor.MiddleLeft;
-            style.normal.textColor = new Color(1f, 1f, 1f, 0.75f);
-            GUI.Label(new Rect(panel.x + 16f, panel.y, panel.width - 32f, panel.height), text, style);
         }
         #endregion
 

@@ -48,6 +48,7 @@ namespace EvraNo
         private float nextShopEntriesRefreshAt;
 
         // Phone Map TP.
+        private bool standaloneMapOpen;
         private bool mapTapTeleportEnabled;
         private bool mapTapMouseDown;
         private bool mapCalibrationPending;

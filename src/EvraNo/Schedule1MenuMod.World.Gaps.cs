@@ -24,6 +24,16 @@ namespace EvraNo
         private float nextWorldMoneyFeatureAt;
         private const string FurniturePlacementPreferencesKey = "GLOBAL.FurniturePlacement";
 
+        // RV Repair Mode, kept per save and reapplied on load.
+        private float nextNativeRvResolveAt;
+        private int nativeRvRepairApplyAttempts;
+        private bool nativeRvRepairApplyPending;
+        private bool nativeRvRepairSavedState;
+        private bool nativeRvRepairSavedStateKnown;
+        private float nativeRvRepairNextApplyAt;
+        private string nativeRvRepairLoadedSavePath = string.Empty;
+        private readonly List<GameObject> nativeRvRepairHiddenObjects = new List<GameObject>();
+
         #region World tab: host relay wrappers
         private void RequestOrApplyFreezeTime(bool freeze)
         {
@@ -205,8 +215,8 @@ namespace EvraNo
             {
                 Vector3 player;
                 if (machines.Length == 0 || !TryGetCurrentPlayerPosition(out player)) return;
-                Vector2 offset = UnityEngine.Random.insideUnitCircle * 4f;
-                SpawnWorldCash(machines[0], player + new Vector3(offset.x, 6f, offset.y), 10f);
+                Vector3 offset = new Vector3(UnityEngine.Random.Range(-4f, 4f), 6f, UnityEngine.Random.Range(-4f, 4f));
+                SpawnWorldCash(machines[0], player + offset, 10f);
             }
         }
 

@@ -104,6 +104,13 @@ namespace EvraNo
             if (menuOpen)
                 ToggleMenu();
 
+            Transform player = GetLocalPlayerTransform();
+            if (player == null)
+            {
+                status = "Studio: player is not ready.";
+                return;
+            }
+
             bool actualNoClip;
             // The real noclip state is preferred, with the cached flag as fallback. Whatever was
             // on is restored in ExitWorldEditStudio.
@@ -113,13 +120,6 @@ namespace EvraNo
             worldEditStudioPreviousThirdPerson = playerThirdPerson;
             if (worldEditStudioPreviousThirdPerson)
                 ApplyThirdPersonState(false);
-
-            Transform player = GetLocalPlayerTransform();
-            if (player == null)
-            {
-                status = "Studio: player is not ready.";
-                return;
-            }
 
             // The player's pose is kept so exit can return the player to it.
             worldEditStudioOriginalPlayerPosition = player.position;
@@ -151,6 +151,10 @@ namespace EvraNo
                 // The mode flag is cleared so UpdateWorldEditStudio does not run without a free
                 // camera.
                 worldEditStudioMode = false;
+                if (worldEditStudioPreviousThirdPerson)
+                    ApplyThirdPersonState(true);
+                if (worldEditStudioPreviousNoClip)
+                    ApplyNoClipState(true);
                 status = "Studio freecam error: " + ex.Message;
                 return;
             }

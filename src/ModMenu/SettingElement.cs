@@ -254,7 +254,7 @@ namespace ModMenu
                 {
                     // A throwing handler counts as a refusal, and the control is reverted like any
                     // other refusal.
-                    Logger.LogError($"{_def._mod}: setting \"{_def._label}\" failed: {ex}");
+                    ModMenu.Logger.LogError($"{_def._mod}: setting \"{_def._label}\" failed: {ex}");
                     return false;
                 }
             }
@@ -275,7 +275,7 @@ namespace ModMenu
                 try { return _def._getValue(); }
                 catch (Exception ex)
                 {
-                    Logger.LogError($"{_def._mod}: reading setting \"{_def._label}\" failed: {ex}");
+                    ModMenu.Logger.LogError($"{_def._mod}: reading setting \"{_def._label}\" failed: {ex}");
                     // A failed read falls back to default, so a bool reads false, a number 0 and a
                     // string null.
                     return default!;

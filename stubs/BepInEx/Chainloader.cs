@@ -18,8 +18,7 @@ namespace BepInEx.Bootstrap
 
         /// <summary>Every plug-in found, by GUID; Instance is null for one that could not be created.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
-        public static List<BaseUnityPlugin> Plugins { get; } = new();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject ManagerObject;
 
         /// <summary>The loader's start: what the game stand-in's Main hands to HostRunner.Run.</summary>
         public static void Boot(IReadOnlyList<string> assemblyPaths)
@@ -76,7 +75,6 @@ namespace BepInEx.Bootstrap
                 {
                     var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);
                     info.Instance = plugin;
-                    Plugins.Add(plugin);
                 }
                 catch (Exception ex)
                 {

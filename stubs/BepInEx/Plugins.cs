@@ -52,20 +52,16 @@ namespace BepInEx
     public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public IEnumerable<BepInProcess> Processes { get; internal set; } = Array.Empty<BepInProcess>();
         public IEnumerable<BepInDependency> Dependencies { get; internal set; } = Array.Empty<BepInDependency>();
         public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
         public dynamic Instance { get; internal set; }
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
 
         internal static PluginInfo FromType(Type type, string location) => new PluginInfo
         {
             Metadata = type.GetCustomAttribute<BepInPlugin>(),
-            Processes = type.GetCustomAttributes<BepInProcess>(true),
             Dependencies = type.GetCustomAttributes<BepInDependency>(true),
             Location = location,
-            TypeName = type.FullName,
         };
     }
 

@@ -75,13 +75,6 @@ namespace BepInEx.Configuration
             return Converters.TryGetValue(valueType, out TypeConverter c) ? c : null;
         }
 
-        public static bool AddConverter(Type type, TypeConverter converter)
-        {
-            if (CanConvert(type)) return false;
-            Converters.Add(type, converter);
-            return true;
-        }
-
         public static bool CanConvert(Type type) => GetConverter(type) != null;
         public static IEnumerable<Type> GetSupportedTypes() => Converters.Keys;
 
@@ -97,7 +90,6 @@ namespace BepInEx.Configuration
             return conv.ConvertToObject(value, valueType);
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
 
         private static string Escape(string txt)
         {
@@ -147,8 +139,6 @@ namespace BepInEx.Configuration
 
         /// <summary>True in the frame the main key goes down while all modifiers are held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
 
         public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", _keys);
 

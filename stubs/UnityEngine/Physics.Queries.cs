@@ -62,10 +62,7 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var box = new Bounds(center, halfExtents * 2f);
-            return Live().Where(c => Passes(c, layerMask, queryTriggerInteraction) && Intersects(c.bounds, box)).ToArray();
+            return Live().Where(c => Passes(c, layerMask, queryTriggerInteraction) && c.bounds.Intersects(box)).ToArray();
         }
-
-        private static bool Intersects(Bounds a, Bounds b) =>
-            a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
     }
 }

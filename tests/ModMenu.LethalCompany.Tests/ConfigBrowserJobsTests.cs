@@ -7,12 +7,12 @@ namespace ModMenu.LethalCompany.Tests
     /// <summary>The config browser's jobs, started as the README starts it: the game with the browser and the sample plug-in.</summary>
     public class ConfigBrowserJobsTests
     {
-        internal static string Run(string script, string runDir = null) => GameRun.Run(
+        internal static string Run(string script, string runDir = null, string sample = null) => GameRun.Run(
             GameRun.Built("stubs/Games/LethalCompany", "LethalCompany"),
             new[]
             {
                 GameRun.Built("src/ModMenu.ConfigBrowser", "ModMenu.ConfigBrowser"),
-                GameRun.Built("stubs/Games/LethalCompany.SamplePlugin", "LethalCompany.SamplePlugin"),
+                sample ?? GameRun.Built("stubs/Games/LethalCompany.SamplePlugin", "LethalCompany.SamplePlugin"),
             },
             script, runDir);
 
@@ -44,14 +44,19 @@ namespace ModMenu.LethalCompany.Tests
         [Fact]
         public void ListCountsSettingsAndFilesAndSearchKeepsToNameOrGuid()
         {
+            // Installed as a package under BepInEx/plugins, as a mod manager lays it out.
+            string dir = GameRun.NewRunDir(), package = Path.Combine(dir, "BepInEx", "plugins", "Sample-BetterFlashlight");
+            Directory.CreateDirectory(package);
+            string dll = Path.Combine(package, "LethalCompany.SamplePlugin.dll");
+            File.Copy(GameRun.Built("stubs/Games/LethalCompany.SamplePlugin", "LethalCompany.SamplePlugin"), dll);
             string output = Run(Open + "screen\nclick \"Open config file\"\nmouse 498 207\nclick\ntype \"sample.night\"\nwait 1\nscreen\n" +
-                                "mouse 456 267\nclick\nclick \"Refresh\"\nscreen\n");
+                                "mouse 456 267\nclick\nclick \"Refresh\"\nscreen\n", dir, dll);
             string[] screens = output.Split("[screen]");
             Assert.Contains("Could not load [Night Vision 0.9.0] because it has missing dependencies: sample.opticslib", output);
             Assert.Contains("\"3 loaded\"", screens[1]);
             Assert.Contains("\"Better Flashlight\nv1.4.2  ·  12 settings\"", screens[1]);
             Assert.Contains("\"ModMenu\nv1.2.0  ·  no settings\"", screens[1]);
-            Assert.Contains("\"v1.4.2    sample.betterflashlight\"", screens[1]);
+            Assert.Contains("\"v1.4.2    sample.betterflashlight    Thunderstore: Sample-BetterFlashlight\"", screens[1]);
             Assert.Contains("OpenURL file:///", output);
             Assert.Contains("BepInEx/config/sample.betterflashlight.cfg", output);
             Assert.DoesNotContain("Better Flashlight\n", screens[2]);
@@ -111,13 +116,19 @@ namespace ModMenu.LethalCompany.Tests
         public void ExtraFilesShowAsGroupsAndSaveToTheirOwnFile()
         {
             string dir = GameRun.NewRunDir();
-            string output = Run(Open + Find("drain") + "screen\nmouse 1503 490\nclick\nkey Backspace\ntype \"7\"\nwait 1\nscreen\n", dir);
+            string output = Run(Open + Find("drain") + "screen\nmouse 1503 490\nclick\nkey Backspace\ntype \"7\"\nwait 1\nscreen\n" +
+                                "click \"Clear\"\n" + Find("glow") + "screen\n", dir);
             string found = GameRun.Section(output, "[screen]", 0);
             Assert.Contains("\"sample.betterflashlight.legacy.cfg\"", found);
             Assert.Contains("\"read from file · changes apply after restart\"", found);
             Assert.Contains("[gui] Button \"Open file\"", found);
             Assert.Contains("DrainRate = 7", Cfg(dir, "sample.betterflashlight.legacy.cfg"));
             Assert.Contains("[gui] Label \"Restart needed\"", GameRun.Section(output, "[screen]", 1));
+            // A second file the running mod holds is edited live, without the offline note.
+            string live = GameRun.Section(output, "[screen]", 2);
+            Assert.Contains("\"sample.betterflashlight.colors.cfg\"", live);
+            Assert.Contains("[gui] TextField \"0.5\"", live);
+            Assert.DoesNotContain("read from file", live);
         }
     }
 }

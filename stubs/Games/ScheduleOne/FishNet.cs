@@ -1,14 +1,41 @@
 // Stand-in for FishNet (the game's networking library, IL2CPP build): network behaviours and objects, and the
-// network manager. The stand-in game runs offline as host: every object is spawned on the local server.
+// network manager. The stand-in game runs as the host of an offline session: objects are spawned on its server.
 using UnityEngine;
 
 namespace Il2CppFishNet.Object
 {
-    public partial class NetworkBehaviour : MonoBehaviour { }
-    public partial class NetworkObject : MonoBehaviour { }
+    public partial class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public bool IsServer => true;
+        public bool IsHost => true;
+        public bool IsOwner => true;
+    }
+
+    /// <summary>An object known to the network once spawned.</summary>
+    public partial class NetworkObject : MonoBehaviour
+    {
+        private static int _nextId = 1;
+        public bool IsSpawned { get; private set; }
+        public int ObjectId { get; private set; } = -1;
+
+        public void Spawn()
+        {
+            if (IsSpawned) return;
+            IsSpawned = true;
+            ObjectId = _nextId++;
+        }
+        public void Despawn() => IsSpawned = false;
+    }
 }
 
 namespace Il2CppFishNet.Managing
 {
-    public partial class NetworkManager : MonoBehaviour { }
+    /// <summary>The network manager; the stand-in game is its own server.</summary>
+    public partial class NetworkManager : MonoBehaviour
+    {
+        public bool IsServer => true;
+        public bool IsClient => true;
+        public bool IsHost => true;
+    }
 }

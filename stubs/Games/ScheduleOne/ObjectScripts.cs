@@ -1,16 +1,168 @@
-// Stand-in for Il2CppScheduleOne.ObjectScripts, .Storage and .StationFramework: the placeable furniture and
-// stations, storage entities.
+// Stand-in for Il2CppScheduleOne.ObjectScripts (pots, sprinklers, soil pourers, stations, racks, storage furniture,
+// vending machines, recyclers, bins), .StationFramework, .Growing, .Storage (storage entities with item slots that
+// can be opened), .Trash and the world's pickups.
+using System.Collections.Generic;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
+using UnityEngine;
 
 namespace Il2CppScheduleOne.ObjectScripts
 {
-    public partial class Pot : GridItem { }
-    public partial class Sprinkler : GridItem { }
-    public partial class SoilPourer : GridItem { }
+    /// <summary>A pot a plant grows in; it cannot be removed while something grows.</summary>
+    public partial class Pot : GridItem
+    {
+        public bool HasPlant;
+        public float WaterLevel;
+        public override bool CanBeDestroyed(out string reason)
+        {
+            reason = HasPlant ? "Contains a plant" : string.Empty;
+            return !HasPlant;
+        }
+    }
+
+    /// <summary>Waters the pots within its radius.</summary>
+    public partial class Sprinkler : GridItem
+    {
+        public float Radius = 2f;
+        public Il2CppSystem.Collections.Generic.List<Pot> GetPots() => PotsNear(this, Radius);
+
+        internal static Il2CppSystem.Collections.Generic.List<Pot> PotsNear(GridItem item, float radius)
+        {
+            var pots = new Il2CppSystem.Collections.Generic.List<Pot>();
+            foreach (Pot pot in FindObjectsOfType<Pot>())
+                if (pot.ParentProperty == item.ParentProperty && Vector3.Distance(pot.transform.position, item.transform.position) <= radius) pots.Add(pot);
+            return pots;
+        }
+    }
+
+    /// <summary>Pours soil into the pots within its radius.</summary>
+    public partial class SoilPourer : GridItem
+    {
+        public float Radius = 1f;
+        public Il2CppSystem.Collections.Generic.List<Pot> GetPots() => Sprinkler.PotsNear(this, Radius);
+    }
+
+    /// <summary>A station that cannot be removed while it works.</summary>
+    public abstract partial class WorkStation : GridItem
+    {
+        public bool IsInUse;
+        public override bool CanBeDestroyed(out string reason)
+        {
+            reason = IsInUse ? "Currently in use" : string.Empty;
+            return !IsInUse;
+        }
+    }
+
+    public partial class BrickPress : WorkStation { }
+    public partial class Cauldron : WorkStation { }
+    public partial class ChemistryStation : WorkStation { }
+    public partial class DryingRack : WorkStation { }
+    public partial class LabOven : WorkStation { }
+    public partial class LaunderingStation : WorkStation { }
+    public partial class MixingStation : WorkStation { }
+    public partial class PackagingStation : WorkStation { }
+    public partial class MushroomBed : WorkStation { }
+
+    /// <summary>Storage furniture: cannot be removed while it holds items.</summary>
+    public partial class PlaceableStorageEntity : GridItem
+    {
+        public override bool CanBeDestroyed(out string reason)
+        {
+            var storage = GetComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+            bool empty = storage == null || storage.ItemCount == 0;
+            reason = empty ? string.Empty : "Contains items";
+            return empty;
+        }
+    }
+
+    public partial class FloorRack : PlaceableStorageEntity { }
+
+    public partial class SurfaceStorageEntity : SurfaceItem
+    {
+        public override bool CanBeDestroyed(out string reason)
+        {
+            var storage = GetComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+            bool empty = storage == null || storage.ItemCount == 0;
+            reason = empty ? string.Empty : "Contains items";
+            return empty;
+        }
+    }
+
+    public partial class TrashContainerItem : GridItem
+    {
+        public int TrashCount;
+        public override bool CanBeDestroyed(out string reason)
+        {
+            reason = TrashCount > 0 ? "Contains trash" : string.Empty;
+            return TrashCount == 0;
+        }
+    }
+
+    /// <summary>Turns items into cash.</summary>
+    public partial class Recycler : GridItem { }
+
+    /// <summary>Sells a drink for cash.</summary>
+    public partial class VendingMachine : NetworkBehaviour
+    {
+        public float Price = 2f;
+    }
+}
+
+namespace Il2CppScheduleOne.StationFramework
+{
+    public partial class MushroomSpawnStation : Il2CppScheduleOne.ObjectScripts.WorkStation { }
+}
+
+namespace Il2CppScheduleOne.Growing
+{
+    public partial class ShroomColony : MonoBehaviour { }
 }
 
 namespace Il2CppScheduleOne.Storage
 {
-    public partial class StorageEntity : NetworkBehaviour { }
+    /// <summary>A container of item slots that the storage menu opens.</summary>
+    public partial class StorageEntity : NetworkBehaviour
+    {
+        public string StorageEntityName = "Storage";
+        public int SlotCount = 8;
+        public readonly List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public bool IsOpened { get; private set; }
+
+        protected virtual void Awake()
+        {
+            while (ItemSlots.Count < SlotCount) ItemSlots.Add(new ItemSlot());
+        }
+
+        public int ItemCount
+        {
+            get { int n = 0; foreach (ItemSlot s in ItemSlots) n += s.Quantity; return n; }
+        }
+
+        /// <summary>A storage can be opened when nobody else has it open.</summary>
+        public bool CanBeOpened() => !IsOpened;
+
+        public void Open() => IsOpened = true;
+        public void Close() => IsOpened = false;
+    }
+}
+
+namespace Il2CppScheduleOne.Trash
+{
+    public partial class TrashManager : MonoBehaviour { }
+}
+
+namespace Il2CppScheduleOne.ItemFramework
+{
+    /// <summary>An item lying in the world that the player can pick up.</summary>
+    public partial class NetworkedItemPickup : MonoBehaviour
+    {
+        public ItemInstance ItemInstance;
+    }
+
+    /// <summary>Cash lying in the world.</summary>
+    public partial class CashPickup : MonoBehaviour
+    {
+        public float Value = 100f;
+    }
 }

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
@@ -29,7 +30,9 @@ namespace Il2CppScheduleOne.PlayerScripts
     public partial class PlayerMovement : PlayerSingleton<PlayerMovement>
     {
         public const float WalkSpeed = 3.25f;
-        public bool canMove = true;
+        public bool CanMove = true;
+        public bool CanJump = true;
+        public int JumpCount { get; private set; }
         public float MoveSpeedMultiplier = 1f;
         public Vector3 ResidualVelocity { get; private set; }
 
@@ -43,7 +46,8 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         private void Update()
         {
-            if (!canMove) return;
+            if (!CanMove) return;
+            if (CanJump && Input.GetKeyDown(KeyCode.Space)) JumpCount++;
             Vector3 input = new Vector3(Input.GetAxisRaw("Horizontal"), 0f, Input.GetAxisRaw("Vertical"));
             if (input.sqrMagnitude < 1e-6f) return;
             Vector3 forward = transform.forward; forward.y = 0f;

@@ -114,7 +114,7 @@ namespace SuperFantasyKingdom
         private void OnEnable()
         {
             var text = GetComponent<TMP_Text>();
-            if (text != null) text.text = translation;
+            if (text != null && translation != null) text.text = translation;
         }
     }
 }

@@ -1,0 +1,284 @@
+// Stand-in for the game's world systems: Il2CppScheduleOne.Map (map position utility, map dimensions),
+// .Quests (quests with entries and states), .Vehicles (the vehicle manager, land vehicles), .Money (money manager,
+// ATMs), .GameTime (time of day), .Weather, .Variables, .Casino, .Building.Doors, .Properties/.Effects (product
+// effects), .Cartel, .SpecialCustomers, .UI.Shop (shops).
+using System;
+using System.Collections.Generic;
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne.DevUtilities;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.Map
+{
+    /// <summary>Converts world positions to map positions: the map covers MapDimensions metres around the origin.</summary>
+    public partial class MapPositionUtility : Singleton<MapPositionUtility>
+    {
+        public float MapDimensions = 400f;
+        public Transform OriginPoint;
+
+        /// <summary>Map position in 0..1 on each axis (x east, y north).</summary>
+        public Vector2 GetMapPosition(Vector3 worldPosition)
+        {
+            Vector3 origin = OriginPoint != null ? OriginPoint.position : Vector3.zero;
+            return new Vector2((worldPosition.x - origin.x) / MapDimensions + 0.5f, (worldPosition.z - origin.z) / MapDimensions + 0.5f);
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Quests
+{
+    public enum EQuestState { Inactive, Active, Completed, Failed, Expired, Cancelled }
+
+    public partial class Quest : MonoBehaviour
+    {
+        public static readonly List<Quest> Quests = new List<Quest>();
+        public string title = "";
+        public EQuestState QuestState;
+        public readonly List<QuestEntry> Entries = new List<QuestEntry>();
+        public string Title => title;
+
+        protected virtual void Awake() { if (!Quests.Contains(this)) Quests.Add(this); }
+        protected virtual void OnDestroy() => Quests.Remove(this);
+
+        public void SetQuestState(EQuestState state, bool network = true) => QuestState = state;
+        public void Begin(bool network = true) => QuestState = EQuestState.Active;
+        public void Complete(bool network = true) => QuestState = EQuestState.Completed;
+
+        public QuestEntry AddEntry(string title, Transform poi)
+        {
+            var go = new GameObject(title);
+            go.transform.SetParent(transform, false);
+            QuestEntry entry = go.AddComponent<QuestEntry>();
+            entry.Title = title; entry.ParentQuest = this; entry.PoILocation = poi;
+            Entries.Add(entry);
+            return entry;
+        }
+    }
+
+    /// <summary>One step of a quest, with a point of interest.</summary>
+    public partial class QuestEntry : MonoBehaviour
+    {
+        public string Title = "";
+        public Quest ParentQuest;
+        public Transform PoILocation;
+        public EQuestState State;
+        public void SetState(EQuestState state, bool network = true)
+        {
+            State = state;
+            if (ParentQuest != null && state == EQuestState.Completed && ParentQuest.Entries.TrueForAll(e => e.State == EQuestState.Completed))
+                ParentQuest.Complete();
+        }
+        public void Complete() => SetState(EQuestState.Completed);
+    }
+}
+
+namespace Il2CppScheduleOne.Vehicles
+{
+    /// <summary>A drivable vehicle (owned by the player or not).</summary>
+    public partial class LandVehicle : NetworkBehaviour
+    {
+        public string VehicleCode = "";
+        public string VehicleName = "";
+        public bool IsPlayerOwned;
+        public Guid GUID = Guid.NewGuid();
+        public Color Color = Color.white;
+        public Il2CppScheduleOne.PlayerScripts.Player Occupant;
+
+        public void ApplyColor(Color color) => Color = color;
+        public void ExitVehicle() => Occupant = null;
+        public void DestroyVehicle()
+        {
+            VehicleManager.Instance?.AllVehicles.Remove(this);
+            VehicleManager.Instance?.PlayerOwnedVehicles.Remove(this);
+            Destroy(gameObject);
+        }
+    }
+
+    /// <summary>Every vehicle in the world, the player's, and the prefabs to spawn new ones from.</summary>
+    public partial class VehicleManager : NetworkSingleton<VehicleManager>
+    {
+        public readonly List<LandVehicle> AllVehicles = new List<LandVehicle>();
+        public readonly List<LandVehicle> PlayerOwnedVehicles = new List<LandVehicle>();
+        public readonly List<LandVehicle> VehiclePrefabs = new List<LandVehicle>();
+
+        public LandVehicle GetVehiclePrefab(string vehicleCode) => VehiclePrefabs.Find(v => string.Equals(v.VehicleCode, vehicleCode, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>Spawns a vehicle of the code at the position; a player-owned one is added to the player's list.</summary>
+        public LandVehicle SpawnAndReturnVehicle(string vehicleCode, Vector3 position, Quaternion rotation, bool playerOwned)
+        {
+            LandVehicle prefab = GetVehiclePrefab(vehicleCode);
+            if (prefab == null) return null;
+            LandVehicle vehicle = Instantiate(prefab, position, rotation);
+            vehicle.name = prefab.name;
+            vehicle.gameObject.SetActive(true);
+            vehicle.IsPlayerOwned = playerOwned;
+            AllVehicles.Add(vehicle);
+            if (playerOwned) PlayerOwnedVehicles.Add(vehicle);
+            return vehicle;
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Money
+{
+    /// <summary>The player's cash and online balance.</summary>
+    public partial class MoneyManager : NetworkSingleton<MoneyManager>
+    {
+        public float cashBalance;
+        public float onlineBalance;
+        public float LifetimeEarnings;
+
+        public void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false) => cashBalance = Mathf.Max(0f, cashBalance + change);
+
+        public void CreateOnlineTransaction(string transactionName, float unitAmount, float quantity, string transactionNote)
+        {
+            float amount = unitAmount * quantity;
+            onlineBalance += amount;
+            if (amount > 0f) LifetimeEarnings += amount;
+        }
+    }
+
+    /// <summary>An ATM: moves cash into the online balance, up to a weekly deposit limit.</summary>
+    public partial class ATM : NetworkBehaviour
+    {
+        public const float WEEKLY_DEPOSIT_LIMIT = 10000f;
+        public static float WeeklyDepositSum;
+
+        public bool Deposit(float amount)
+        {
+            MoneyManager money = MoneyManager.Instance;
+            if (money == null || amount <= 0f || amount > money.cashBalance || WeeklyDepositSum + amount > WEEKLY_DEPOSIT_LIMIT) return false;
+            money.ChangeCashBalance(-amount);
+            money.CreateOnlineTransaction("ATM Deposit", amount, 1f, string.Empty);
+            WeeklyDepositSum += amount;
+            return true;
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.GameTime
+{
+    /// <summary>The time of day (hhmm, one game minute per real second), the day, and sleeping.</summary>
+    public partial class TimeManager : NetworkSingleton<TimeManager>
+    {
+        public int CurrentTime = 700;
+        public int ElapsedDays;
+        public float TimeProgressionMultiplier = 1f;
+        public bool TimeFrozen;
+        public bool IsSleeping { get; private set; }
+        private float _minuteProgress;
+
+        public void SetTime(int hhmm, bool local = false)
+        {
+            int h = Mathf.Clamp(hhmm / 100, 0, 23), m = Mathf.Clamp(hhmm % 100, 0, 59);
+            CurrentTime = h * 100 + m;
+        }
+
+        public void SetTimeSpeedMultiplier(float multiplier) => TimeProgressionMultiplier = multiplier;
+
+        /// <summary>Sleeping skips to 7:00 the next day.</summary>
+        public void StartSleep()
+        {
+            IsSleeping = true;
+            ElapsedDays++;
+            CurrentTime = 700;
+            IsSleeping = false;
+        }
+
+        private void Update()
+        {
+            if (TimeFrozen) return;
+            _minuteProgress += Time.deltaTime * TimeProgressionMultiplier;
+            while (_minuteProgress >= 1f)
+            {
+                _minuteProgress -= 1f;
+                int h = CurrentTime / 100, m = CurrentTime % 100 + 1;
+                if (m >= 60) { m = 0; h++; }
+                if (h >= 24) { h = 0; ElapsedDays++; }
+                CurrentTime = h * 100 + m;
+            }
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Weather
+{
+    /// <summary>Whether it rains.</summary>
+    public partial class WeatherManager : NetworkSingleton<WeatherManager>
+    {
+        public bool IsRaining;
+        public void SetRain(bool raining) => IsRaining = raining;
+    }
+}
+
+namespace Il2CppScheduleOne.Variables
+{
+    /// <summary>The save's named variables.</summary>
+    public partial class VariableDatabase : Singleton<VariableDatabase>
+    {
+        public readonly Dictionary<string, string> Variables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public void SetVariableValue(string variableName, string value, bool network = true) => Variables[variableName] = value;
+        public string GetValue(string variableName) => Variables.TryGetValue(variableName, out string v) ? v : null;
+    }
+}
+
+namespace Il2CppScheduleOne.Casino
+{
+    public partial class BlackjackGameController : MonoBehaviour { }
+}
+
+namespace Il2CppScheduleOne.Building.Doors
+{
+    /// <summary>A property's door: open or closed, locked to non-owners.</summary>
+    public partial class PropertyDoorController : MonoBehaviour
+    {
+        public bool IsOpen;
+        public bool Locked;
+        public void SetIsOpen(bool open) => IsOpen = open;
+    }
+}
+
+namespace Il2CppScheduleOne.Effects
+{
+    /// <summary>A product effect (a property of a drug).</summary>
+    public partial class Effect : ScriptableObject
+    {
+        public string Name = "";
+        public string ID = "";
+        public float Addictiveness;
+        public float ValueMultiplier = 1f;
+    }
+}
+
+namespace Il2CppScheduleOne.Properties
+{
+    /// <summary>Every product effect of the game.</summary>
+    public partial class PropertyUtility : Singleton<PropertyUtility>
+    {
+        public readonly List<Il2CppScheduleOne.Effects.Effect> AllProperties = new List<Il2CppScheduleOne.Effects.Effect>();
+    }
+}
+
+namespace Il2CppScheduleOne.Cartel
+{
+    public partial class Cartel : NetworkSingleton<Cartel> { }
+    public partial class GoonPool : MonoBehaviour { }
+}
+
+namespace Il2CppScheduleOne.SpecialCustomers
+{
+    public partial class SpecialCustomerManager : NetworkSingleton<SpecialCustomerManager> { }
+}
+
+namespace Il2CppScheduleOne.UI.Shop
+{
+    /// <summary>A shop: its name and where it stands.</summary>
+    public partial class ShopInterface : MonoBehaviour
+    {
+        public static readonly List<ShopInterface> AllShops = new List<ShopInterface>();
+        public string ShopName = "";
+        public string ShopCode = "";
+        protected virtual void Awake() { if (!AllShops.Contains(this)) AllShops.Add(this); }
+        protected virtual void OnDestroy() => AllShops.Remove(this);
+    }
+}
