@@ -265,8 +265,9 @@ namespace EvraNo
                 if (report) status = "World Time: use HHMM, e.g. 1330.";
                 return false;
             }
-            object timeManager = GetNativeTimeManager();
-            bool done = timeManager != null && TryInvokeOneArg(timeManager, "SetTime", hhmm);
+            Il2CppScheduleOne.GameTime.TimeManager timeManager = GetNativeTimeManager();
+            bool done = timeManager != null;
+            if (done) timeManager.SetTime(hhmm);
             if (report) status = done ? "World Time set to " + hhmm.ToString("0000", CultureInfo.InvariantCulture) + "." : "World Time: TimeManager not ready.";
             return done;
         }
@@ -283,8 +284,9 @@ namespace EvraNo
                 if (report) status = "Weather: unknown weather " + weather + ".";
                 return false;
             }
-            object manager = GetStaticInstance(FindLoadedType("Il2CppScheduleOne.Weather.WeatherManager", "WeatherManager"));
-            bool done = manager != null && (TryInvokeOneArg(manager, "SetRain", rain) || TrySetMember(manager, "IsRaining", rain));
+            Il2CppScheduleOne.Weather.WeatherManager manager = NetworkSingleton<Il2CppScheduleOne.Weather.WeatherManager>.Instance;
+            bool done = manager != null;
+            if (done) manager.SetRain(rain);
             if (done) worldForceRain = rain;
             if (report) status = done ? (rain ? "Rain forced." : "Rain stopped.") : "Weather: WeatherManager not ready.";
             return done;
@@ -326,8 +328,9 @@ namespace EvraNo
 
         private bool NativeForceSleep(bool report)
         {
-            object timeManager = GetNativeTimeManager();
-            bool done = timeManager != null && TryInvokeZeroArg(timeManager, "ForceSleep", "StartSleep");
+            Il2CppScheduleOne.GameTime.TimeManager timeManager = GetNativeTimeManager();
+            bool done = timeManager != null;
+            if (done) timeManager.StartSleep();
             if (report) status = done ? "Sleeping." : "Force Sleep: TimeManager not ready.";
             return done;
         }

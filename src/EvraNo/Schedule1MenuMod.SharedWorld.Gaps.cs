@@ -47,10 +47,14 @@ namespace EvraNo
             {
                 Il2CppFishNet.Object.NetworkObject network = gameObject.GetComponent<Il2CppFishNet.Object.NetworkObject>();
                 if (network == null) return false;
+                if (network.IsSpawned) return true;
+                // The server manager spawns it; without one, the object's own spawn route is used.
                 object serverManager;
                 Type finder = FindLoadedType("Il2CppFishNet.InstanceFinder", "InstanceFinder");
-                if (finder == null || !TryGetStaticMember(finder, "ServerManager", out serverManager) || serverManager == null) return false;
-                return TryInvokeOneArg(serverManager, "Spawn", network) || TryInvokeArgs(serverManager, "Spawn", network, null);
+                if (finder != null && TryGetStaticMember(finder, "ServerManager", out serverManager) && serverManager != null
+                    && (TryInvokeOneArg(serverManager, "Spawn", network) || TryInvokeArgs(serverManager, "Spawn", network, null)))
+                    return true;
+                return TryInvokeNoArg(network, "Spawn") && network.IsSpawned;
             }
             catch (Exception ex)
             {

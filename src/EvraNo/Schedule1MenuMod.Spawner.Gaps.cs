@@ -335,7 +335,8 @@ namespace EvraNo
                     object fits;
                     if (TryInvokeOneArgWithResult(inventory, "CanItemFitInInventory", instance, out fits) && fits is bool && !(bool)fits)
                         break;
-                    if (!TryInvokeOneArg(inventory, "AddItemToInventory", instance))
+                    object addResult;
+                    if (!TryInvokeOneArgWithResult(inventory, "AddItemToInventory", instance, out addResult) || (addResult is bool && !(bool)addResult))
                         break;
                     added += stack;
                     remaining -= stack;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using MelonLoader;
@@ -22,6 +23,7 @@ namespace EvraNo
         private readonly List<WorldEspEntry> worldEspEntries = new List<WorldEspEntry>();
         private float nextWorldEspRefreshAt;
         private float nextWorldMoneyFeatureAt;
+        private float nextVendingMoneyPrintAt;
         private const string FurniturePlacementPreferencesKey = "GLOBAL.FurniturePlacement";
 
         // RV Repair Mode, kept per save and reapplied on load.
@@ -138,20 +140,21 @@ namespace EvraNo
         #endregion
 
         #region World tab: local actions
-        private object GetNativeTimeManager()
+        private Il2CppScheduleOne.GameTime.TimeManager GetNativeTimeManager()
         {
-            return GetStaticInstance(FindLoadedType("Il2CppScheduleOne.GameTime.TimeManager", "TimeManager"));
+            return NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
         }
 
         /// <summary>Stops (or restarts) the game clock through the TimeManager's progression multiplier.</summary>
         private void ApplyWorldFreezeTime(bool freeze)
         {
-            object timeManager = GetNativeTimeManager();
-            if (timeManager == null || !TrySetMember(timeManager, "TimeProgressionMultiplier", freeze ? 0f : 1f))
+            Il2CppScheduleOne.GameTime.TimeManager timeManager = GetNativeTimeManager();
+            if (timeManager == null)
             {
                 status = "Freeze Time: TimeManager not ready.";
                 return;
             }
+            timeManager.TimeProgressionMultiplier = freeze ? 0f : 1f;
             worldFreezeTime = freeze;
             status = "Freeze Time: " + (freeze ? "ON" : "OFF");
         }
@@ -166,14 +169,13 @@ namespace EvraNo
         /// <summary>Moves the clock by whole hours, wrapping past midnight (e.g. 2330 + 1 h = 0030).</summary>
         private void ShiftWorldTime(int hours)
         {
-            object timeManager = GetNativeTimeManager();
-            object current;
-            if (timeManager == null || !TryGetMember(timeManager, "CurrentTime", out current) || current == null)
+            Il2CppScheduleOne.GameTime.TimeManager timeManager = GetNativeTimeManager();
+            if (timeManager == null)
             {
                 status = "World Time: TimeManager not ready.";
                 return;
             }
-            int hhmm = Convert.ToInt32(current, CultureInfo.InvariantCulture);
+            int hhmm = timeManager.CurrentTime;
             int next = WrapHhmm(hhmm / 100 * 60 + hhmm % 100 + hours * 60);
             NativeSetWorldTimeFromText(next.ToString("0000", CultureInfo.InvariantCulture), true);
         }
@@ -200,8 +202,9 @@ namespace EvraNo
             nextWorldMoneyFeatureAt = Time.unscaledTime + 0.5f;
             Type vendingType = FindLoadedType("Il2CppScheduleOne.ObjectScripts.VendingMachine", "VendingMachine");
             UnityEngine.Object[] machines = vendingType == null ? new UnityEngine.Object[0] : UnityEngine.Object.FindObjectsOfType(vendingType);
-            if (worldVendingMoneyPrinter && Time.frameCount % 4 == 0)
+            if (worldVendingMoneyPrinter && Time.unscaledTime >= nextVendingMoneyPrintAt)
             {
+                nextVendingMoneyPrintAt = Time.unscaledTime + 2f;
                 foreach (UnityEngine.Object machine in machines)
                 {
                     Component component = machine as Component;

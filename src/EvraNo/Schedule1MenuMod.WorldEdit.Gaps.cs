@@ -223,7 +223,7 @@ namespace EvraNo
                     if (source == null) source = renderer.sharedMaterial;
                     if (item.StudioRuntimeMaterial != null)
                         UnityEngine.Object.Destroy(item.StudioRuntimeMaterial);
-                    item.StudioRuntimeMaterial = source != null ? new Material(source) : null;
+                    item.StudioRuntimeMaterial = source != null ? UnityEngine.Object.Instantiate(source) : null;
                     if (item.StudioRuntimeMaterial != null)
                     {
                         item.StudioRuntimeMaterial.name = "UglyMenu_Studio_" + (item.StudioMaterialName ?? "Solid");

@@ -44,6 +44,13 @@ namespace UnityEngine
             return new Vector3((nx + 1f) * 0.5f * Screen.width, (ny + 1f) * 0.5f * Screen.height, local.z);
         }
 
+        /// <summary>Viewport point (0..1 across the screen) with z the distance in front of the camera.</summary>
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 s = WorldToScreenPoint(position);
+            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
+        }
+
         /// <summary>The ray from the camera through a screen point (pixels, y up).</summary>
         public Ray ScreenPointToRay(Vector3 position)
         {

@@ -1,6 +1,7 @@
 // Stand-in for more of UnityEngine's rendering objects: a renderer's material array, world bounds (its mesh's bounds
 // moved by its transform), property blocks and shadow/probe settings (the enums of UnityEngine.Rendering); a
-// material's shader and main texture; a sprite's bounds and texture rect; Transform.localToWorldMatrix.
+// material's shader and main texture; mesh colliders, sprite renderers, Graphics.DrawMesh;
+// a sprite's bounds and texture rect; Transform.localToWorldMatrix/worldToLocalMatrix.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -20,8 +21,43 @@ namespace UnityEngine
 
     public partial class Material
     {
+        public Material() { }
+        public Material(Shader shader) { this.shader = shader; }
+        /// <summary>A copy of the source material's settings.</summary>
+        public Material(Material source)
+        {
+            name = source.name; color = source.color; shader = source.shader;
+            mainTexture = source.mainTexture; mainTextureScale = source.mainTextureScale;
+        }
         public Shader shader { get; set; }
         public Texture mainTexture { get; set; }
+    }
+
+    public partial class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+    }
+
+    public partial class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
+
+    /// <summary>Immediate mesh draws: each call is recorded for the frame it was made in.</summary>
+    public static partial class Graphics
+    {
+        public static int DrawFrame { get; private set; }
+        public static int DrawsThisFrame { get; private set; }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) =>
+            DrawMesh(mesh, matrix, material, layer, camera, submeshIndex, null);
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties)
+        {
+            if (mesh == null || material == null) return;
+            if (DrawFrame != Time.frameCount) { DrawFrame = Time.frameCount; DrawsThisFrame = 0; }
+            DrawsThisFrame++;
+        }
     }
 
     /// <summary>Per-renderer values drawn over the material's: a plain name → value store.</summary>
@@ -54,6 +90,7 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
 
+        public bool enabled { get; set; } = true;
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyFrom(properties);
 
@@ -93,5 +130,6 @@ namespace UnityEngine
     public partial class Transform
     {
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     }
 }

@@ -7,7 +7,7 @@ namespace ModMenu.MenuLibPages.Tests
     // The jobs of the MenuLib pages, each driven through the game stand-in as the README's start command runs it.
     public class PagesJobsTests
     {
-        private static string Run(string script, bool withSample = true) => GameRun.Run(
+        private static string Run(string script, bool withSample = true, string runDir = null) => GameRun.Run(
             GameRun.Built("stubs/Games/Repo", "Repo"),
             new[]
             {
@@ -15,7 +15,7 @@ namespace ModMenu.MenuLibPages.Tests
                 GameRun.Built("src/ModMenu.MenuLibPages", "ModMenu.MenuLibPages"),
                 GameRun.Built("stubs/Games/Repo.SamplePlugin", "Repo.SamplePlugin"),
             }.Take(withSample ? 3 : 2).ToArray(),
-            script);
+            script, runDir);
 
         private const string OpenPage = "wait 2\nclick \"Settings\"\nwait 3\nclick \"Mod settings\"\nclick \"Run Tweaks\"\n";
 
@@ -58,9 +58,11 @@ namespace ModMenu.MenuLibPages.Tests
             string output = Run(OpenPage + "pick \"Infinite stamina\" \"ON\"\nmenu\npick \"Extra jumps\" \">\"\npick \"Extra jumps\" \">\"\nwait 5\nmenu\nwait 20\nmenu\n" +
                                 "pick \"Difficulty\" \">\"\n");
             string[] menus = output.Split("[menu] page");
-            Assert.Contains("Infinite stamina = True", menus[1]);
-            Assert.DoesNotContain("Extra jumps =", menus[2]);
-            Assert.Contains("Extra jumps = 3", menus[3]);
+            Assert.Contains("Infinite stamina = True", menus[0]);
+            Assert.Contains("Toggle \"Infinite stamina\" = ON", menus[1]);
+            Assert.Contains("Slider \"Extra jumps\" = 3", menus[2]);
+            Assert.DoesNotContain("Extra jumps =", menus[1]);
+            Assert.Contains("Extra jumps = 3", menus[2]);
             Assert.Single(output.Split('\n'), l => l.Contains("Extra jumps = "));
             Assert.Contains("Difficulty = Hard", menus[3]);
         }
@@ -79,8 +81,9 @@ namespace ModMenu.MenuLibPages.Tests
         [Fact]
         public void TextboxCommitsOnFocusLossAndARefusedOneHoldsTheFirstBack()
         {
+            string dir = GameRun.NewRunDir();
             string output = Run(OpenPage + "pick \"Seed\"\ntype \"7\"\nwait 30\nmenu\npick \"Max players\"\nmenu\n" +
-                                "type \"9\"\nkey Return\nmenu\npick \"Back\"\nstate\npick \"Back\"\nstate\n");
+                                "type \"9\"\nkey Return\nmenu\npick \"Back\"\nstate\npick \"Back\"\nstate\n", runDir: dir);
             string[] menus = output.Split("[menu] page");
             Assert.Contains("Input \"Seed\" = \"427\" (editing)", menus[1]);
             Assert.DoesNotContain("Seed = ", menus[1]);
@@ -89,8 +92,7 @@ namespace ModMenu.MenuLibPages.Tests
             string[] states = output.Split("[state] level=");
             Assert.Contains("Run Tweaks (top)", states[1]);
             Assert.Contains("Mod settings (top)", states[2]);
-            Assert.DoesNotContain("MaxPlayers = 49", System.IO.File.ReadAllText(System.IO.Directory.GetFiles(
-                System.IO.Path.GetTempPath(), "sample.runtweaks.cfg", System.IO.SearchOption.AllDirectories).First()));
+            Assert.Contains("MaxPlayers = 4\n", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "BepInEx", "config", "sample.runtweaks.cfg")));
         }
 
         [Fact]

@@ -258,6 +258,7 @@ namespace Il2CppScheduleOne.Building
     /// <summary>A wall or roof of a property that surface items attach to.</summary>
     public partial class Surface : MonoBehaviour
     {
+        public Guid GUID = Guid.NewGuid();
         public Transform Container;
         public ESurfaceType SurfaceType;
         public Il2CppScheduleOne.Property.Property ParentProperty;
@@ -271,6 +272,7 @@ namespace Il2CppScheduleOne.EntityFramework
     {
         public Guid GUID = Guid.NewGuid();
         public ItemInstance ItemInstance;
+        public Transform BuildPoint;
         public Il2CppScheduleOne.Property.Property ParentProperty;
         public bool HasChanged;
         public bool IsCulled { get; private set; }
@@ -299,7 +301,6 @@ namespace Il2CppScheduleOne.EntityFramework
     /// <summary>An item standing on a grid at an origin tile with a quarter-turn rotation.</summary>
     public partial class GridItem : BuildableItem
     {
-        public Transform BuildPoint;
         public float HoldDistance = 2.5f;
         public Grid OwnerGrid;
         public Vector2 OriginCoordinate;

@@ -39,7 +39,14 @@ namespace Il2CppScheduleOne.Employees
     public partial class Botanist : Employee { }
     public partial class Packager : Employee { }
     public partial class Chemist : Employee { }
-    public partial class Cleaner : Employee { }
+    /// <summary>A cleaner: picks up trash, empties trash grabbers, bags trash cans and carries bags to disposal.</summary>
+    public partial class Cleaner : Employee
+    {
+        public Il2CppScheduleOne.NPCs.Behaviour.PickUpTrashBehaviour PickUpTrashBehaviour;
+        public Il2CppScheduleOne.NPCs.Behaviour.EmptyTrashGrabberBehaviour EmptyTrashGrabberBehaviour;
+        public Il2CppScheduleOne.NPCs.Behaviour.BagTrashCanBehaviour BagTrashCanBehaviour;
+        public Il2CppScheduleOne.NPCs.Behaviour.DisposeTrashBagBehaviour DisposeTrashBagBehaviour;
+    }
 
     /// <summary>A bed or locker an employee lives at: it must stand in the employee's property.</summary>
     public partial class EmployeeHome : MonoBehaviour
@@ -86,6 +93,15 @@ namespace Il2CppScheduleOne.Employees
             employee.Health = go.AddComponent<NPCHealth>();
             employee.Movement = go.AddComponent<NPCMovement>();
             employee.AssignedProperty = property;
+            if (employee is Cleaner cleaner)
+            {
+                var behaviour = go.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.NPCBehaviour>();
+                employee.Behaviour = behaviour;
+                behaviour.AddBehaviour(cleaner.PickUpTrashBehaviour = go.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.PickUpTrashBehaviour>());
+                behaviour.AddBehaviour(cleaner.EmptyTrashGrabberBehaviour = go.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.EmptyTrashGrabberBehaviour>());
+                behaviour.AddBehaviour(cleaner.BagTrashCanBehaviour = go.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.BagTrashCanBehaviour>());
+                behaviour.AddBehaviour(cleaner.DisposeTrashBagBehaviour = go.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.DisposeTrashBagBehaviour>());
+            }
             go.AddComponent<Il2CppScheduleOne.Management.ConfigurationReplicator>();
             employee.Configuration = type switch
             {

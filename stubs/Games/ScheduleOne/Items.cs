@@ -91,6 +91,8 @@ namespace Il2CppScheduleOne
             return null;
         }
 
+        public List<Il2CppScheduleOne.ItemFramework.ItemDefinition> GetAllItems() => new List<Il2CppScheduleOne.ItemFramework.ItemDefinition>(ItemRegistry);
+
         public void AddToRegistry(Il2CppScheduleOne.ItemFramework.ItemDefinition item)
         {
             if (item != null && !ItemRegistry.Contains(item)) ItemRegistry.Add(item);

@@ -93,6 +93,23 @@ namespace Il2CppScheduleOne.NPCs
 
         public void SetDestination(Vector3 position) => Destination = position;
         public void Stop() => Destination = null;
+        public bool AgentEnabled { get; private set; } = true;
+        public string SeatName { get; private set; } = string.Empty;
+
+        /// <summary>With the agent off the NPC does not walk.</summary>
+        public void SetAgentEnabled(bool enabled)
+        {
+            AgentEnabled = enabled;
+            if (!enabled) Destination = null;
+        }
+
+        /// <summary>Sits on the seat (none: stands up).</summary>
+        public void SetSeat(Transform seat, string seatName, float lerpTime)
+        {
+            SeatName = seat != null ? seatName ?? string.Empty : string.Empty;
+            if (seat != null) Warp(seat.position, seat.rotation);
+        }
+
         public void Warp(Vector3 position, Quaternion rotation)
         {
             transform.SetPositionAndRotation(position, rotation);
@@ -101,7 +118,7 @@ namespace Il2CppScheduleOne.NPCs
 
         private void Update()
         {
-            if (!Destination.HasValue) return;
+            if (!Destination.HasValue || !AgentEnabled) return;
             transform.position = Vector3.MoveTowards(transform.position, Destination.Value, WalkSpeed * Time.deltaTime);
             if ((transform.position - Destination.Value).sqrMagnitude < 1e-4f) Destination = null;
         }
@@ -155,18 +172,30 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
     }
 }
 
+namespace Il2CppScheduleOne.NPCs.Behaviour
+{
+    /// <summary>A cleaner walking to a piece of trash.</summary>
+    public partial class PickUpTrashBehaviour : Behaviour { public GameObject TargetTrash; }
+    /// <summary>A cleaner emptying a trash grabber into a can.</summary>
+    public partial class EmptyTrashGrabberBehaviour : Behaviour { public Il2CppScheduleOne.ObjectScripts.TrashContainerItem TargetTrashCan; }
+    /// <summary>A cleaner bagging a full trash can.</summary>
+    public partial class BagTrashCanBehaviour : Behaviour { public Il2CppScheduleOne.ObjectScripts.TrashContainerItem TargetTrashCan; }
+    /// <summary>A cleaner carrying a bag to the disposal area.</summary>
+    public partial class DisposeTrashBagBehaviour : Behaviour { public GameObject TargetBag; public GameObject heldTrash; }
+}
+
 namespace Il2CppScheduleOne.Combat
 {
     /// <summary>An NPC fighting a player: a target, a speed, a weapon, visibility of the target.</summary>
     public partial class CombatBehaviour : Il2CppScheduleOne.NPCs.Behaviour.Behaviour
     {
-        public Player Target { get; private set; }
+        public NetworkObject Target { get; private set; }
         public float MovementSpeed { get; private set; } = 1f;
         public bool HasWeapon { get; private set; } = true;
         public bool PlayerVisible { get; private set; }
 
-        public void SetTarget(Player target) => Target = target;
-        public void SetTargetAndEnable_Server(Player target)
+        public void SetTarget(NetworkObject target) => Target = target;
+        public void SetTargetAndEnable_Server(NetworkObject target)
         {
             Target = target;
             enabled = true;
@@ -228,6 +257,14 @@ namespace Il2CppScheduleOne.AvatarFramework.Equipping
     public partial class AvatarEquippable : MonoBehaviour
     {
         public string AssetPath = "";
+
+        /// <summary>Takes the equippable out of the avatar's hand.</summary>
+        public void Unequip()
+        {
+            Il2CppScheduleOne.AvatarFramework.Avatar avatar = GetComponentInParent<Il2CppScheduleOne.AvatarFramework.Avatar>();
+            if (avatar != null && avatar.CurrentEquippable == this) avatar.SetEquippable(null);
+            else Destroy(gameObject);
+        }
     }
 }
 

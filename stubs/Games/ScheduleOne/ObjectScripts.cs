@@ -105,6 +105,8 @@ namespace Il2CppScheduleOne.ObjectScripts
     /// <summary>Sells a drink for cash.</summary>
     public partial class VendingMachine : NetworkBehaviour
     {
+        public System.Guid GUID = System.Guid.NewGuid();
+        public void RegenerateGUID() => GUID = System.Guid.NewGuid();
         public float Price = 2f;
     }
 }

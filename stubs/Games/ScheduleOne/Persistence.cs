@@ -70,6 +70,53 @@ namespace Il2CppScheduleOne.Persistence.Datas
         public int Rotation;
     }
 
+    /// <summary>The contents of item slots as text: one "id,quantity" per slot ("" for an empty slot), joined by ';'.</summary>
+    public partial class ItemSet : SaveData
+    {
+        private readonly System.Collections.Generic.List<string> _entries = new System.Collections.Generic.List<string>();
+
+        public ItemSet(System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> slots)
+        {
+            foreach (var slot in slots)
+                _entries.Add(slot.ItemInstance == null ? "" : slot.ItemInstance.ID + "," + slot.ItemInstance.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        public string GetJSON() => string.Join(";", _entries);
+
+        public static bool TryDeserialize(string json, out DeserializedItemSet itemSet)
+        {
+            itemSet = null;
+            if (json == null) return false;
+            var items = new System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemInstance>();
+            foreach (string entry in json.Split(';'))
+            {
+                if (entry.Length == 0) { items.Add(null); continue; }
+                string[] parts = entry.Split(',');
+                if (parts.Length != 2 || !int.TryParse(parts[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int quantity)) return false;
+                var def = Il2CppScheduleOne.Registry.GetItem(parts[0]);
+                items.Add(def != null ? def.GetDefaultInstance(quantity) : new Il2CppScheduleOne.ItemFramework.ItemInstance { ID = parts[0], Quantity = quantity });
+            }
+            itemSet = new DeserializedItemSet(items);
+            return true;
+        }
+    }
+
+    /// <summary>Item instances read back from an item set, to load into slots in order.</summary>
+    public partial class DeserializedItemSet : Il2CppSystem.Object
+    {
+        private readonly System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemInstance> _items;
+        public DeserializedItemSet(System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemInstance> items) { _items = items; }
+
+        public void LoadTo(System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> slots)
+        {
+            for (int i = 0; i < slots.Count; i++)
+            {
+                var item = i < _items.Count ? _items[i] : null;
+                if (item == null) slots[i].ClearStoredInstance(); else slots[i].SetStoredItem(item);
+            }
+        }
+    }
+
     public partial class RouteListData : SaveData
     {
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Management.AdvancedTransitRouteData> Routes;

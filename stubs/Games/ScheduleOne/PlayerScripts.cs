@@ -46,13 +46,13 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         private void Update()
         {
-            if (!CanMove) return;
+            if (!CanMove || GetComponent<PlayerInput>() is PlayerInput input && !input.InputActive) return;
             if (CanJump && Input.GetKeyDown(KeyCode.Space)) JumpCount++;
-            Vector3 input = new Vector3(Input.GetAxisRaw("Horizontal"), 0f, Input.GetAxisRaw("Vertical"));
-            if (input.sqrMagnitude < 1e-6f) return;
+            Vector3 axes = new Vector3(Input.GetAxisRaw("Horizontal"), 0f, Input.GetAxisRaw("Vertical"));
+            if (axes.sqrMagnitude < 1e-6f) return;
             Vector3 forward = transform.forward; forward.y = 0f;
             Vector3 right = transform.right; right.y = 0f;
-            Vector3 step = (forward.normalized * input.z + right.normalized * input.x).normalized * WalkSpeed * MoveSpeedMultiplier * Time.deltaTime;
+            Vector3 step = (forward.normalized * axes.z + right.normalized * axes.x).normalized * WalkSpeed * MoveSpeedMultiplier * Time.deltaTime;
             transform.position += step;
         }
     }
@@ -179,7 +179,13 @@ namespace Il2CppScheduleOne.PlayerScripts
         }
     }
 
-    public partial class PlayerInput : MonoBehaviour { }
+    /// <summary>The player's input component: while deactivated the player cannot move or look.</summary>
+    public partial class PlayerInput : MonoBehaviour
+    {
+        public bool InputActive { get; private set; } = true;
+        public void ActivateInput() => InputActive = true;
+        public void DeactivateInput() => InputActive = false;
+    }
 }
 
 namespace Il2CppScheduleOne.PlayerScripts.Health
@@ -214,6 +220,34 @@ namespace Il2CppScheduleOne.Combat
         {
             var inv = Il2CppScheduleOne.PlayerScripts.PlayerInventory.Instance;
             return inv == null || inv.equippedSlot == null;
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Combat
+{
+    /// <summary>A hit: where, how hard, how much damage.</summary>
+    public partial class Impact : Il2CppSystem.Object
+    {
+        public Vector3 HitPoint;
+        public Vector3 ImpactForceDirection;
+        public float ImpactForce;
+        public float ImpactDamage;
+    }
+
+    /// <summary>Something physical that takes hits (a vending machine, an ATM…): it keeps the damage it took.</summary>
+    public partial class PhysicsDamageable : MonoBehaviour
+    {
+        public float Health = 100f;
+        public int ImpactCount { get; private set; }
+        public Impact LastImpact { get; private set; }
+
+        public void ReceiveImpact(Impact impact)
+        {
+            if (impact == null) return;
+            ImpactCount++;
+            LastImpact = impact;
+            Health = Mathf.Max(0f, Health - impact.ImpactDamage);
         }
     }
 }

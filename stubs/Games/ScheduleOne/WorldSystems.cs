@@ -101,6 +101,9 @@ namespace Il2CppScheduleOne.Vehicles
         public readonly List<LandVehicle> PlayerOwnedVehicles = new List<LandVehicle>();
         public readonly List<LandVehicle> VehiclePrefabs = new List<LandVehicle>();
 
+        public void SpawnVehicle(string vehicleCode, Vector3 position, Quaternion rotation, bool playerOwned) =>
+            SpawnAndReturnVehicle(vehicleCode, position, rotation, playerOwned);
+
         public LandVehicle GetVehiclePrefab(string vehicleCode) => VehiclePrefabs.Find(v => string.Equals(v.VehicleCode, vehicleCode, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Spawns a vehicle of the code at the position; a player-owned one is added to the player's list.</summary>
@@ -141,6 +144,8 @@ namespace Il2CppScheduleOne.Money
     /// <summary>An ATM: moves cash into the online balance, up to a weekly deposit limit.</summary>
     public partial class ATM : NetworkBehaviour
     {
+        public Guid GUID = Guid.NewGuid();
+        public void RegenerateGUID() => GUID = Guid.NewGuid();
         public const float WEEKLY_DEPOSIT_LIMIT = 10000f;
         public static float WeeklyDepositSum;
 
@@ -230,11 +235,19 @@ namespace Il2CppScheduleOne.Casino
 namespace Il2CppScheduleOne.Building.Doors
 {
     /// <summary>A property's door: open or closed, locked to non-owners.</summary>
+    public enum EDoorSide { Interior, Exterior }
+
+    /// <summary>A property's door: open or closed (from a side), unlocked or not.</summary>
     public partial class PropertyDoorController : MonoBehaviour
     {
         public bool IsOpen;
-        public bool Locked;
-        public void SetIsOpen(bool open) => IsOpen = open;
+        public bool IsUnlocked;
+        public EDoorSide lastOpenSide = EDoorSide.Exterior;
+        public void SetIsOpen(bool open, EDoorSide openSide)
+        {
+            IsOpen = open;
+            if (open) lastOpenSide = openSide;
+        }
     }
 }
 
@@ -268,6 +281,7 @@ namespace Il2CppScheduleOne.Cartel
 namespace Il2CppScheduleOne.SpecialCustomers
 {
     public partial class SpecialCustomerManager : NetworkSingleton<SpecialCustomerManager> { }
+
 }
 
 namespace Il2CppScheduleOne.UI.Shop
@@ -280,5 +294,35 @@ namespace Il2CppScheduleOne.UI.Shop
         public string ShopCode = "";
         protected virtual void Awake() { if (!AllShops.Contains(this)) AllShops.Add(this); }
         protected virtual void OnDestroy() => AllShops.Remove(this);
+    }
+}
+
+namespace Il2CppScheduleOne.Networking
+{
+    /// <summary>The multiplayer lobby: whether the game is in one, whether this player hosts it, and its shared data.</summary>
+    public partial class Lobby : Singleton<Lobby>
+    {
+        public bool IsInLobby;
+        public bool IsHost;
+        private readonly Dictionary<string, string> _data = new Dictionary<string, string>();
+        public string GetLobbyData(string key) => _data.TryGetValue(key, out string v) ? v : string.Empty;
+        public void SetLobbyData(string key, string value) => _data[key] = value ?? string.Empty;
+    }
+}
+
+namespace Il2CppScheduleOne.SpecialCustomers
+{
+    /// <summary>A group of special customers that arrives together as an event.</summary>
+    public partial class SpecialCustomerGroup : ScriptableObject
+    {
+        public string GroupId = "";
+        public string GroupName = "";
+        public string GroupDescription = "";
+        public readonly List<Il2CppScheduleOne.NPCs.NPC> Members = new List<Il2CppScheduleOne.NPCs.NPC>();
+    }
+
+    public partial class SpecialCustomerManager
+    {
+        public readonly List<SpecialCustomerGroup> SpecialCustomerGroups = new List<SpecialCustomerGroup>();
     }
 }

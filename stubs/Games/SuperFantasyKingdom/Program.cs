@@ -145,7 +145,9 @@ namespace SuperFantasyKingdom
 
             RectTransform icon = Rect("Icon", r, new Vector2(0, 0), new Vector2(0.25f, 1));
             var tex = new Texture2D(32, 32) { name = name + "Icon" };
-            icon.gameObject.AddComponent<Image>().sprite = Sprite.Create(tex, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 64f);
+            var sprite = Sprite.Create(tex, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 64f);
+            sprite.name = name + "Icon";
+            icon.gameObject.AddComponent<Image>().sprite = sprite;
             var text = Label(Rect("Label", r, new Vector2(0.3f, 0), Vector2.one), label);
             text.gameObject.AddComponent<LocalizedLabel>().translation = label;
         }
@@ -158,13 +160,22 @@ namespace SuperFantasyKingdom
             Label(Rect("Day", canvas, new Vector2(0, 0.95f), new Vector2(0.2f, 1f)), "Day 1");
         }
 
+        /// <summary>The link column: each button's name and the sprite its icon draws.</summary>
+        private static string Links()
+        {
+            var column = GameObject.Find("Hyperlinks");
+            if (column == null) return "-";
+            return string.Join(",", column.transform.Cast<Transform>().Select(t =>
+                t.name + "(" + (t.Find("Icon")?.GetComponent<Image>()?.sprite?.name ?? "-") + ")"));
+        }
+
         private static string State()
         {
             var manager = TitleScreenManager.Instance;
             var selected = GamepadManager.Instance != null && GamepadManager.Instance.Selected != null ? GamepadManager.Instance.Selected.name : "-";
             return $"[state] scene={SceneManager.GetActiveScene().name} overlays={(manager != null ? manager.OpenOverlays : 0)} " +
                    $"gamepad={selected} sounds={string.Join(",", RuntimeManager.Played.Select(p => p.Substring(p.LastIndexOf('/') + 1)))} " +
-                   $"urls={string.Join(",", Application.OpenedUrls)}";
+                   $"urls={string.Join(",", Application.OpenedUrls)} links={Links()}";
         }
     }
 
