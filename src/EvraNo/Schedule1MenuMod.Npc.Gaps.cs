@@ -342,7 +342,7 @@ namespace EvraNo
         {
             if (record == null || record.Value == null)
                 return;
-            if (RouteHostCommandIfClient("QUEST_STATE", record.TypeName + "\n" + state.ToString(CultureInfo.InvariantCulture), state == 2 ? "Complete Quest" : "Start Quest")) return;
+            if (RouteHostCommandIfClient("QUEST_STATE", record.Label + "\n" + state.ToString(CultureInfo.InvariantCulture), state == 2 ? "Complete Quest" : "Start Quest")) return;
             object quest = record.Value;
             object entries;
             TryGetMember(quest, "Entries", out entries);
@@ -350,7 +350,7 @@ namespace EvraNo
             bool applied = false;
             if (state == 1)
             {
-                applied = TryInvokeZeroArg(quest, "Begin");
+                applied = TryInvokeZeroArg(quest, "Begin") || TryInvokeOneArg(quest, "Begin", true);
                 if (count > 0)
                     applied |= SetQuestEntryStateDirect(quest, GetListLikeItem(entries, 0), 0, 1);
             }
@@ -359,10 +359,26 @@ namespace EvraNo
                 for (int i = 0; i < count; i++)
                     applied |= SetQuestEntryStateDirect(quest, GetListLikeItem(entries, i), i, 2);
                 if (count == 0)
-                    applied = TryInvokeZeroArg(quest, "Complete");
+                    applied = TryInvokeZeroArg(quest, "Complete") || TryInvokeOneArg(quest, "Complete", true);
             }
             record.State = GetQuestStateText(quest);
             status = applied ? record.Label + " is now " + record.State + "." : "Could not change " + record.Label + ".";
+        }
+        /// <summary>
+        /// ACTIVE (1) / COMPLETE (2) on one entry of a quest. A client sends it to the host.
+        /// </summary>
+        private void SetQuestEntryRecordState(QuestRecord record, int entryIndex, int state)
+        {
+            if (record == null || record.Value == null)
+                return;
+            if (RouteHostCommandIfClient("QUEST_ENTRY_STATE", record.Label + "\n" + entryIndex.ToString(CultureInfo.InvariantCulture) + "\n" + state.ToString(CultureInfo.InvariantCulture), "Quest Entry")) return;
+            object entries;
+            TryGetMember(record.Value, "Entries", out entries);
+            object entry = GetListLikeItem(entries, entryIndex);
+            bool applied = entry != null && SetQuestEntryStateDirect(record.Value, entry, entryIndex, state);
+            record.State = GetQuestStateText(record.Value);
+            string entryName = entry != null ? (GetBestObjectName(entry) ?? "Entry") : "Entry";
+            status = applied ? entryName + " is now " + GetQuestStateText(entry) + "." : "Could not change " + entryName + ".";
         }
         #endregion
 
@@ -403,8 +419,20 @@ namespace EvraNo
                             RefreshQuestRecords();
                         for (int i = 0; parts.Length > 1 && i < questRecords.Count; i++)
                         {
-                            if (string.Equals(questRecords[i].TypeName, parts[0], StringComparison.Ordinal))
+                            if (string.Equals(questRecords[i].Label, parts[0], StringComparison.Ordinal))
                                 SetQuestRecordState(questRecords[i], ParseIntValue(parts[1], 1));
+                        }
+                        return true;
+                    }
+                case "QUEST_ENTRY_STATE":
+                    {
+                        string[] parts = (payload ?? string.Empty).Split('\n');
+                        if (questRecords.Count == 0)
+                            RefreshQuestRecords();
+                        for (int i = 0; parts.Length > 2 && i < questRecords.Count; i++)
+                        {
+                            if (string.Equals(questRecords[i].Label, parts[0], StringComparison.Ordinal))
+                                SetQuestEntryRecordState(questRecords[i], ParseIntValue(parts[1], 0), ParseIntValue(parts[2], 1));
                         }
                         return true;
                     }

@@ -32,6 +32,18 @@ namespace EvraNo
             scroll = GUILayout.BeginScrollView(scroll, GUILayout.ExpandHeight(true));
         }
 
+        /// <summary>
+        /// The last action's result, as the legacy tabs show it under their title.
+        /// </summary>
+        private void DrawModernTabStatus(Rect rect)
+        {
+            GUIStyle style = new GUIStyle(GUI.skin.label);
+            style.fontSize = 12;
+            style.wordWrap = true;
+            style.normal.textColor = new Color(1f, 1f, 1f, 0.7f);
+            GUI.Label(rect, status ?? string.Empty, style);
+        }
+
         private void EndModernLayoutTab()
         {
             GUILayout.Space(12f);
@@ -315,6 +327,7 @@ namespace EvraNo
                 TeleportToSelectedOwnedVehicle();
             if (DrawModernActionButton(new Rect(rightX + 10f, oy + 48f, leftW - 20f, 40f), pendingOwnedVehicleDelete != null ? "DELETING..." : "DELETE VEHICLE", false))
                 DeleteSelectedOwnedVehicle();
+            DrawModernTabStatus(new Rect(28f, y + 48f, leftW - 20f, 40f));
         }
         #endregion
 
@@ -427,6 +440,7 @@ namespace EvraNo
             bool newFiending = DrawModernToggleCard(new Rect(x + half + 8f, y - 2f, half, bh + 4f), "Fein mode", fiending);
             if (newFiending != fiending)
                 RunForSelectedNpcs(() => SetSelectedNpcFiending(newFiending));
+            DrawModernTabStatus(new Rect(x, y + step, w, 40f));
         }
         #endregion
 
@@ -502,12 +516,36 @@ namespace EvraNo
             GUI.Label(new Rect(x, listTop + 84f, w, 20f), "ID: " + GetQuestCommandId(selected), detail);
             GUI.Label(new Rect(x, listTop + 106f, w, 20f), "Type: " + HumanizeQuestTypeName(selected.TypeName), detail);
 
+            // Each entry of the quest with its state and the two states it can be set to.
             bool locked = BeginHostCommandUiLock(out bool oldEnabled, out Color oldColor);
-            if (DrawModernActionButton(new Rect(x, listTop + 140f, w, 40f), locked ? "START QUEST (Host only)" : "START QUEST", true))
+            object entries;
+            TryGetMember(selected.Value, "Entries", out entries);
+            int entryCount = GetListLikeCount(entries);
+            float entryY = listTop + 134f;
+            float buttonW = 84f;
+            for (int i = 0; i < entryCount && entryY + 30f < listTop + panelH - 140f; i++)
+            {
+                object entry = GetListLikeItem(entries, i);
+                if (entry == null)
+                    continue;
+                string entryTitle = GetBestObjectName(entry) ?? ("Entry " + (i + 1).ToString(CultureInfo.InvariantCulture));
+                object title;
+                if (TryGetMember(entry, "Title", out title) && title is string && !string.IsNullOrWhiteSpace((string)title))
+                    entryTitle = ((string)title).Trim();
+                GUI.Label(new Rect(x, entryY, w - buttonW * 2f - 12f, 28f), entryTitle + "   [" + GetQuestStateText(entry) + "]", detail);
+                if (DrawModernActionButton(new Rect(x + w - buttonW * 2f - 4f, entryY, buttonW, 26f), "ACTIVE", false))
+                    SetQuestEntryRecordState(selected, i, 1);
+                if (DrawModernActionButton(new Rect(x + w - buttonW, entryY, buttonW, 26f), "COMPLETE", false))
+                    SetQuestEntryRecordState(selected, i, 2);
+                entryY += 32f;
+            }
+            float bottom = listTop + panelH;
+            if (DrawModernActionButton(new Rect(x, bottom - 136f, w, 40f), locked ? "START QUEST (Host only)" : "START QUEST", true))
                 SetQuestRecordState(selected, 1);
-            if (DrawModernActionButton(new Rect(x, listTop + 188f, w, 40f), locked ? "COMPLETE QUEST (Host only)" : "COMPLETE QUEST", false))
+            if (DrawModernActionButton(new Rect(x, bottom - 90f, w, 40f), locked ? "COMPLETE QUEST (Host only)" : "COMPLETE QUEST", false))
                 SetQuestRecordState(selected, 2);
             EndHostCommandUiLock(oldEnabled, oldColor);
+            DrawModernTabStatus(new Rect(x, bottom - 44f, w, 40f));
         }
         #endregion
     }

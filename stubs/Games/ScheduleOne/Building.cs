@@ -84,6 +84,7 @@ namespace Il2CppScheduleOne.Building
             if (item?.Definition is not BuildableItemDefinition def || def.BuiltItem is not GridItem prefab || grid == null) return null;
             GridItem created = Instantiate(prefab);
             created.name = prefab.name;
+            created.gameObject.SetActive(true);
             created.ItemInstance = item.GetCopy(1);
             created.InitializeGridItem(grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? Guid.NewGuid() : Guid.Parse(guid));
             Il2CppScheduleOne.Property.Property property = parentOverride != null ? parentOverride : grid.ParentProperty;
@@ -98,6 +99,7 @@ namespace Il2CppScheduleOne.Building
             if (item?.Definition is not BuildableItemDefinition def || def.BuiltItem is not SurfaceItem prefab || parentSurface == null) return null;
             SurfaceItem created = Instantiate(prefab);
             created.name = prefab.name;
+            created.gameObject.SetActive(true);
             created.ItemInstance = item.GetCopy(1);
             created.GUID = string.IsNullOrEmpty(guid) ? Guid.NewGuid() : Guid.Parse(guid);
             created.ParentSurface = parentSurface;

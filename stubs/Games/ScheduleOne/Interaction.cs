@@ -30,16 +30,27 @@ namespace Il2CppScheduleOne.Interaction
         public bool CanDestroy { get; private set; }
         public float InteractionRange = 2.5f;
 
+        public InteractableObject HoveredObject { get; private set; }
+
         public void SetCanDestroy(bool canDestroy) => CanDestroy = canDestroy;
+
+        /// <summary>Casts the pointer ray: the interactable under it (within reach and angle) is hovered; E interacts.</summary>
+        public void CheckInteraction()
+        {
+            PlayerCamera camera = PlayerCamera.Instance;
+            if (camera == null) return;
+            _ray = camera.GetPointerRay();
+            HoveredObject = Physics.Raycast(_ray, out RaycastHit hit, InteractionRange) ? hit.collider.GetComponentInParent<InteractableObject>() : null;
+            if (HoveredObject != null && !HoveredObject.CheckAngleLimit(_ray.origin)) HoveredObject = null;
+            BuildableItem hovered = GetHoveredBuildableItem();
+            SetCanDestroy(hovered != null && hovered.CanBeDestroyed(out _));
+            if (HoveredObject != null && Input.GetKeyDown(KeyCode.E)) HoveredObject.StartInteract();
+        }
 
         /// <summary>The buildable item the look ray meets within reach.</summary>
         public BuildableItem GetHoveredBuildableItem() =>
             Physics.Raycast(_ray, out RaycastHit hit, InteractionRange) ? hit.collider.GetComponentInParent<BuildableItem>() : null;
 
-        private void Update()
-        {
-            Camera cam = Camera.main;
-            if (cam != null) _ray = new Ray(cam.transform.position, cam.transform.forward);
-        }
+        private void Update() => CheckInteraction();
     }
 }

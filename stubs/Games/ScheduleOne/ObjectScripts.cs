@@ -47,27 +47,58 @@ namespace Il2CppScheduleOne.ObjectScripts
     public abstract partial class WorkStation : GridItem
     {
         public bool IsInUse;
-        public override bool CanBeDestroyed(out string reason)
+
+        /// <summary>Each station's CanBeDestroyed: refused while the station works.</summary>
+        protected bool NotInUse(out string reason)
         {
             reason = IsInUse ? "Currently in use" : string.Empty;
             return !IsInUse;
         }
     }
 
-    public partial class BrickPress : WorkStation { }
-    public partial class Cauldron : WorkStation { }
-    public partial class ChemistryStation : WorkStation { }
-    public partial class DryingRack : WorkStation { }
-    public partial class LabOven : WorkStation { }
-    public partial class LaunderingStation : WorkStation { }
-    public partial class MixingStation : WorkStation { }
-    public partial class PackagingStation : WorkStation { }
-    public partial class MushroomBed : WorkStation { }
+    public partial class BrickPress : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class Cauldron : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class ChemistryStation : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class DryingRack : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class LabOven : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class LaunderingStation : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class MixingStation : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class PackagingStation : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
+    public partial class MushroomBed : WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
 
     /// <summary>Storage furniture: cannot be removed while it holds items.</summary>
     public partial class PlaceableStorageEntity : GridItem
     {
-        public override bool CanBeDestroyed(out string reason)
+        public override bool CanBeDestroyed(out string reason) => IsEmpty(out reason);
+
+        protected bool IsEmpty(out string reason)
         {
             var storage = GetComponent<Il2CppScheduleOne.Storage.StorageEntity>();
             bool empty = storage == null || storage.ItemCount == 0;
@@ -76,7 +107,10 @@ namespace Il2CppScheduleOne.ObjectScripts
         }
     }
 
-    public partial class FloorRack : PlaceableStorageEntity { }
+    public partial class FloorRack : PlaceableStorageEntity
+    {
+        public override bool CanBeDestroyed(out string reason) => IsEmpty(out reason);
+    }
 
     public partial class SurfaceStorageEntity : SurfaceItem
     {
@@ -113,7 +147,10 @@ namespace Il2CppScheduleOne.ObjectScripts
 
 namespace Il2CppScheduleOne.StationFramework
 {
-    public partial class MushroomSpawnStation : Il2CppScheduleOne.ObjectScripts.WorkStation { }
+    public partial class MushroomSpawnStation : Il2CppScheduleOne.ObjectScripts.WorkStation
+    {
+        public override bool CanBeDestroyed(out string reason) => NotInUse(out reason);
+    }
 }
 
 namespace Il2CppScheduleOne.Growing

@@ -47,6 +47,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         private void Update()
         {
             if (!CanMove || GetComponent<PlayerInput>() is PlayerInput input && !input.InputActive) return;
+            if (PlayerCamera.Instance != null && PlayerCamera.Instance.FreeCamEnabled) return;
             if (CanJump && Input.GetKeyDown(KeyCode.Space)) JumpCount++;
             Vector3 axes = new Vector3(Input.GetAxisRaw("Horizontal"), 0f, Input.GetAxisRaw("Vertical"));
             if (axes.sqrMagnitude < 1e-6f) return;
@@ -62,13 +63,57 @@ namespace Il2CppScheduleOne.PlayerScripts
         public Camera Camera;
         public Camera OverlayCamera;
         public Transform CameraContainer;
-        public bool canLook = true;
+        public bool CanLook { get; set; } = true;
         public bool FreeCamEnabled { get; private set; }
+
+        public const float FreeCamSpeed = 6f;
+        public const float LookSensitivity = 0.2f;
+        private Vector3 _lastMouse;
 
         public void SetFreeCam(bool enable, bool reenableLook = true)
         {
             FreeCamEnabled = enable;
-            if (!enable && reenableLook) canLook = true;
+            if (enable) _lastMouse = Input.mousePosition;
+            else
+            {
+                transform.localPosition = Vector3.zero;
+                transform.localRotation = Quaternion.identity;
+                if (reenableLook) CanLook = true;
+            }
+        }
+
+        public void SetCanLook(bool canLook) => CanLook = canLook;
+
+        /// <summary>The ray from the camera through the centre of the view.</summary>
+        public Ray GetPointerRay() => new Ray(transform.position, transform.forward);
+
+        /// <summary>Turns the free camera by the mouse's movement since the last frame.</summary>
+        public void RotateFreeCam()
+        {
+            Vector3 mouse = Input.mousePosition, delta = mouse - _lastMouse;
+            _lastMouse = mouse;
+            Vector3 euler = transform.eulerAngles;
+            transform.rotation = Quaternion.Euler(euler.x - delta.y * LookSensitivity, euler.y + delta.x * LookSensitivity, 0f);
+        }
+
+        private void Update()
+        {
+            if (!FreeCamEnabled)
+            {
+                // Mouse look: the body turns left/right, the camera up/down.
+                Vector3 mouse = Input.mousePosition, delta = mouse - _lastMouse;
+                _lastMouse = mouse;
+                if (!CanLook || delta.sqrMagnitude < 1e-6f) return;
+                Transform body = Player.Local != null ? Player.Local.transform : transform;
+                body.Rotate(Vector3.up, delta.x * LookSensitivity, Space.World);
+                float pitch = transform.localEulerAngles.x;
+                if (pitch > 180f) pitch -= 360f;
+                transform.localRotation = Quaternion.Euler(Mathf.Clamp(pitch - delta.y * LookSensitivity, -89f, 89f), 0f, 0f);
+                return;
+            }
+            RotateFreeCam();
+            Vector3 axes = new Vector3(Input.GetAxisRaw("Horizontal"), 0f, Input.GetAxisRaw("Vertical"));
+            transform.position += (transform.forward * axes.z + transform.right * axes.x) * FreeCamSpeed * Time.deltaTime;
         }
     }
 
