@@ -15,7 +15,8 @@ namespace EvraNo
         private const int FT_PREVIEW_RAYCAST = 1 << 10;
         private const int FT_FORCE_WHITE = 1 << 11;
         private const int FT_DIRECT_CREATE = 1 << 12;
-        private const int FT_FREEZE_TRANSFORM = 1 << 13;
+        // Moves the created piece to the ghost's pose; kept in grid snap mode too.
+        private const int FT_REPOSITION = 1 << 13;
         private const int FT_DESTROY = 1 << 14;
         private const int FT_PICKUP = 1 << 15;
         private const int FT_CAN_DESTROY = 1 << 16;
@@ -24,8 +25,8 @@ namespace EvraNo
         private const int FT_GRID_SNAP_GROUND = 1 << 19;
         private const int FT_NO_CULL = 1 << 20;
         private const int FT_FORCE_PARENT = 1 << 22;
-        // Cleared in grid snap mode (8388608), so the snapped grid pose is kept.
-        private const int FT_REPOSITION = 1 << 23;
+        // Cleared in grid snap mode (8388608): there the placed pose is kept by the motel-grid records.
+        private const int FT_FREEZE_TRANSFORM = 1 << 23;
         private const int FT_ORIGIN_CENTER = 1 << 24;
 
         // Menu and player.

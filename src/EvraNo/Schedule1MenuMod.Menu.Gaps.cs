@@ -35,7 +35,6 @@ namespace EvraNo
         private KeyCode menuToggleKey = KeyCode.Insert;
         private bool menuDragging;
         private Vector2 menuDragOffset;
-        private Vector2 legacyTabScroll;
 
         private const string MenuSettingsSaveKey = "GLOBAL.MenuSettings";
 
@@ -501,7 +500,8 @@ namespace EvraNo
                 if (entry == null || entry.Target == null)
                     continue;
                 Vector3 screen = camera.WorldToScreenPoint(entry.Target.position + Vector3.up * 2.1f);
-                if (screen.z <= 0f)
+                // Behind the camera or outside the screen: nothing to draw.
+                if (screen.z <= 0f || screen.x < 0f || screen.x > Screen.width || screen.y < 0f || screen.y > Screen.height)
                     continue;
                 float distance = Vector3.Distance(camera.transform.position, entry.Target.position);
                 string text = entry.Label + "  [" + Mathf.RoundToInt(distance).ToString(CultureInfo.InvariantCulture) + " m]";

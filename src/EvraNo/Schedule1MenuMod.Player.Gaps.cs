@@ -255,12 +255,15 @@ namespace EvraNo
             return done;
         }
 
-        /// <summary>Sets the clock from "HHMM" or "HH:MM" (24 h), e.g. "1330" or "13:30".</summary>
+        /// <summary>
+        /// Sets the clock from "HHMM" or "HH:MM" (24 h), e.g. "1330" or "13:30". The World Time slider gives any
+        /// number up to 1200, so the game's SetTime clamps the hour and minutes (e.g. 363 is 03:59).
+        /// </summary>
         private bool NativeSetWorldTimeFromText(string text, bool report)
         {
             string digits = (text ?? string.Empty).Trim().Replace(":", string.Empty);
             int hhmm;
-            if (!int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out hhmm) || hhmm < 0 || hhmm % 100 >= 60 || hhmm / 100 >= 24)
+            if (!int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out hhmm) || hhmm < 0)
             {
                 if (report) status = "World Time: use HHMM, e.g. 1330.";
                 return false;
@@ -268,7 +271,7 @@ namespace EvraNo
             Il2CppScheduleOne.GameTime.TimeManager timeManager = GetNativeTimeManager();
             bool done = timeManager != null;
             if (done) timeManager.SetTime(hhmm);
-            if (report) status = done ? "World Time set to " + hhmm.ToString("0000", CultureInfo.InvariantCulture) + "." : "World Time: TimeManager not ready.";
+            if (report) status = done ? "World Time set to " + timeManager.CurrentTime.ToString("0000", CultureInfo.InvariantCulture) + "." : "World Time: TimeManager not ready.";
             return done;
         }
 

@@ -532,14 +532,16 @@ namespace EvraNo
         {
             if (entry == null) { status = "Select a property/business first."; return; }
             if (RouteHostCommandIfClient("PROPERTY_GROUP_IDLE", entry.Key, "Set Idle (All)")) return;
-            SetPropertyGroupIdleHere(entry);
+            try { SetPropertyGroupIdleHere(entry); } catch (Exception ex) { MelonLogger.Msg("[DBG11] " + ex); }
+            MelonLogger.Msg("[DBG11] " + status + " groups=" + propertyGroupIdlePositions.Count);
         }
 
         private void RequestOrSetPropertyCleanerDisposalHere(PropertyBusinessEntry entry)
         {
             if (entry == null) { status = "Select a property/business first."; return; }
             if (RouteHostCommandIfClient("PROPERTY_DISPOSAL", entry.Key, "Set Disposal")) return;
-            SetPropertyCleanerDisposalHere(entry);
+            try { SetPropertyCleanerDisposalHere(entry); } catch (Exception ex) { MelonLogger.Msg("[DBG11] " + ex); }
+            MelonLogger.Msg("[DBG11] " + status);
         }
 
         private void RequestOrHirePropertyBusinessRoleOnce(PropertyBusinessEntry entry, PropertyEmployeeRole role)

@@ -131,14 +131,21 @@ namespace EvraNo
             RunFramePart("HostCommandWire", PollHostCommandWire);
             RunFramePart("HostCommandPresence", AdvertiseHostCommandPresence);
             RunFramePart("DirectPlaceHostWait", ExpireDirectPlaceHostWaitIfNeeded);
-            RunFramePart("OnlineRestrictions", EnforceRequestedOnlineFeatureRestrictions);
-            RunFramePart("NonHostRestrictions", EnforceNonHostFeatureRestrictions);
+            // A client's full restriction also disarms the Direct Place relay, so once the relay is
+            // armed only the restriction that leaves it in place runs.
+            RunFramePart("OnlineRestrictions", () =>
+            {
+                if (remoteDirectPlaceRelayEnabled) EnforceNonHostFeatureRestrictions();
+                else EnforceRequestedOnlineFeatureRestrictions();
+            });
             RunFramePart("OnlineTimeScale", EnforceOnlineTimeScaleRestriction);
             RunFramePart("SharedWorldSync", () => UpdateSharedWorldSync(worldReady));
             RunFramePart("StandaloneMap", () => UpdateStandaloneMapTeleport(localReady));
             RunFramePart("DealerDealRefresh", () => UpdateDealerDealRefreshOnLoad(worldReady));
             RunFramePart("EmployeePositions", UpdatePropertyEmployeePositionSystem);
             RunFramePart("OutsideFurniturePersistence", UpdateOutsideFurniturePersistence);
+            // Also runs with no world loaded: its persistence part notices the save going away.
+            RunFramePart("NativeWorldModelPlacer", UpdateNativeWorldModelPlacer);
             if (!localReady)
                 return;
 
@@ -156,7 +163,6 @@ namespace EvraNo
             RunFramePart("WorldEditStudioNavigation", ProcessWorldEditStudioNavigation);
             RunFramePart("WorldEditStudio", UpdateWorldEditStudio);
             RunFramePart("WorldEditOfflineOnly", () => EnforceWorldEditOfflineOnlyState());
-            RunFramePart("NativeWorldModelPlacer", UpdateNativeWorldModelPlacer);
             RunFramePart("OwnedVehicleDelete", ProcessPendingOwnedVehicleDelete);
             RunFramePart("VehicleSpawnPaint", ProcessPendingVehicleSpawnPaint);
             RunFramePart("NpcPhoneUses", ProcessPendingNpcPhoneUses);

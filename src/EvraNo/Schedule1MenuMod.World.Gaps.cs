@@ -84,7 +84,9 @@ namespace EvraNo
 
         private void RequestOrSetWorldTime()
         {
-            string text = (worldTimeText ?? string.Empty).Trim();
+            // The slider card shows its maximum (1200) while the text does not parse.
+            float shown;
+            string text = float.TryParse(worldTimeText, out shown) ? Mathf.RoundToInt(Mathf.Clamp(shown, 0f, 1200f)).ToString(CultureInfo.InvariantCulture) : "1200";
             if (RouteHostCommandIfClient("WORLD_SET_TIME", text, "World Time")) return;
             NativeSetWorldTimeFromText(text, true);
         }
@@ -97,15 +99,12 @@ namespace EvraNo
                 status = "Time Scale is offline only.";
                 return;
             }
+            // Read as the slider card reads it: text that does not parse is the card's maximum.
             float scale;
-            if (!TryParseInvariant(worldTimeScaleText, out scale))
-            {
-                status = "Time Scale: enter a number.";
-                return;
-            }
+            if (!float.TryParse(worldTimeScaleText, out scale)) scale = ThirdPersonMaxInteractionRange;
             scale = Mathf.Clamp(scale, 0.05f, ThirdPersonMaxInteractionRange);
             Time.timeScale = scale;
-            worldTimeScaleText = FloatInvariant(scale);
+            worldTimeScaleText = scale.ToString("0.##");
             status = "Time Scale: " + worldTimeScaleText;
         }
 

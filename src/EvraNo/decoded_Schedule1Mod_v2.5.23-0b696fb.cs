@@ -298,7 +298,9 @@ namespace EvraNo
 					catch
 					{
 					}
-					if ((motelGridSnap ? TrySnapFurniturePointToMotelGridGround(buildPoint, grid, ghost, out var snapped) : ((activeFurnitureGridTestMethod > 0) ? TrySnapFurniturePointForGridTest(activeFurnitureGridTestMethod, buildPoint, grid, ghost, out snapped) : TrySnapFurniturePointToGridGround(buildPoint, grid, ghost, out snapped))))
+					// The plain snap uses the grid under the ghost, as the preview does; the backing
+					// grid may be far away, and off any grid the ghost's own point is kept.
+					if ((motelGridSnap ? TrySnapFurniturePointToMotelGridGround(buildPoint, grid, ghost, out var snapped) : ((activeFurnitureGridTestMethod > 0) ? TrySnapFurniturePointForGridTest(activeFurnitureGridTestMethod, buildPoint, grid, ghost, out snapped) : TrySnapFurniturePointToGridGround(buildPoint, hoveredGrid, ghost, out snapped))))
 					{
 						buildPoint = snapped;
 						// Adds the pivot offset back so the ghost and the placed item sit at the

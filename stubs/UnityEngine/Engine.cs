@@ -200,7 +200,7 @@ namespace StandIn
             foreach (var pair in map.ToList()) if (pair.Value is Component c && c is not Transform) Remap(c, map);
             Vector3 pos = source.transform.position; Quaternion rot = source.transform.rotation;
             root.transform.SetParent(parent, false);
-            if (parent == null || worldStays) { root.transform.position = pos; root.transform.rotation = rot; }
+            if (parent == null || worldStays) { root.transform.SetPositionRaw(pos); root.transform.rotation = rot; }
             root.SetSceneRecursive(parent != null ? parent.gameObject.scene : ActiveScene);
             if (root.activeInHierarchy)
                 foreach (Transform t in root.transform.SelfAndDescendants(false).ToList())

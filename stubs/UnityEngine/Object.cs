@@ -280,7 +280,7 @@ namespace UnityEngine
             _parent = p;
             p?._children.Add(this);
             if (p != null && gameObject != null) gameObject.SetSceneRecursive(p.gameObject.scene);
-            if (worldPositionStays) { position = wp; rotation = wr; }
+            if (worldPositionStays) { SetPositionRaw(wp); rotation = wr; }
             if (gameObject != null) Engine.ActiveChanged(gameObject, before);
         }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
@@ -308,7 +308,13 @@ namespace UnityEngine
         public Transform FindChild(string n) => Find(n);
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Vector3 localPosition
+        {
+            get => _localPosition;
+            set { if (this is RectTransform rt) rt.MoveAnchored(value - _localPosition); _localPosition = value; }
+        }
+        internal void SetLocalPositionRaw(Vector3 value) => _localPosition = value;
+        internal void SetPositionRaw(Vector3 world) => _localPosition = _parent == null ? world : _parent.InverseTransformPoint(world);
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
@@ -316,7 +322,7 @@ namespace UnityEngine
         public Vector3 position
         {
             get => _parent == null ? _localPosition : _parent.TransformPoint(_localPosition);
-            set => _localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {

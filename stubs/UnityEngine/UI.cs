@@ -24,8 +24,10 @@ namespace UnityEngine
         public Vector2 anchoredPosition
         {
             get => _anchoredPosition;
-            set { Vector2 d = value - _anchoredPosition; _anchoredPosition = value; Vector3 lp = localPosition; localPosition = new Vector3(lp.x + d.x, lp.y + d.y, lp.z); }
+            set { Vector2 d = value - _anchoredPosition; _anchoredPosition = value; Vector3 lp = localPosition; SetLocalPositionRaw(new Vector3(lp.x + d.x, lp.y + d.y, lp.z)); }
         }
+        /// <summary>Moving the transform (position/localPosition) moves the anchored position by the same amount.</summary>
+        internal void MoveAnchored(Vector3 delta) => _anchoredPosition += new Vector2(delta.x, delta.y);
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 offsetMin

@@ -62,8 +62,6 @@ namespace LethalCompany
             r.pivot = new Vector2(0, 1);
             r.sizeDelta = new Vector2(600, 50);
             r.anchoredPosition = new Vector2(x, -y);
-            // World placement matching the layout (y up), as the game's canvas reports it.
-            r.localPosition = new Vector3(x, 1080 - y, 0);
             r.gameObject.AddComponent<Image>();
             Button b = r.gameObject.AddComponent<Button>();
             b.onClick.AddPersistentListener(target, method);

@@ -40,6 +40,7 @@ namespace Il2CppScheduleOne.Building
             currentBuildHandler = new GameObject("BuildHandler");
             GameObject ghost = Instantiate(def.BuiltItem.gameObject);
             ghost.name = def.BuiltItem.name + "_Ghost";
+            ghost.SetActive(true);
             ghost.transform.SetParent(currentBuildHandler.transform, true);
             if (def.BuiltItem is GridItem gridPrefab)
             {
@@ -128,7 +129,7 @@ namespace Il2CppScheduleOne.Building
         public Vector2 OriginCoordinate { get; private set; }
         public int Rotation { get; private set; }
 
-        /// <summary>Holds the ghost in front of the player's eyes.</summary>
+        /// <summary>Holds the ghost in front of the player, on the floor the player stands on.</summary>
         public void PositionObjectInFrontOfPlayer(float distance, bool sanitizeForward, bool useInitialRotation)
         {
             Player player = Player.Local;
@@ -136,7 +137,8 @@ namespace Il2CppScheduleOne.Building
             Camera cam = Camera.main;
             Vector3 forward = cam != null ? cam.transform.forward : player.transform.forward;
             if (sanitizeForward) { forward.y = 0f; forward = forward.normalized; }
-            GhostModel.transform.position = player.EyePosition + forward * distance;
+            Vector3 point = player.EyePosition + forward * distance;
+            GhostModel.transform.position = new Vector3(point.x, player.transform.position.y, point.z);
         }
 
         /// <summary>The owned grid under the ghost (nearest within two metres), if any.</summary>

@@ -21,7 +21,13 @@ namespace Il2CppScheduleOne.Interaction
             return toSource.sqrMagnitude < 1e-6f || Vector3.Angle(transform.forward, toSource) <= MaxAngle;
         }
 
-        public void StartInteract() => InteractCount++;
+        public UnityEngine.Events.UnityEvent onInteractStart = new UnityEngine.Events.UnityEvent();
+
+        public void StartInteract()
+        {
+            InteractCount++;
+            onInteractStart.Invoke();
+        }
     }
 
     public partial class InteractionManager : Singleton<InteractionManager>

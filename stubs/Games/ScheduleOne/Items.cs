@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Core.Items.Framework
@@ -97,5 +98,40 @@ namespace Il2CppScheduleOne
         {
             if (item != null && !ItemRegistry.Contains(item)) ItemRegistry.Add(item);
         }
+    }
+}
+
+namespace Il2CppScheduleOne.Clothing
+{
+    public enum EClothingColor { White, Black, Red, Orange, Yellow, Green, Blue, Purple }
+
+    public static partial class ClothingColorExtensions
+    {
+        /// <summary>The colour a clothing colour is drawn with.</summary>
+        public static Color GetActualColor(this EClothingColor color) => color switch
+        {
+            EClothingColor.White => new Color(0.95f, 0.95f, 0.95f, 1f),
+            EClothingColor.Black => new Color(0.1f, 0.1f, 0.1f, 1f),
+            EClothingColor.Red => new Color(0.8f, 0.15f, 0.15f, 1f),
+            EClothingColor.Orange => new Color(0.9f, 0.5f, 0.1f, 1f),
+            EClothingColor.Yellow => new Color(0.9f, 0.85f, 0.2f, 1f),
+            EClothingColor.Green => new Color(0.2f, 0.65f, 0.25f, 1f),
+            EClothingColor.Blue => new Color(0.2f, 0.35f, 0.85f, 1f),
+            _ => new Color(0.55f, 0.25f, 0.75f, 1f),
+        };
+    }
+
+    /// <summary>A garment; a colourable one can be made in any clothing colour.</summary>
+    public partial class ClothingDefinition : StorableItemDefinition
+    {
+        public bool Colorable = true;
+        public EClothingColor DefaultColor = EClothingColor.White;
+        public override ItemInstance GetDefaultInstance(int quantity = 1) => new ClothingInstance(this, quantity) { Color = DefaultColor };
+    }
+
+    public partial class ClothingInstance : ItemInstance
+    {
+        public EClothingColor Color;
+        public ClothingInstance(ItemDefinition definition, int quantity) : base(definition, quantity) { }
     }
 }

@@ -17,6 +17,7 @@ namespace Il2CppScheduleOne.NPCs
         public string FirstName = "";
         public string LastName = "";
         public NPCHealth Health;
+        public NPCRelationData RelationData = new NPCRelationData();
         public NPCMovement Movement;
         public Il2CppScheduleOne.NPCs.Behaviour.NPCBehaviour Behaviour;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
@@ -63,6 +64,26 @@ namespace Il2CppScheduleOne.NPCs
         public void UnequipAll() => Avatar?.SetEquippable(null);
 
         public void PlayVO(EVOLineType lineType, bool important = false) => VoiceOverEmitter?.Play(lineType);
+    }
+
+    public enum EUnlockType { DirectApproach, Recommendation }
+
+    /// <summary>The player's relationship with an NPC: 0..5, and whether the NPC is unlocked (known).</summary>
+    public partial class NPCRelationData : Il2CppSystem.Object
+    {
+        public const float MinRelationship = 0f, MaxRelationship = 5f;
+        public float RelationDelta = 2f;
+        public bool Unlocked { get; private set; }
+        public EUnlockType UnlockType { get; private set; } = EUnlockType.DirectApproach;
+        public float NormalizedRelationDelta => RelationDelta / MaxRelationship;
+
+        public void SetRelationship(float value) => RelationDelta = Mathf.Clamp(value, MinRelationship, MaxRelationship);
+        public void ChangeRelationship(float delta) => SetRelationship(RelationDelta + delta);
+        public void Unlock(EUnlockType type, bool notify = true)
+        {
+            Unlocked = true;
+            UnlockType = type;
+        }
     }
 
     public partial class NPCHealth : MonoBehaviour
@@ -223,6 +244,13 @@ namespace Il2CppScheduleOne.Economy
     }
 
     public partial class Dealer : Il2CppScheduleOne.NPCs.NPC { }
+
+    /// <summary>A hidden container where the player collects what was ordered.</summary>
+    public partial class DeadDrop : MonoBehaviour
+    {
+        public string DeadDropName = "";
+        public Il2CppScheduleOne.Storage.StorageEntity Storage;
+    }
 }
 
 namespace Il2CppScheduleOne.Dialogue
@@ -278,5 +306,14 @@ namespace Il2CppScheduleOne.VoiceOver
         public EVOLineType? LastPlayed { get; private set; }
         public int PlayCount { get; private set; }
         public void Play(EVOLineType lineType) { LastPlayed = lineType; PlayCount++; }
+    }
+}
+
+namespace Il2CppScheduleOne.Police
+{
+    /// <summary>A police officer: an NPC that may be told to ignore players.</summary>
+    public partial class PoliceOfficer : Il2CppScheduleOne.NPCs.NPC
+    {
+        public bool IgnorePlayers;
     }
 }

@@ -14,7 +14,6 @@ namespace Il2CppScheduleOne.AvatarFramework.Customization { internal static clas
 namespace Il2CppScheduleOne.AvatarFramework.ExportTool { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Buildings { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Chat { internal static class NamespaceMarker { } }
-namespace Il2CppScheduleOne.Clothing { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Cloud { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Cloud.BuildingMaps { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Cloud.Maps { internal static class NamespaceMarker { } }
@@ -62,9 +61,7 @@ namespace Il2CppScheduleOne.NPCs.Snapshots { internal static class NamespaceMark
 namespace Il2CppScheduleOne.NetworkDataStructs { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.ObjectScripts.Harvesting { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Packaging { internal static class NamespaceMarker { } }
-namespace Il2CppScheduleOne.Persistence.Loaders { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.PlayerScripts.UI { internal static class NamespaceMarker { } }
-namespace Il2CppScheduleOne.Police { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Product.Packaging { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Quests.Entries { internal static class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Quests.LoopController { internal static class NamespaceMarker { } }

@@ -136,12 +136,39 @@ namespace Il2CppScheduleOne.ObjectScripts
     /// <summary>Turns items into cash.</summary>
     public partial class Recycler : GridItem { }
 
-    /// <summary>Sells a drink for cash.</summary>
+    /// <summary>Sells a cuke for cash at its access point; a hard hit makes it drop cash.</summary>
     public partial class VendingMachine : NetworkBehaviour
     {
+        public const float CashDropThreshold = 25f;
         public System.Guid GUID = System.Guid.NewGuid();
         public void RegenerateGUID() => GUID = System.Guid.NewGuid();
         public float Price = 2f;
+        public NetworkedItemPickup CukePrefab;
+        public CashPickup CashPrefab;
+        public Transform ItemSpawnPoint;
+        public Transform CashSpawnPoint;
+        public Transform AccessPoint;
+
+        /// <summary>The player pays the price and a cuke drops out.</summary>
+        public bool Purchase()
+        {
+            var money = Il2CppScheduleOne.Money.MoneyManager.Instance;
+            if (money == null || money.cashBalance < Price || CukePrefab == null) return false;
+            money.ChangeCashBalance(-Price);
+            Transform at = ItemSpawnPoint != null ? ItemSpawnPoint : transform;
+            NetworkedItemPickup cuke = Instantiate(CukePrefab, at.position, at.rotation);
+            cuke.gameObject.SetActive(true);
+            return true;
+        }
+
+        /// <summary>A hit hard enough drops a cash pickup.</summary>
+        public void Impacted(Il2CppScheduleOne.Combat.Impact impact)
+        {
+            if (impact == null || impact.ImpactForce < CashDropThreshold || CashPrefab == null) return;
+            Transform at = CashSpawnPoint != null ? CashSpawnPoint : transform;
+            CashPickup cash = Instantiate(CashPrefab, at.position, at.rotation);
+            cash.gameObject.SetActive(true);
+        }
     }
 }
 
@@ -193,15 +220,35 @@ namespace Il2CppScheduleOne.Trash
 
 namespace Il2CppScheduleOne.ItemFramework
 {
-    /// <summary>An item lying in the world that the player can pick up.</summary>
+    /// <summary>An item lying in the world: the player picks it up by walking over it.</summary>
     public partial class NetworkedItemPickup : MonoBehaviour
     {
+        public const float PickupRange = 1.2f;
         public ItemInstance ItemInstance;
+
+        private void Update()
+        {
+            var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+            var inventory = Il2CppScheduleOne.PlayerScripts.PlayerInventory.Instance;
+            if (player == null || inventory == null || ItemInstance == null) return;
+            if (Vector3.Distance(player.transform.position, transform.position) > PickupRange) return;
+            if (inventory.AddItemToInventory(ItemInstance.GetCopy())) Destroy(gameObject);
+        }
     }
 
-    /// <summary>Cash lying in the world.</summary>
+    /// <summary>Cash lying in the world: the player picks it up by walking over it.</summary>
     public partial class CashPickup : MonoBehaviour
     {
         public float Value = 100f;
+
+        private void Update()
+        {
+            var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+            var money = Il2CppScheduleOne.Money.MoneyManager.Instance;
+            if (player == null || money == null) return;
+            if (Vector3.Distance(player.transform.position, transform.position) > NetworkedItemPickup.PickupRange) return;
+            money.ChangeCashBalance(Value);
+            Destroy(gameObject);
+        }
     }
 }

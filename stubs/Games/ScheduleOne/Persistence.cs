@@ -1,5 +1,6 @@
 // Stand-in for Il2CppScheduleOne.Persistence: the load manager (a loaded game and its folder), the save manager
-// (saving writes the save folder; IsSaving is true while it writes, until the next frame) and the save datas.
+// (saving writes the save folder; IsSaving stays true for 15 frames, a quarter second, as the game's save spans
+// several frames) and the save datas.
 using System.IO;
 using Il2CppScheduleOne.DevUtilities;
 using StandIn;
@@ -21,6 +22,7 @@ namespace Il2CppScheduleOne.Persistence
         public void ExitToMenu()
         {
             IsGameLoaded = false;
+            LoadedGameFolderPath = string.Empty;
             UnityEngine.SceneManagement.SceneManager.LoadScene("Menu");
         }
     }
@@ -31,6 +33,7 @@ namespace Il2CppScheduleOne.Persistence
         public bool IsSaving { get; private set; }
         public int SaveCount { get; private set; }
         private int _savedFrame;
+        private const int SavingFrames = 15;
         /// <summary>Writers of the save, called in turn with the save folder.</summary>
         public static event System.Action<string> Saving;
 
@@ -48,7 +51,7 @@ namespace Il2CppScheduleOne.Persistence
 
         private void Update()
         {
-            if (IsSaving && Time.frameCount > _savedFrame) IsSaving = false;
+            if (IsSaving && Time.frameCount > _savedFrame + SavingFrames) IsSaving = false;
         }
     }
 }

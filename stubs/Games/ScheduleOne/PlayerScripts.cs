@@ -17,6 +17,23 @@ namespace Il2CppScheduleOne.PlayerScripts
         public static readonly List<Player> PlayerList = new List<Player>();
         public string PlayerName = "Player";
         public bool ThirdPersonMeshesVisible { get; private set; }
+        public PlayerCrimeData CrimeData = new PlayerCrimeData();
+        public Il2CppScheduleOne.Vehicles.LandVehicle CurrentVehicle { get; set; }
+
+        public void EnterVehicle(Il2CppScheduleOne.Vehicles.LandVehicle vehicle)
+        {
+            CurrentVehicle = vehicle;
+            if (vehicle != null) vehicle.Occupant = this;
+        }
+
+        /// <summary>Gets out next to the vehicle.</summary>
+        public void ExitVehicle()
+        {
+            if (CurrentVehicle == null) return;
+            CurrentVehicle.Occupant = null;
+            transform.position = CurrentVehicle.transform.position + CurrentVehicle.transform.right * 2f;
+            CurrentVehicle = null;
+        }
 
         protected virtual void Awake() { if (!PlayerList.Contains(this)) PlayerList.Add(this); }
         protected virtual void OnDestroy() { PlayerList.Remove(this); if (Local == this) Local = null; }
@@ -25,6 +42,18 @@ namespace Il2CppScheduleOne.PlayerScripts
         public GameObject LocalGameObject => gameObject;
         public Vector3 EyePosition => transform.position + Vector3.up * EyeHeight;
         public void SetThirdPersonMeshesVisibility(bool visible) => ThirdPersonMeshesVisible = visible;
+    }
+
+    public enum EPursuitLevel { None, Investigating, Arresting, NonLethal, Lethal }
+
+    /// <summary>How much the police want the player, and the crimes they saw.</summary>
+    public partial class PlayerCrimeData : Il2CppSystem.Object
+    {
+        public EPursuitLevel CurrentPursuitLevel { get; private set; }
+        public readonly List<string> Crimes = new List<string>();
+        public void SetPursuitLevel(EPursuitLevel level) => CurrentPursuitLevel = level;
+        public void AddCrime(string crime) => Crimes.Add(crime);
+        public void ClearCrimes() => Crimes.Clear();
     }
 
     public partial class PlayerMovement : PlayerSingleton<PlayerMovement>
@@ -69,6 +98,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public const float FreeCamSpeed = 6f;
         public const float LookSensitivity = 0.2f;
         private Vector3 _lastMouse;
+        private bool _mouseSeen;
 
         public void SetFreeCam(bool enable, bool reenableLook = true)
         {
@@ -98,6 +128,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         private void Update()
         {
+            if (!_mouseSeen) { _mouseSeen = true; _lastMouse = Input.mousePosition; }
             if (!FreeCamEnabled)
             {
                 // Mouse look: the body turns left/right, the camera up/down.
@@ -158,6 +189,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         {
             HotbarSlot slot = equippedSlot;
             CurrentEquippable = slot?.ItemInstance != null ? new Equippable { ItemID = slot.ItemInstance.ID } : null;
+            OnEquippedItemChanged(slot);
         }
 
         public void UpdateInventoryVariables()
@@ -199,6 +231,13 @@ namespace Il2CppScheduleOne.PlayerScripts
             return false;
         }
 
+        public void ClearInventory()
+        {
+            foreach (HotbarSlot s in hotbarSlots) s.ClearStoredInstance(false);
+            Equip(-1);
+            UpdateInventoryVariables();
+        }
+
         public bool CanItemFitInInventory(ItemInstance item, int quantity = 1)
         {
             foreach (HotbarSlot s in hotbarSlots)
@@ -217,10 +256,13 @@ namespace Il2CppScheduleOne.PlayerScripts
     /// <summary>A hotbar slot: an item slot the player can equip.</summary>
     public partial class HotbarSlot : ItemSlot
     {
+        /// <summary>Puts the held item away (its equippable and build ghost go); the slot stays selected.</summary>
         public void Unequip()
         {
             PlayerInventory inventory = PlayerInventory.Instance;
-            if (inventory != null && inventory.equippedSlot == this) inventory.Equip(-1);
+            if (inventory == null || inventory.equippedSlot != this) return;
+            inventory.SetEquippable(null);
+            Il2CppScheduleOne.Building.BuildManager.Instance?.StopBuilding();
         }
     }
 
@@ -293,6 +335,7 @@ namespace Il2CppScheduleOne.Combat
             ImpactCount++;
             LastImpact = impact;
             Health = Mathf.Max(0f, Health - impact.ImpactDamage);
+            GetComponent<Il2CppScheduleOne.ObjectScripts.VendingMachine>()?.Impacted(impact);
         }
     }
 }

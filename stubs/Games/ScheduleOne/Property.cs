@@ -78,6 +78,14 @@ namespace Il2CppScheduleOne.Property
         }
     }
 
+    /// <summary>A business: a property that launders money.</summary>
+    public partial class Business : Property
+    {
+        public static readonly List<Business> Businesses = new List<Business>();
+        protected override void Awake() { base.Awake(); if (!Businesses.Contains(this)) Businesses.Add(this); }
+        protected override void OnDestroy() { base.OnDestroy(); Businesses.Remove(this); }
+    }
+
     /// <summary>The RV: a property with grids that can be blown up (model hidden, fire shown) and restored.</summary>
     public partial class RV : Property
     {

@@ -89,7 +89,7 @@ namespace Il2CppScheduleOne.StandIn
             Def<StorableItemDefinition>(registry, "ogkush", "OG Kush", EItemCategory.Product, 20);
             Def<StorableItemDefinition>(registry, "meth", "Meth", EItemCategory.Product, 20);
             Def<StorableItemDefinition>(registry, "baggie", "Baggie", EItemCategory.Packaging, 20);
-            Def<StorableItemDefinition>(registry, "cap", "Cap", EItemCategory.Clothing, 1);
+            Def<Il2CppScheduleOne.Clothing.ClothingDefinition>(registry, "cap", "Cap", EItemCategory.Clothing, 1);
             Def<StorableItemDefinition>(registry, "cuke", "Cuke", EItemCategory.Consumable, 20);
             Furniture<Pot>(registry, prefabRoot, "plasticpot", "Plastic Pot", 2, 2);
             Furniture<PlaceableStorageEntity>(registry, prefabRoot, "smallstoragerack", "Small Storage Rack", 2, 1);
@@ -167,6 +167,7 @@ namespace Il2CppScheduleOne.StandIn
             BuildNpcs();
             BuildVehicles(vehicles, save);
             BuildShopsQuestsMap(save);
+            BuildWorldEditMap();
         }
 
         private static void BuildPlayer(SaveData save)
@@ -254,16 +255,22 @@ namespace Il2CppScheduleOne.StandIn
             Surface surface = wall.AddComponent<Surface>();
             surface.ParentProperty = sweatshop; surface.Container = wall.transform; surface.SurfaceType = ESurfaceType.Wall;
             MakeProperty<PropertyT>("Barn", "barn", new Vector3(80f, 0f, 60f), new Vector3(20f, 6f, 15f), false, 25000f);
-            PropertyT laundromat = MakeProperty<PropertyT>("Laundromat", "laundromat", new Vector3(-40f, 0f, -30f), new Vector3(10f, 4f, 8f), false, 4000f);
+            PropertyT laundromat = MakeProperty<Il2CppScheduleOne.Property.Business>("Laundromat", "laundromat", new Vector3(-40f, 0f, -30f), new Vector3(10f, 4f, 8f), false, 4000f);
             AddGrid(laundromat, new Vector3(-4f, 0f, -3f), 10, 8);
 
             BuildRv(save);
+            BuildTacoTicklers();
 
+            if (save.Owned != null)
+                foreach (PropertyT p in PropertyT.Properties.ToList())
+                    if (save.Owned.Contains(p.PropertyCode)) p.SetOwned(); else if (p.IsOwned) { p.IsOwned = false; PropertyT.OwnedProperties.Remove(p); }
             BuildManager build = BuildManager.Instance;
-            foreach (var (id, x, y) in save.Furniture)
+            foreach (var (code, gridIndex, id, x, y, rot) in save.Furniture)
             {
                 ItemDefinition def = Registry.GetItem(id);
-                if (def != null) build.CreateGridItem(def.GetDefaultInstance(1), grid, new Vector2(x, y), 0, Guid.NewGuid().ToString(), null);
+                PropertyT owner = PropertyT.Properties.FirstOrDefault(p => p.PropertyCode == code);
+                if (def == null || owner == null || gridIndex < 0 || gridIndex >= owner.Grids.Count) continue;
+                build.CreateGridItem(def.GetDefaultInstance(1), owner.Grids[gridIndex], new Vector2(x, y), rot, Guid.NewGuid().ToString(), null);
             }
             foreach (StorageEntity storage in UnityEngine.Object.FindObjectsOfType<StorageEntity>())
             {
@@ -273,8 +280,7 @@ namespace Il2CppScheduleOne.StandIn
             }
 
             EmployeeManager employees = EmployeeManager.Instance;
-            foreach (EEmployeeType role in Enum.GetValues(typeof(EEmployeeType)))
-                employees.CreateNewEmployee(sweatshop, role);
+            foreach (string record in save.Employees) employees.LoadAndCreateEmployee(record);
         }
 
         private static void BuildRv(SaveData save)
@@ -325,7 +331,7 @@ namespace Il2CppScheduleOne.StandIn
             var dean = MakeNpc<NPC>("dean_webster", "Dean", "Webster", new Vector3(15f, 0f, -5f));
             dean.gameObject.AddComponent<Customer>();
             MakeNpc<Dealer>("benji_coleman", "Benji", "Coleman", new Vector3(-12f, 0f, -8f));
-            MakeNpc<NPC>("officer_bailey", "Officer", "Bailey", new Vector3(40f, 0f, 40f));
+            MakeNpc<Il2CppScheduleOne.Police.PoliceOfficer>("officer_bailey", "Officer", "Bailey", new Vector3(40f, 0f, 40f));
 
             var events = new GameObject("SpecialCustomers");
             SpecialCustomerManager manager = events.AddComponent<SpecialCustomerManager>();
@@ -382,6 +388,9 @@ namespace Il2CppScheduleOne.StandIn
             dealPoi.transform.position = new Vector3(12f, 0f, -30f);
             quest.AddEntry("Go to the motel room", motelPoi.transform).State = save.QuestEntry0;
             quest.AddEntry("Collect the dead drop", dealPoi.transform).State = EQuestState.Active;
+            var drop = dealPoi.AddComponent<DeadDrop>();
+            drop.DeadDropName = "Dead drop behind the motel";
+            drop.Storage = dealPoi.AddComponent<StorageEntity>();
 
             var map = new GameObject("MapPositionUtility");
             map.AddComponent<MapPositionUtility>();
@@ -396,9 +405,33 @@ namespace Il2CppScheduleOne.StandIn
             atm.AddComponent<ATM>();
             atm.AddComponent<PhysicsDamageable>();
             atm.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+            var pickups = new GameObject("PickupPrefabs");
+            pickups.SetActive(false);
+            var cashPrefab = new GameObject("CashPickup");
+            cashPrefab.transform.SetParent(pickups.transform, false);
+            cashPrefab.AddComponent<CashPickup>().Value = 20f;
+            cashPrefab.AddComponent<NetworkObject>();
+            var cukePrefab = new GameObject("Cuke");
+            cukePrefab.transform.SetParent(pickups.transform, false);
+            cukePrefab.AddComponent<NetworkedItemPickup>().ItemInstance = Registry.GetItem("cuke").GetDefaultInstance(1);
+            cukePrefab.AddComponent<NetworkObject>();
             var vending = new GameObject("VendingMachine");
             vending.transform.position = new Vector3(46f, 0f, 4f);
-            vending.AddComponent<VendingMachine>();
+            VendingMachine machine = vending.AddComponent<VendingMachine>();
+            machine.CashPrefab = cashPrefab.GetComponent<CashPickup>();
+            machine.CukePrefab = cukePrefab.GetComponent<NetworkedItemPickup>();
+            foreach (string point in new[] { "ItemSpawnPoint", "CashSpawnPoint", "AccessPoint" })
+            {
+                var t = new GameObject(point).transform;
+                t.SetParent(vending.transform, false);
+                t.localPosition = point == "AccessPoint" ? new Vector3(0f, 0f, 1f) : new Vector3(0f, 0.5f, 0.8f);
+            }
+            machine.ItemSpawnPoint = vending.transform.Find("ItemSpawnPoint");
+            machine.CashSpawnPoint = vending.transform.Find("CashSpawnPoint");
+            machine.AccessPoint = vending.transform.Find("AccessPoint");
+            var vendingButton = vending.AddComponent<InteractableObject>();
+            vendingButton.Message = "Buy cuke";
+            vendingButton.onInteractStart.AddListener(() => machine.Purchase());
             vending.AddComponent<PhysicsDamageable>();
             vending.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
         }
@@ -417,14 +450,15 @@ namespace Il2CppScheduleOne.StandIn
             sb.AppendLine("rain=" + (WeatherManager.Instance != null && WeatherManager.Instance.IsRaining));
             PlayerInventory inv = PlayerInventory.Instance;
             if (inv != null) sb.AppendLine("slots=" + string.Join(";", inv.hotbarSlots.Select(s => s.ItemInstance == null ? "" : s.ItemInstance.ID + "," + s.Quantity)));
-            PropertyT sweatshop = PropertyT.Properties.FirstOrDefault(x => x.PropertyCode == "sweatshop");
-            if (sweatshop != null)
-                sb.AppendLine("furniture=" + string.Join(";", UnityEngine.Object.FindObjectsOfType<GridItem>().Where(g => g.OwnerGrid != null && g.OwnerGrid.ParentProperty == sweatshop)
-                    .Select(g => FormattableString.Invariant($"{g.ItemInstance?.ID},{g.OriginCoordinate.x},{g.OriginCoordinate.y}"))));
+            sb.AppendLine("owned=" + string.Join(";", PropertyT.Properties.Where(x => x != null && x.IsOwned).Select(x => x.PropertyCode)));
+            sb.AppendLine("furniture=" + string.Join(";", UnityEngine.Object.FindObjectsOfType<GridItem>()
+                .Where(g => g.OwnerGrid != null && g.OwnerGrid.ParentProperty != null && g.OwnerGrid.ParentProperty.PropertyCode == "sweatshop" && g.ItemInstance != null)
+                .Select(g => FormattableString.Invariant($"{g.OwnerGrid.ParentProperty.PropertyCode},{g.OwnerGrid.ParentProperty.Grids.IndexOf(g.OwnerGrid)},{g.ItemInstance.ID},{g.OriginCoordinate.x},{g.OriginCoordinate.y},{g._rotation}"))));
             StorageEntity storage = UnityEngine.Object.FindObjectsOfType<StorageEntity>().FirstOrDefault();
             if (storage != null) sb.AppendLine("stored=" + storage.ItemSlots[0].Quantity.ToString(CultureInfo.InvariantCulture));
             var rv = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Property.RV>();
             if (rv != null) sb.AppendLine("rvdestroyed=" + rv.IsDestroyed);
+            sb.AppendLine("employees=" + string.Join(";", UnityEngine.Object.FindObjectsOfType<Employee>().Where(e => !e.Fired).Select(e => e.GetSaveString())));
             if (VehicleManager.Instance != null)
                 sb.AppendLine("vehicles=" + string.Join(";", VehicleManager.Instance.PlayerOwnedVehicles.Where(v => v != null)
                     .Select(v => FormattableString.Invariant($"{v.VehicleCode},{v.transform.position.x},{v.transform.position.y},{v.transform.position.z}"))));
@@ -441,10 +475,12 @@ namespace Il2CppScheduleOne.StandIn
             public int Time = 700, Day;
             public bool Raining, RvDestroyed;
             public (string id, int qty)[] Slots = { ("ogkush", 5), ("plasticpot", 2), ("wallshelf", 1), ("cuke", 3) };
-            public (string id, float x, float y)[] Furniture = { ("smallstoragerack", 2f, 2f) };
+            public (string code, int grid, string id, float x, float y, int rot)[] Furniture = { ("sweatshop", 0, "smallstoragerack", 2f, 2f, 0) };
+            public string[] Owned;
             public int StoredProduct = 10;
             public (string code, Vector3 pos)[] Vehicles = { ("shitbox", new Vector3(6f, 0f, -6f)) };
             public EQuestState QuestEntry0 = EQuestState.Active;
+            public string[] Employees = { "Botanist|Sam|Botanist|sweatshop|emp01", "Handler|Alex|Handler|sweatshop|emp02", "Chemist|Jo|Chemist|sweatshop|emp03", "Cleaner|Kim|Cleaner|sweatshop|emp04" };
 
             private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -471,8 +507,13 @@ namespace Il2CppScheduleOne.StandIn
                         case "slots":
                             d.Slots = v.Split(';').Select(s => s.Length == 0 ? ("", 0) : (s.Split(',')[0], int.Parse(s.Split(',')[1], CultureInfo.InvariantCulture))).ToArray();
                             break;
+                        case "employees": d.Employees = v.Length == 0 ? new string[0] : v.Split(';'); break;
                         case "furniture":
-                            d.Furniture = v.Length == 0 ? new (string, float, float)[0] : v.Split(';').Select(s => s.Split(',')).Select(a => (a[0], F(a[1]), F(a[2]))).ToArray();
+                            d.Furniture = v.Length == 0 ? new (string, int, string, float, float, int)[0] : v.Split(';').Select(s => s.Split(','))
+                                .Select(a => (a[0], int.Parse(a[1], CultureInfo.InvariantCulture), a[2], F(a[3]), F(a[4]), int.Parse(a[5], CultureInfo.InvariantCulture))).ToArray();
+                            break;
+                        case "owned":
+                            d.Owned = v.Length == 0 ? new string[0] : v.Split(';');
                             break;
                         case "vehicles":
                             d.Vehicles = v.Length == 0 ? new (string, Vector3)[0] : v.Split(';').Select(s => s.Split(',')).Select(a => (a[0], new Vector3(F(a[1]), F(a[2]), F(a[3])))).ToArray();
@@ -505,6 +546,8 @@ namespace Il2CppScheduleOne.StandIn
             }
             PunchController punch = p.GetComponent<PunchController>();
             if (punch != null) sb.Append(" punching=").Append(punch.PunchingEnabled);
+            sb.Append(" wanted=").Append(p.CrimeData.CurrentPursuitLevel);
+            if (p.CurrentVehicle != null) sb.Append(" vehicle=").Append(p.CurrentVehicle.VehicleCode);
             MoneyManager money = MoneyManager.Instance;
             if (money != null) sb.AppendLine().Append(FormattableString.Invariant($"[state] cash={money.cashBalance:F0} online={money.onlineBalance:F0}"));
             TimeManager time = TimeManager.Instance;
@@ -517,7 +560,7 @@ namespace Il2CppScheduleOne.StandIn
             sb.AppendLine().Append("[state] npcs=").Append(NPCManager.NPCRegistry.Count(n => n != null))
               .Append(" employees=").Append(UnityEngine.Object.FindObjectsOfType<Employee>().Length)
               .Append(" vehicles=").Append(VehicleManager.Instance != null ? VehicleManager.Instance.PlayerOwnedVehicles.Count(v => v != null) : 0)
-              .Append(" buildables=").Append(UnityEngine.Object.FindObjectsOfType<BuildableItem>().Length);
+              .Append(" buildables=").Append(UnityEngine.Object.FindObjectsOfType<BuildableItem>().Count(b => b.GetComponentInParent<BuildUpdate_Base>() == null));
             sb.AppendLine().Append("[state] properties=").Append(string.Join(",", PropertyT.Properties.Where(x => x != null).Select(x => x.PropertyCode + (x.IsOwned ? "(owned)" : ""))));
             var rv = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Property.RV>();
             if (rv != null) sb.Append(" rvDestroyed=").Append(rv.IsDestroyed);
@@ -526,6 +569,7 @@ namespace Il2CppScheduleOne.StandIn
             Quest quest = Quest.Quests.FirstOrDefault(q => q != null);
             if (quest != null) sb.AppendLine().Append("[state] quest=").Append(quest.title).Append(':').Append(quest.QuestState)
                 .Append(' ').Append(string.Join(",", quest.Entries.Select(e => e.Title + "=" + e.State)));
+            sb.Append(WorldEditStateText());
             return sb.ToString();
         }
     }
