@@ -82,18 +82,22 @@ namespace EvraNo
                 if (!stateType.IsEnum)
                     return null;
                 var names = Enum.GetNames(stateType);
-                // Name lists are tried in order, and the first enum name containing a wanted word
-                // wins. Spaces and hyphens are removed before comparing, so "In-Progress" matches
+                // Name lists are tried in order; for each wanted word an enum name equal to it wins,
+                // then the first name containing it (so "active" picks Active, not Inactive).
+                // Spaces and hyphens are removed before comparing, so "In-Progress" matches
                 // "inprogress".
                 foreach (var wanted in value == 2
                     ? new[] { "completed", "complete", "success", "succeeded", "finished", "ended" }
                     : new[] { "active", "inprogress", "in_progress", "started", "running" })
                 {
-                    for (int i = 0; i < names.Length; i++)
+                    for (int pass = 0; pass < 2; pass++)
                     {
-                        var normalized = names[i].Replace(" ", "").Replace("-", "").ToLowerInvariant();
-                        if (normalized == wanted || normalized.Contains(wanted))
-                            return Enum.Parse(stateType, names[i]);
+                        for (int i = 0; i < names.Length; i++)
+                        {
+                            var normalized = names[i].Replace(" ", "").Replace("-", "").ToLowerInvariant();
+                            if (normalized == wanted || (pass == 1 && normalized.Contains(wanted)))
+                                return Enum.Parse(stateType, names[i]);
+                        }
                     }
                 }
                 // If no name matches, the position in the enum is used instead. For 2 this is the

@@ -13,7 +13,7 @@ public sealed partial class Schedule1MenuMod : MelonMod
 {
         /// <summary>
         /// Points the employee's home through its configuration replicator: selects the buildable
-        /// in the first non-route object field, then pushes the selection as an object-field RPC
+        /// in the first single-object (non-list) field, then pushes the selection as an object-field RPC
         /// carrying the buildable's NetworkObject. Returns false before touching any state if a
         /// link in that chain is missing. A true result means the selection, the assigned home or
         /// the receive call checked out. It does not prove all three.
@@ -49,15 +49,15 @@ public sealed partial class Schedule1MenuMod : MelonMod
             {
                 object candidate = GetListLikeItem(fields, i);
                 object candidateField;
-                bool isRouteField;
-                if (candidate != null && TryResolveInfiniteEmployeeAssignmentField(candidate, out candidateField, out isRouteField) && !isRouteField)
+                bool isList;
+                if (candidate != null && TryResolveInfiniteEmployeeAssignmentField(candidate, out candidateField, out isList) && !isList)
                 {
                     fieldIndex = i;
                     field = candidateField;
                     break;
                 }
             }
-            // When no field resolves as a non-route assignment field, index 1 is used as-is. With
+            // When no field resolves as a single-object (non-list) field, index 1 is used as-is. With
             // zero or one field there is no fallback, and the method fails below.
             if ((fieldIndex < 0 || field == null) && fieldCount > 1)
             {
@@ -148,8 +148,8 @@ public sealed partial class Schedule1MenuMod : MelonMod
                     {
                         object candidate = GetListLikeItem(fields, i);
                         object resolved;
-                        bool isRouteField;
-                        if (candidate != null && TryResolveInfiniteEmployeeAssignmentField(candidate, out resolved, out isRouteField) && !isRouteField)
+                        bool isList;
+                        if (candidate != null && TryResolveInfiniteEmployeeAssignmentField(candidate, out resolved, out isList) && !isList)
                         {
                             homeField = resolved;
                             fieldIndex = i;

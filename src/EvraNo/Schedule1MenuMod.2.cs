@@ -298,6 +298,9 @@ namespace EvraNo
 			float offsetX = (1f - progress) * 28f;
 			float fadeAlpha = 0.7f + (ThirdPersonHeight * progress);
 
+			// The page takes no click that lands on the Settings overlay drawn over it.
+			bool contentWasEnabled = GUI.enabled;
+			if (IsMenuEventOverSettingsPanel()) { GUI.enabled = false; }
 			// The outer group clips to the content pane. The inner group is shifted by the slide
 			// offset. The tint is restored before the outer group ends.
 			GUI.BeginGroup(contentRect);
@@ -334,6 +337,7 @@ namespace EvraNo
 			GUI.EndGroup();
 			GUI.color = previousGroupColor;
 			GUI.EndGroup();
+			GUI.enabled = contentWasEnabled;
 
 			// Settings overlay is deliberately the last GUI layer, so nothing from the
 			// content pane can draw over it later in the frame.

@@ -28,7 +28,9 @@ public sealed partial class Schedule1MenuMod : MelonMod
             // The 0.01 floor keeps a zero or negative TileSize from dividing by zero.
             float tile = Mathf.Max(0.01f, Il2CppScheduleOne.Tiles.Grid.TileSize);
             var point = ghost.transform.position;
-            var relative = nativeMotelContainerOriginalPosition
+            // The saved offset is measured from the grid's base anchor (Grid Editor confirm), so the
+            // lattice is laid from that same base: the captured container, else the live one.
+            var relative = GetNative16GridBaseAnchor()
                 + new Vector3(native16GridAnchorOffset.x, 0f, native16GridAnchorOffset.z);
             // X and Z round to whole tiles measured from the anchor origin, and Y is untouched.
             // With tile 0.5, origin x 10 and ghost x 11.3, (1.3 / 0.5) = 2.6 rounds to 3, giving

@@ -650,7 +650,7 @@ namespace EvraNo
 
         private void LogNativeWorldEditAction(string action, string detail)
         {
-            MelonLogger.Msg("DBG " + action + " " + detail);
+            // World Edit text diagnostics are disabled.
         }
 
         /// <summary>

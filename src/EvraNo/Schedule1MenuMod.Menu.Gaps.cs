@@ -95,8 +95,14 @@ namespace EvraNo
             catch { pressed = false; }
             if (!pressed)
                 return;
-            // The menu opens only in a loaded world, and not over the grid editor or the map.
-            if (!IsLocalGameplayWorldReady() || gridEditorOpen || standaloneMapOpen)
+            // Over the grid editor the key cancels the editor (its window reads "<key>  Cancel").
+            if (gridEditorOpen)
+            {
+                CloseGridEditor(false);
+                return;
+            }
+            // The menu opens only in a loaded world, and not over the map.
+            if (!IsLocalGameplayWorldReady() || standaloneMapOpen)
                 return;
             ToggleMenu();
         }
@@ -367,8 +373,7 @@ namespace EvraNo
         private void RenderSettingsPanel()
         {
             float scale = Mathf.Clamp(menuScale, MinMenuScale, 1f);
-            float drawnWidth = Mathf.Max(menuRect.width, 1020f);
-            Rect panel = new Rect(menuRect.x + drawnWidth - 380f, menuRect.y + 58f, 360f, 330f);
+            Rect panel = GetSettingsPanelRect();
             DrawFilledRect(new Rect(panel.x + 6f, panel.y + 8f, panel.width, panel.height), new Color(0f, 0f, 0f, 0.35f));
             DrawFilledRect(panel, new Color(0.05f, 0.05f, 0.05f, 1f));
             GUIStyle head = new GUIStyle(GUI.skin.label);
@@ -432,6 +437,25 @@ namespace EvraNo
                 settingsPanelOpen = false;
                 pendingKeybindCapture = null;
             }
+        }
+
+        private Rect GetSettingsPanelRect()
+        {
+            float drawnWidth = Mathf.Max(menuRect.width, 1020f);
+            return new Rect(menuRect.x + drawnWidth - 380f, menuRect.y + 58f, 360f, 330f);
+        }
+
+        /// <summary>
+        /// A mouse or wheel event over the open Settings overlay: it belongs to the overlay, so
+        /// the page drawn underneath (before it) must not take it.
+        /// </summary>
+        private bool IsMenuEventOverSettingsPanel()
+        {
+            Event e = Event.current;
+            if (!settingsPanelOpen || e == null)
+                return false;
+            bool mouse = e.type == EventType.MouseDown || e.type == EventType.MouseUp || e.type == EventType.MouseDrag || e.type == EventType.ScrollWheel;
+            return mouse && GetSettingsPanelRect().Contains(e.mousePosition);
         }
 
         /// <summary>

@@ -532,16 +532,14 @@ namespace EvraNo
         {
             if (entry == null) { status = "Select a property/business first."; return; }
             if (RouteHostCommandIfClient("PROPERTY_GROUP_IDLE", entry.Key, "Set Idle (All)")) return;
-            try { SetPropertyGroupIdleHere(entry); } catch (Exception ex) { MelonLogger.Msg("[DBG11] " + ex); }
-            MelonLogger.Msg("[DBG11] " + status + " groups=" + propertyGroupIdlePositions.Count);
+            SetPropertyGroupIdleHere(entry);
         }
 
         private void RequestOrSetPropertyCleanerDisposalHere(PropertyBusinessEntry entry)
         {
             if (entry == null) { status = "Select a property/business first."; return; }
             if (RouteHostCommandIfClient("PROPERTY_DISPOSAL", entry.Key, "Set Disposal")) return;
-            try { SetPropertyCleanerDisposalHere(entry); } catch (Exception ex) { MelonLogger.Msg("[DBG11] " + ex); }
-            MelonLogger.Msg("[DBG11] " + status);
+            SetPropertyCleanerDisposalHere(entry);
         }
 
         private void RequestOrHirePropertyBusinessRoleOnce(PropertyBusinessEntry entry, PropertyEmployeeRole role)

@@ -371,6 +371,8 @@ namespace EvraNo
                     TrySetMember(instance, "Quality", values.GetValue(index));
             }
 
+            // The Product Creator gives products before the Spawnitems tab has read the registry.
+            RefreshSpawnerItemsFromRegistry();
             int wanted = Mathf.Clamp(packagingIndex, 0, CreatorPackagingNames.Length - 1);
             string[] words = CreatorPackagingNames[wanted].Split(' ');
             List<string> packagingIds = new List<string>();

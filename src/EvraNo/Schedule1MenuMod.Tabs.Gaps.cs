@@ -105,8 +105,9 @@ namespace EvraNo
 
         #region [-------- Online --------]
         /// <summary>
-        /// Session role, whether the host runs the menu, and the player roster with which players
-        /// run UglyMenu.
+        /// Session role, whether the host runs the menu, the shared-world state (what the host
+        /// publishes, what a client has applied), and the player roster with which players run
+        /// UglyMenu.
         /// </summary>
         private void RenderOnlineTab()
         {
@@ -125,6 +126,26 @@ namespace EvraNo
                     DrawCleanInfoText(IsHostUglyMenuAvailableForClient()
                         ? "Host runs UglyMenu: host-only actions are sent to the host."
                         : "Host is not running UglyMenu: host-only actions are locked.");
+            }
+            if (sharedWorldInLobby)
+            {
+                DrawCleanSectionLabel("SHARED WORLD");
+                if (sharedWorldIsHost)
+                {
+                    DrawCleanInfoText("Direct Place furniture published: revision " + sharedWorldFurnitureRevision.ToString(CultureInfo.InvariantCulture)
+                        + " in " + sharedWorldFurnitureChunkCount.ToString(CultureInfo.InvariantCulture) + " chunk(s).");
+                    if (sharedWorldHostRvKnown)
+                        DrawCleanInfoText("RV Repair Mode published: " + (sharedWorldHostRvRepaired ? "ON" : "OFF"));
+                }
+                else
+                {
+                    DrawCleanInfoText(sharedWorldClientFurnitureRevision < 0
+                        ? "Waiting for the host's Direct Place furniture."
+                        : "Host furniture revision " + sharedWorldClientFurnitureRevision.ToString(CultureInfo.InvariantCulture) + ": "
+                          + sharedWorldClientFurnitureGuids.Count.ToString(CultureInfo.InvariantCulture) + " piece(s) shown.");
+                    if (sharedWorldClientRvRevision >= 0)
+                        DrawCleanInfoText("Host RV Repair Mode applied (revision " + sharedWorldClientRvRevision.ToString(CultureInfo.InvariantCulture) + ").");
+                }
             }
 
             DrawCleanSectionLabel("PLAYERS");
@@ -221,6 +242,11 @@ namespace EvraNo
             {
                 MoreInventorySystem.SetEnabled(newStorage);
                 status = "Extra Storage: " + (newStorage ? "ON" : "OFF");
+            }
+            if (!storageOnline && MoreInventorySystem.Enabled && DrawCleanActionGUILayout("OPEN EXTRA STORAGE", false, 36f))
+            {
+                MoreInventorySystem.ToggleOpen();
+                status = MoreInventorySystem.LastStatus;
             }
 
             bool locked = BeginHostCommandUiLock(out bool lockOldEnabled, out Color lockOldColor);

@@ -20,14 +20,14 @@ namespace EvraNo
         private const int ProtectedTransformCount = 400;
         private const float LookDistance = 60f;
 
-        /// <summary>"/Root/child/.../object", or "" for null.</summary>
+        /// <summary>"Root/child/.../object", the form the deleted-model store keeps, or "" for null.</summary>
         internal static string GetWorldEditSafePath(GameObject obj)
         {
             if (obj == null) return string.Empty;
             List<string> names = new List<string>();
             for (Transform t = obj.transform; t != null; t = t.parent) names.Add(t.name);
             names.Reverse();
-            return "/" + string.Join("/", names.ToArray());
+            return string.Join("/", names.ToArray());
         }
 
         /// <summary>

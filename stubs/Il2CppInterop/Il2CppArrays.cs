@@ -1,5 +1,6 @@
 // Stand-in for Il2CppInterop.Runtime.InteropTypes.Arrays: il2cpp arrays as wrappers over a managed array. The
-// conversion to and from T[] shares the same storage, so a callee that fills the array fills the caller's.
+// conversion to and from T[] shares the same storage, so a callee that fills the array fills the caller's. Also the
+// Il2CppInterop.Runtime.Runtime namespace, which the mods import.
 using System.Collections;
 using System.Collections.Generic;
 

@@ -39,8 +39,8 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             float halfH = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * local.z;
             if (Math.Abs(halfH) < 1e-6f) halfH = 1e-6f;
+            // A point behind the camera (z < 0) comes out mirrored, as Unity gives it.
             float nx = local.x / (halfH * aspect), ny = local.y / halfH;
-            if (!orthographic && local.z < 0f) { nx = -nx; ny = -ny; }
             return new Vector3((nx + 1f) * 0.5f * Screen.width, (ny + 1f) * 0.5f * Screen.height, local.z);
         }
 

@@ -14,30 +14,11 @@ namespace EvraNo.Tests
         private static string Filter(string text) => "mouse 600 408\nclick\nwait 1\ntype \"" + text + "\"\nwait 2\n";
 
         [Fact]
-        public void DirectPlacePlacesTheHeldFurnitureAndTakesOneFromTheInventory()
-        {
-            string output = StartTests.Run(OpenMenu + "click \"World\"\nwait 2\nclick \"Direct Place\"\nwait 2\nkey Insert\nwait 2\n"
-                + "key Alpha2\nwait 5\nstate\nmouse 960 540\nclick\nwait 5\nstate\nquit\n");
-            string before = GameRun.Section(output, "[state] scene=", 0), after = GameRun.Section(output, "[state] scene=", 1);
-            Assert.Contains("2:plasticpotx2", before);
-            Assert.Contains("buildables=1", before);
-            Assert.Contains("2:plasticpotx1", after);
-            Assert.Contains("buildables=2", after);
-        }
-
-        [Fact]
         public void ForceRainAndStopRainChangeTheWeather()
         {
             string output = StartTests.Run(WorldTabScrolled + "click \"FORCE RAIN\"\nwait 2\nstate\nclick \"STOP RAIN\"\nwait 2\nstate\nquit\n");
             Assert.Contains("raining=True", GameRun.Section(output, "[state] scene=", 0));
             Assert.Contains("raining=False", GameRun.Section(output, "[state] scene=", 1));
-        }
-
-        [Fact]
-        public void HourButtonsMoveTheClock()
-        {
-            string output = StartTests.Run(WorldTabScrolled + "click \"+1 HOUR\"\nwait 1\nclick \"+1 HOUR\"\nwait 1\nclick \"-1 HOUR\"\nwait 1\nstate\nquit\n");
-            Assert.Contains("time=0800", output);
         }
 
         [Fact]

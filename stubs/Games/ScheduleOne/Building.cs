@@ -113,7 +113,7 @@ namespace Il2CppScheduleOne.Building
         }
     }
 
-    /// <summary>A build ghost: follows the player's view each frame and places the item on click.</summary>
+    /// <summary>A build ghost: follows the player's view each frame (LateUpdate) and places the item on click (Update).</summary>
     public partial class BuildUpdate_Base : MonoBehaviour
     {
         public ItemInstance ItemInstance;
@@ -127,7 +127,8 @@ namespace Il2CppScheduleOne.Building
         public bool _validPosition;
         public Grid HoveredGrid { get; private set; }
         public Vector2 OriginCoordinate { get; private set; }
-        public int Rotation { get; private set; }
+        /// <summary>The ghost's quarter-turn rotation in degrees (0, 90, 180, 270).</summary>
+        public int _rotation;
 
         /// <summary>Holds the ghost in front of the player, on the floor the player stands on.</summary>
         public void PositionObjectInFrontOfPlayer(float distance, bool sanitizeForward, bool useInitialRotation)
@@ -189,24 +190,27 @@ namespace Il2CppScheduleOne.Building
         {
             if (GhostModel == null) return;
             PositionObjectInFrontOfPlayer(BuildableItemClass != null ? BuildableItemClass.HoldDistance : 2f, true, true);
-            if (Input.GetKeyDown(KeyCode.R)) Rotation = (Rotation + 90) % 360;
+            if (Input.GetKeyDown(KeyCode.R)) _rotation = (_rotation + 90) % 360;
             HoveredGrid = GetHoveredGrid();
             OriginCoordinate = GetOriginCoordinate();
-            if (HoveredGrid != null)
-            {
-                GhostModel.transform.position = HoveredGrid.GetTileWorldPosition(OriginCoordinate);
-                GhostModel.transform.rotation = HoveredGrid.Container.rotation * Quaternion.Euler(0f, Rotation, 0f);
-            }
+            // Turned by its rotation (R) whether or not it is over a grid, and aligned with the grid when it is.
+            if (HoveredGrid != null) GhostModel.transform.position = HoveredGrid.GetTileWorldPosition(OriginCoordinate);
+            GhostModel.transform.rotation = (HoveredGrid != null ? HoveredGrid.Container.rotation : Quaternion.identity) * Quaternion.Euler(0f, _rotation, 0f);
             _validPosition = HoveredGrid != null && HoveredGrid.IsTileValidAtCoordinate(OriginCoordinate, BuildableItemClass) && !CheckIntersections();
             UpdateMaterials();
-            if (_validPosition && Input.GetMouseButtonDown(0)) Place();
+        }
+
+        /// <summary>A click places the ghost where it was last shown.</summary>
+        protected void Update()
+        {
+            if (GhostModel != null && _validPosition && Input.GetMouseButtonDown(0)) Place();
         }
 
         /// <summary>Creates the item on the hovered grid and takes one from the player's equipped stack.</summary>
         public GridItem Place()
         {
             if (HoveredGrid == null) return null;
-            GridItem created = BuildManager.Instance.CreateGridItem(ItemInstance, HoveredGrid, OriginCoordinate, Rotation, Guid.NewGuid().ToString(), null);
+            GridItem created = BuildManager.Instance.CreateGridItem(ItemInstance, HoveredGrid, OriginCoordinate, _rotation, Guid.NewGuid().ToString(), null);
             if (created == null) return null;
             PlayerInventory inventory = PlayerInventory.Instance;
             inventory?.equippedSlot?.ChangeQuantity(-1, false);
@@ -244,7 +248,12 @@ namespace Il2CppScheduleOne.Building
                 ValidPosition = false;
             }
             UpdateMaterials();
-            if (ValidPosition && Input.GetMouseButtonDown(0)) Place();
+        }
+
+        /// <summary>A click places the ghost where it was last shown.</summary>
+        protected void Update()
+        {
+            if (GhostModel != null && ValidPosition && Input.GetMouseButtonDown(0)) Place();
         }
 
         public void Place()

@@ -20,7 +20,7 @@ namespace Il2CppScheduleOne.Employees
         public PropertyT AssignedProperty;
         public EmployeeHome Home;
         public bool Fired { get; private set; }
-        public bool WaitOutside;
+        public Il2CppScheduleOne.NPCs.Behaviour.WaitOutsideBehaviour WaitOutside;
         public float DailyWage = 100f;
         public Il2CppScheduleOne.Management.EntityConfiguration Configuration;
         public Il2CppScheduleOne.Management.ConfigurationReplicator ConfigReplicator => GetComponent<Il2CppScheduleOne.Management.ConfigurationReplicator>();
@@ -80,7 +80,8 @@ namespace Il2CppScheduleOne.Employees
             string[] parts = (saveString ?? "").Split('|');
             if (parts.Length < 5 || !Enum.TryParse(parts[0], out EEmployeeType type)) return null;
             PropertyT property = PropertyT.Properties.Find(p => p.PropertyCode == parts[3]);
-            return property == null ? null : CreateEmployee(property, type, parts[1], parts[2], parts[4]);
+            // A property loads no more employees than its (native) capacity; saved extras beyond it are dropped.
+            return property == null || property.Employees.Count >= property.EmployeeCapacity ? null : CreateEmployee(property, type, parts[1], parts[2], parts[4]);
         }
 
         private Employee CreateEmployee(PropertyT property, EEmployeeType type, string first, string last, string id)
@@ -113,6 +114,7 @@ namespace Il2CppScheduleOne.Employees
             int index = property.Employees.Count;
             Transform idle = property.EmployeeIdlePoints.Count > 0 ? property.EmployeeIdlePoints[index % property.EmployeeIdlePoints.Count] : property.transform;
             go.transform.position = idle.position;
+            Il2CppScheduleOne.StandIn.World.GiveIdleBehaviour(employee, idle);
             property.Employees.Add(employee);
             AllEmployees.Add(employee);
             return employee;

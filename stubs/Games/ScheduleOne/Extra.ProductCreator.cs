@@ -5,6 +5,14 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
+namespace Il2CppScheduleOne.StandIn
+{
+    public static partial class World
+    {
+        private static void BuildProductManager(GameObject managers) => managers.AddComponent<Il2CppScheduleOne.Product.ProductManager>();
+    }
+}
+
 namespace Il2CppScheduleOne.Product
 {
     public partial class ProductManager : NetworkSingleton<ProductManager>

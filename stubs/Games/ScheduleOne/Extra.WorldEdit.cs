@@ -1,6 +1,8 @@
 // Stand-in for the game's map hierarchy that World Edit works on: the scene root "Map" holding individual street
 // models (meshes, renderers, colliders; a model may have several parts), as the loaded save's scene has them. The
 // `state` line lists each map model with its active flag and the World Edit copies placed in the scene.
+// The street's ATM and vending machine sit under "Map" too; the vending machine knows its button and damageable and
+// sells a cuke when its button is pressed (Interacted).
 // Also the loaded save's info (LoadManager.ActiveSaveInfo): name, slot and creation date, kept in the save folder's
 // Metadata.txt, which a new save gets when it is first loaded, as the game writes it when a save is created.
 using System;
@@ -8,13 +10,16 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Il2CppScheduleOne.Combat;
+using Il2CppScheduleOne.Interaction;
+using Il2CppScheduleOne.ObjectScripts;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.StandIn
 {
     public static partial class World
     {
-        /// <summary>Street props under "Map": a billboard straight ahead of the spawn point, then benches and lamps.</summary>
+        /// <summary>Street models under "Map": a billboard straight ahead of the spawn point, a bench, a lamp post, a trash can, the ATM and the vending machine.</summary>
         private static void BuildWorldEditMap()
         {
             var map = new GameObject("Map");
@@ -22,6 +27,23 @@ namespace Il2CppScheduleOne.StandIn
             MapModel(map.transform, "Park Bench", new Vector3(4f, 0f, 3f), new Vector3(2f, 0.8f, 0.6f), "Seat", "Legs");
             MapModel(map.transform, "Lamp Post", new Vector3(-4f, 0f, 4f), new Vector3(0.3f, 4f, 0.3f), "Pole");
             MapModel(map.transform, "Trash Can", new Vector3(-3f, 0f, -4f), new Vector3(0.6f, 1f, 0.6f), "Can");
+            // The street's ATM and vending machine are map models too, each with its body mesh.
+            foreach (string name in new[] { "ATM", "VendingMachine" })
+            {
+                GameObject machine = GameObject.Find(name);
+                if (machine == null) continue;
+                machine.transform.SetParent(map.transform, true);
+                var body = new GameObject("Body");
+                body.transform.SetParent(machine.transform, false);
+                body.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name + "_Body", bounds = new Bounds(new Vector3(0f, 1f, 0f), new Vector3(1f, 2f, 1f)) };
+                body.AddComponent<MeshRenderer>().sharedMaterial = new Material { name = name };
+            }
+            VendingMachine vending = map.GetComponentInChildren<VendingMachine>();
+            if (vending != null)
+            {
+                vending.IntObj = vending.GetComponent<InteractableObject>();
+                vending.Damageable = vending.GetComponent<PhysicsDamageable>();
+            }
         }
 
         private static void MapModel(Transform map, string name, Vector3 at, Vector3 size, params string[] parts)
@@ -105,5 +127,17 @@ namespace Il2CppScheduleOne.Persistence
             }
             return info;
         }
+    }
+}
+
+namespace Il2CppScheduleOne.ObjectScripts
+{
+    public partial class VendingMachine
+    {
+        public InteractableObject IntObj;
+        public PhysicsDamageable Damageable;
+
+        /// <summary>The machine's button was pressed: sells a cuke.</summary>
+        public void Interacted() => Purchase();
     }
 }

@@ -140,7 +140,7 @@ namespace Il2CppScheduleOne.NPCs
         private void Update()
         {
             if (!Destination.HasValue || !AgentEnabled) return;
-            transform.position = Vector3.MoveTowards(transform.position, Destination.Value, WalkSpeed * Time.deltaTime);
+            transform.position = Vector3.MoveTowards(transform.position, Destination.Value, CurrentWalkSpeed * Time.deltaTime);
             if ((transform.position - Destination.Value).sqrMagnitude < 1e-4f) Destination = null;
         }
     }

@@ -21,17 +21,19 @@ namespace Il2CppScheduleOne.ObjectScripts
         }
     }
 
-    /// <summary>Waters the pots within its radius.</summary>
+    /// <summary>Waters the pots on the grid tiles within its radius.</summary>
     public partial class Sprinkler : GridItem
     {
         public float Radius = 2f;
         public Il2CppSystem.Collections.Generic.List<Pot> GetPots() => PotsNear(this, Radius);
 
+        /// <summary>The pots on the item's grid whose origin tile lies within the radius of the item's origin tile.</summary>
         internal static Il2CppSystem.Collections.Generic.List<Pot> PotsNear(GridItem item, float radius)
         {
             var pots = new Il2CppSystem.Collections.Generic.List<Pot>();
+            float tiles = radius / Il2CppScheduleOne.Tiles.Grid.TileSize;
             foreach (Pot pot in FindObjectsOfType<Pot>())
-                if (pot.ParentProperty == item.ParentProperty && Vector3.Distance(pot.transform.position, item.transform.position) <= radius) pots.Add(pot);
+                if (pot.OwnerGrid != null && pot.OwnerGrid == item.OwnerGrid && Vector2.Distance(pot.OriginCoordinate, item.OriginCoordinate) <= tiles) pots.Add(pot);
             return pots;
         }
     }
@@ -192,11 +194,13 @@ namespace Il2CppScheduleOne.Storage
     {
         public string StorageEntityName = "Storage";
         public int SlotCount = 8;
-        public readonly List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
         public bool IsOpened { get; private set; }
 
+        /// <summary>Each storage gets slots of its own (a copy made by Instantiate must not share its original's).</summary>
         protected virtual void Awake()
         {
+            ItemSlots = new List<ItemSlot>(ItemSlots);
             while (ItemSlots.Count < SlotCount) ItemSlots.Add(new ItemSlot());
         }
 

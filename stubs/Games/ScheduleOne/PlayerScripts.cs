@@ -63,6 +63,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool CanJump = true;
         public int JumpCount { get; private set; }
         public float MoveSpeedMultiplier = 1f;
+        public float JumpMultiplier = 1f;
         public Vector3 ResidualVelocity { get; private set; }
 
         public void Teleport(Vector3 position, bool keepRotation)
@@ -131,10 +132,11 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (!_mouseSeen) { _mouseSeen = true; _lastMouse = Input.mousePosition; }
             if (!FreeCamEnabled)
             {
-                // Mouse look: the body turns left/right, the camera up/down.
+                // Mouse look: the body turns left/right, the camera up/down. The view follows the mouse only
+                // while the cursor is captured (locked), as in play; moving a free cursor over menus turns nothing.
                 Vector3 mouse = Input.mousePosition, delta = mouse - _lastMouse;
                 _lastMouse = mouse;
-                if (!CanLook || delta.sqrMagnitude < 1e-6f) return;
+                if (!CanLook || UnityEngine.Cursor.lockState != CursorLockMode.Locked || delta.sqrMagnitude < 1e-6f) return;
                 Transform body = Player.Local != null ? Player.Local.transform : transform;
                 body.Rotate(Vector3.up, delta.x * LookSensitivity, Space.World);
                 float pitch = transform.localEulerAngles.x;

@@ -22,7 +22,7 @@ namespace Il2CppScheduleOne.Property
         /// <summary>The box (centre and size, world space) the property covers.</summary>
         public Bounds BoundingBox;
         public Transform SpawnPoint;
-        public Transform DisposalArea;
+        public DisposalArea DisposalArea;
         public readonly List<Transform> EmployeeIdlePoints = new List<Transform>();
         public readonly List<Il2CppScheduleOne.Employees.Employee> Employees = new List<Il2CppScheduleOne.Employees.Employee>();
         public readonly List<Grid> Grids = new List<Grid>();

@@ -86,8 +86,8 @@ namespace Il2CppScheduleOne.StandIn
         /// <summary>Products, clothing, furniture (grid and surface items, storage) with their inactive prefabs.</summary>
         private static void FillRegistry(Registry registry, Transform prefabRoot)
         {
-            Def<StorableItemDefinition>(registry, "ogkush", "OG Kush", EItemCategory.Product, 20);
-            Def<StorableItemDefinition>(registry, "meth", "Meth", EItemCategory.Product, 20);
+            Def<Il2CppScheduleOne.Product.ProductDefinition>(registry, "ogkush", "OG Kush", EItemCategory.Product, 20);
+            Def<Il2CppScheduleOne.Product.ProductDefinition>(registry, "meth", "Meth", EItemCategory.Product, 20);
             Def<StorableItemDefinition>(registry, "baggie", "Baggie", EItemCategory.Packaging, 20);
             Def<Il2CppScheduleOne.Clothing.ClothingDefinition>(registry, "cap", "Cap", EItemCategory.Clothing, 1);
             Def<StorableItemDefinition>(registry, "cuke", "Cuke", EItemCategory.Consumable, 20);
@@ -167,7 +167,10 @@ namespace Il2CppScheduleOne.StandIn
             BuildNpcs();
             BuildVehicles(vehicles, save);
             BuildShopsQuestsMap(save);
+            BuildSpawnerExtras(); BuildNpcEconomy(); RegisterVehicleCommand();
             BuildWorldEditMap();
+            BuildTeleportQuests();
+            BuildProductManager(managers);
         }
 
         private static void BuildPlayer(SaveData save)
@@ -244,10 +247,7 @@ namespace Il2CppScheduleOne.StandIn
                 idle.transform.localPosition = new Vector3(-4f + i * 2f, 0f, 4f);
                 sweatshop.EmployeeIdlePoints.Add(idle.transform);
             }
-            var disposal = new GameObject("DisposalArea");
-            disposal.transform.SetParent(sweatshop.transform, false);
-            disposal.transform.localPosition = new Vector3(5f, 0f, 4f);
-            sweatshop.DisposalArea = disposal.transform;
+            sweatshop.DisposalArea = MakeDisposalArea(sweatshop.transform, new Vector3(5f, 0f, 4f));
             var wall = new GameObject("Wall");
             wall.transform.SetParent(sweatshop.transform, false);
             wall.transform.localPosition = new Vector3(0f, 1.5f, 5f);
@@ -272,7 +272,7 @@ namespace Il2CppScheduleOne.StandIn
                 if (def == null || owner == null || gridIndex < 0 || gridIndex >= owner.Grids.Count) continue;
                 build.CreateGridItem(def.GetDefaultInstance(1), owner.Grids[gridIndex], new Vector2(x, y), rot, Guid.NewGuid().ToString(), null);
             }
-            foreach (StorageEntity storage in UnityEngine.Object.FindObjectsOfType<StorageEntity>())
+            foreach (StorageEntity storage in UnityEngine.Object.FindObjectsOfType<StorageEntity>().Where(x => x.StorageEntityName == "Small Storage Rack"))
             {
                 ItemDefinition product = Registry.GetItem("ogkush");
                 if (save.StoredProduct > 0) storage.ItemSlots[0].SetStoredItem(product.GetDefaultInstance(save.StoredProduct));
@@ -281,6 +281,7 @@ namespace Il2CppScheduleOne.StandIn
 
             EmployeeManager employees = EmployeeManager.Instance;
             foreach (string record in save.Employees) employees.LoadAndCreateEmployee(record);
+            BuildPropertyExtras();
         }
 
         private static void BuildRv(SaveData save)
@@ -344,6 +345,7 @@ namespace Il2CppScheduleOne.StandIn
                 group.Members.Add(biker);
             }
             manager.SpecialCustomerGroups.Add(group);
+            BuildMoreEventGroups(manager);
         }
 
         private static void BuildVehicles(VehicleManager vehicles, SaveData save)
@@ -454,7 +456,7 @@ namespace Il2CppScheduleOne.StandIn
             sb.AppendLine("furniture=" + string.Join(";", UnityEngine.Object.FindObjectsOfType<GridItem>()
                 .Where(g => g.OwnerGrid != null && g.OwnerGrid.ParentProperty != null && g.OwnerGrid.ParentProperty.PropertyCode == "sweatshop" && g.ItemInstance != null)
                 .Select(g => FormattableString.Invariant($"{g.OwnerGrid.ParentProperty.PropertyCode},{g.OwnerGrid.ParentProperty.Grids.IndexOf(g.OwnerGrid)},{g.ItemInstance.ID},{g.OriginCoordinate.x},{g.OriginCoordinate.y},{g._rotation}"))));
-            StorageEntity storage = UnityEngine.Object.FindObjectsOfType<StorageEntity>().FirstOrDefault();
+            StorageEntity storage = UnityEngine.Object.FindObjectsOfType<StorageEntity>().FirstOrDefault(x => x.StorageEntityName == "Small Storage Rack");
             if (storage != null) sb.AppendLine("stored=" + storage.ItemSlots[0].Quantity.ToString(CultureInfo.InvariantCulture));
             var rv = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Property.RV>();
             if (rv != null) sb.AppendLine("rvdestroyed=" + rv.IsDestroyed);
@@ -567,9 +569,14 @@ namespace Il2CppScheduleOne.StandIn
             StorageMenu menu = StorageMenu.Instance;
             if (menu != null) sb.Append(" storageOpen=").Append(menu.IsOpen ? menu.OpenedStorageEntity.StorageEntityName : "none");
             Quest quest = Quest.Quests.FirstOrDefault(q => q != null);
+            SpecialCustomerManager events = SpecialCustomerManager.Instance;
+            if (events != null)
+                sb.AppendLine().Append("[state] event=").Append(events.CurrentGroupData != null ? events.CurrentGroupData.GroupId + "(arrived, " + events._customerInstances.Count + " at camp)"
+                    : events._currentData != null ? events._currentData.GroupId + "(" + events._currentData.Phase + ")" : "none");
             if (quest != null) sb.AppendLine().Append("[state] quest=").Append(quest.title).Append(':').Append(quest.QuestState)
                 .Append(' ').Append(string.Join(",", quest.Entries.Select(e => e.Title + "=" + e.State)));
             sb.Append(WorldEditStateText());
+            sb.Append(PropertiesStateText());
             return sb.ToString();
         }
     }

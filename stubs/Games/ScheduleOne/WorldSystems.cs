@@ -16,11 +16,14 @@ namespace Il2CppScheduleOne.Map
         public float MapDimensions = 400f;
         public Transform OriginPoint;
 
-        /// <summary>Map position in 0..1 on each axis (x east, y north).</summary>
+        /// <summary>Size in pixels of the map image, centred on the origin.</summary>
+        public float MapImageSize = 512f;
+
+        /// <summary>Map position in the map image's local space: pixels from its centre (x east, y north).</summary>
         public Vector2 GetMapPosition(Vector3 worldPosition)
         {
             Vector3 origin = OriginPoint != null ? OriginPoint.position : Vector3.zero;
-            return new Vector2((worldPosition.x - origin.x) / MapDimensions + 0.5f, (worldPosition.z - origin.z) / MapDimensions + 0.5f);
+            return new Vector2((worldPosition.x - origin.x) / MapDimensions * MapImageSize, (worldPosition.z - origin.z) / MapDimensions * MapImageSize);
         }
     }
 }
@@ -115,6 +118,7 @@ namespace Il2CppScheduleOne.Vehicles
             vehicle.name = prefab.name;
             vehicle.gameObject.SetActive(true);
             vehicle.IsPlayerOwned = playerOwned;
+            vehicle.GUID = Guid.NewGuid();
             AllVehicles.Add(vehicle);
             if (playerOwned) PlayerOwnedVehicles.Add(vehicle);
             return vehicle;
@@ -321,8 +325,77 @@ namespace Il2CppScheduleOne.SpecialCustomers
         public readonly List<Il2CppScheduleOne.NPCs.NPC> Members = new List<Il2CppScheduleOne.NPCs.NPC>();
     }
 
+    public enum ESpecialCustomerPhase { Inactive, WaitingForArrival, Arrived, Leaving }
+
+    /// <summary>The state of the queued group: which one, its phase, and the days left in that phase.</summary>
+    public partial class SpecialCustomerData : Il2CppSystem.Object
+    {
+        public string GroupId = "";
+        public ESpecialCustomerPhase Phase;
+        public int DaysLeftInPhase;
+    }
+
+    /// <summary>
+    /// Special-customer events: a group is queued, waits some days, then arrives (its members walk to a camp near
+    /// town, the first one leading) and stays until removed, when they go home and the camp is taken down.
+    /// </summary>
     public partial class SpecialCustomerManager
     {
+        public const int DaysUntilArrival = 2;
+        public static readonly Vector3 CampPosition = new Vector3(20f, 0f, 20f);
         public readonly List<SpecialCustomerGroup> SpecialCustomerGroups = new List<SpecialCustomerGroup>();
+        public bool _debugMode;
+        public SpecialCustomerData _currentData;
+        public SpecialCustomerGroup CurrentGroupData { get; private set; }
+        public GameObject _currentCamp;
+        public Il2CppScheduleOne.NPCs.NPC _leaderInstance;
+        public readonly List<Il2CppScheduleOne.NPCs.NPC> _customerInstances = new List<Il2CppScheduleOne.NPCs.NPC>();
+        private readonly Dictionary<Il2CppScheduleOne.NPCs.NPC, Vector3> _homes = new Dictionary<Il2CppScheduleOne.NPCs.NPC, Vector3>();
+
+        /// <summary>Queues the group with this id (nothing happens for an unknown id).</summary>
+        public void QueueCustomerGroup(string groupId)
+        {
+            SpecialCustomerGroup group = SpecialCustomerGroups.Find(g => string.Equals(g.GroupId, groupId, StringComparison.OrdinalIgnoreCase));
+            if (group == null) return;
+            _currentData = new SpecialCustomerData { GroupId = group.GroupId, Phase = ESpecialCustomerPhase.WaitingForArrival, DaysLeftInPhase = DaysUntilArrival };
+        }
+
+        /// <summary>Days pass for the queued group: when its wait is over it arrives.</summary>
+        public void UpdatePhase(int daysPassed)
+        {
+            if (_currentData == null || _currentData.Phase != ESpecialCustomerPhase.WaitingForArrival) return;
+            _currentData.DaysLeftInPhase -= daysPassed;
+            if (_currentData.DaysLeftInPhase > 0) return;
+            SpecialCustomerGroup group = SpecialCustomerGroups.Find(g => g.GroupId == _currentData.GroupId);
+            if (group == null) return;
+            _currentData.Phase = ESpecialCustomerPhase.Arrived;
+            _currentData.DaysLeftInPhase = 3;
+            CurrentGroupData = group;
+            _currentCamp = new GameObject(group.GroupName + " Camp");
+            _currentCamp.transform.position = CampPosition;
+            for (int i = 0; i < group.Members.Count; i++)
+            {
+                Il2CppScheduleOne.NPCs.NPC member = group.Members[i];
+                if (member == null) continue;
+                _homes[member] = member.transform.position;
+                member.Movement?.Warp(CampPosition + new Vector3(i * 1.5f, 0f, 2f), Quaternion.identity);
+                _customerInstances.Add(member);
+            }
+            _leaderInstance = _customerInstances.Count > 0 ? _customerInstances[0] : null;
+        }
+
+        /// <summary>Ends the current event: the members go home and the camp is taken down.</summary>
+        public void RemoveCustomerGroup()
+        {
+            foreach (Il2CppScheduleOne.NPCs.NPC member in _customerInstances)
+                if (member != null && _homes.TryGetValue(member, out Vector3 home)) member.Movement?.Warp(home, Quaternion.identity);
+            _customerInstances.Clear();
+            _homes.Clear();
+            _leaderInstance = null;
+            if (_currentCamp != null) Destroy(_currentCamp);
+            _currentCamp = null;
+            CurrentGroupData = null;
+            _currentData = null;
+        }
     }
 }
