@@ -35,17 +35,20 @@ namespace EvraNo.Tests
         }
 
         [Fact]
-        public void EventsAreSearchedSummonedThroughThePhasePollerAndCleared()
+        public void EventsAreSearchedSummonedThroughThePhasePollerReplacedAndCleared()
         {
-            string output = StartTests.Run(Open + "click \"Events\"\nwait 5\nclick \"Refresh Event List\"\nwait 2\nclick \"Search events...\"\ntype \"party\"\nwait 3\nscreen\n"
-                + "click \"Weekend Partygoers   [partygoers]\"\nwait 2\nclick \"Summon Event\"\nwait 30\nstate\nwait 400\nstate\nclick \"Clear Event\"\nwait 3\nstate\nquit\n");
+            string output = StartTests.Run(Open + "click \"Events\"\nwait 5\nclick \"Refresh Event List\"\nwait 2\nclick \"Biker Gang   [biker_gang]\"\nwait 2\n"
+                + "click \"Summon Event\"\nwait 30\nstate\nwait 400\nstate\nclick \"Search events...\"\ntype \"party\"\nwait 3\nscreen\n"
+                + "click \"Weekend Partygoers   [partygoers]\"\nwait 2\nclick \"Summon Event\"\nwait 400\nstate\nclick \"Clear Event\"\nwait 3\nstate\nquit\n");
             string screen = GameRun.Section(output, "[screen]");
             Assert.Contains("Weekend Partygoers   [partygoers]", screen);
             Assert.DoesNotContain("Biker Gang   [biker_gang]", screen);
             string[] events = output.Split('\n').Where(l => l.StartsWith("[state] event=", StringComparison.Ordinal)).Select(l => l.Trim()).ToArray();
-            Assert.Equal("[state] event=partygoers(WaitingForArrival)", events[0]);
-            Assert.Equal("[state] event=partygoers(arrived, 2 at camp)", events[1]);
-            Assert.Equal("[state] event=none", events[2]);
+            Assert.Equal("[state] event=biker_gang(WaitingForArrival)", events[0]);
+            Assert.Equal("[state] event=biker_gang(arrived, 3 at camp)", events[1]);
+            // Another group active: it is removed first, then the new one is queued and pushed to arrival.
+            Assert.Equal("[state] event=partygoers(arrived, 2 at camp)", events[2]);
+            Assert.Equal("[state] event=none", events[3]);
         }
 
         [Fact]
@@ -72,10 +75,13 @@ namespace EvraNo.Tests
         [Fact]
         public void InfiniteEmployeeLiftsTheCapacityAndGivesItBackWhenTurnedOff()
         {
-            string output = StartTests.Run(Open + Select("sweat") + "click \"Infinite Employee\"\nwait 2\nscreen\nclick \"Infinite Employee: ON\"\nwait 2\nscreen\nquit\n");
-            Assert.Contains("Available: ∞   •   Hired 4/∞", GameRun.Section(output, "[screen]", 0));
-            Assert.Contains("Available: 0   •   Hired 4/4", GameRun.Section(output, "[screen]", 1));
-            Assert.Contains("[gui] Button \"Infinite Employee\"", GameRun.Section(output, "[screen]", 1));
+            string output = StartTests.Run(Open + Select("sweat") + "click \"Hire Cleaner [1]\"\nwait 2\nscreen\n"
+                + "click \"Infinite Employee\"\nwait 2\nscreen\nclick \"Infinite Employee: ON\"\nwait 2\nscreen\nquit\n");
+            // Full at the native 4: the hire is refused and its button flashes.
+            Assert.Contains("[gui] Button \"Unavailable\"", GameRun.Section(output, "[screen]", 0));
+            Assert.Contains("Available: ∞   •   Hired 4/∞", GameRun.Section(output, "[screen]", 1));
+            Assert.Contains("Available: 0   •   Hired 4/4", GameRun.Section(output, "[screen]", 2));
+            Assert.Contains("[gui] Button \"Infinite Employee\"", GameRun.Section(output, "[screen]", 2));
         }
 
         [Fact]

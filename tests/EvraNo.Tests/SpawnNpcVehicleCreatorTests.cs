@@ -202,8 +202,9 @@ namespace EvraNo.Tests
         [Fact]
         public void SuggestedPriceFollowsBaseEffectsAndQuantity()
         {
-            string output = Run("click \"Product Creator\"\nwait 2\nclick \"Weed\"\nwait 1\nscreen\nclick \"[ ]  Calming\"\nclick \"+\"\nclick \"+\"\nwait 1\nscreen\n");
+            string output = Run("click \"Product Creator\"\nwait 2\nclick \"Weed\"\nclick \"-\"\nwait 1\nscreen\nclick \"[ ]  Calming\"\nclick \"+\"\nclick \"+\"\nwait 1\nscreen\n");
             Assert.Contains("Label \"Suggested Price: $35\"", GameRun.Section(output, "[screen]", 0));
+            Assert.Contains("Label \"1\"", GameRun.Section(output, "[screen]", 0));
             // 35 * (1 + 1.1) * 3 = 220.5, shown rounded.
             Assert.Contains("Label \"Suggested Price: $221\"", GameRun.Section(output, "[screen]", 1));
         }
