@@ -222,6 +222,9 @@ namespace StandIn
             _pressed = null;
             if (!EventSystemAllows()) return;
             GameObject hit = HitAt(Input._mouseGui);
+            // As the EventSystem does, a press outside the selected object clears the selection (a text field ends its edit).
+            GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            if (selected != null && (hit == null || !hit.transform.IsChildOf(selected.transform))) EventSystem.current.SetSelectedGameObject(null);
             if (hit == null) return;
             var data = Data(hit);
             ExecuteEvents.Execute<IPointerEnterHandler>(hit, h => h.OnPointerEnter(data));

@@ -1,6 +1,5 @@
 // Stand-in for the TextMeshPro members the uGUI mod window sets on top of TMPro.cs: a text's wrapping mode and an
-// input field's Escape behaviour (this stand-in's field never puts the old text back on Escape, which is what
-// restoreOriginalTextOnEscape = false asks for).
+// input field's Escape behaviour (whether Escape puts the text from before the edit back; TMPro.cs reads it).
 namespace TMPro
 {
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }

@@ -84,7 +84,8 @@ namespace TMPro
     public partial class TextMeshPro : TMP_Text { }
 
     /// <summary>A text box: a click selects and focuses it; while focused, Update takes the frame's typed text
-    /// and Backspace; Return submits a single-line field, Escape ends the edit; losing the selection ends it too.</summary>
+    /// and Backspace; Return submits a single-line field, Escape ends the edit (putting the text from before it back unless
+    /// restoreOriginalTextOnEscape is off); losing the selection ends it too.</summary>
     public partial class TMP_InputField : Selectable, ISubmitHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
@@ -93,6 +94,7 @@ namespace TMPro
         public class SelectionEvent : UnityEvent<string> { }
 
         private string _text = "";
+        private string _original = "";
         public string text
         {
             get => _text;
@@ -121,6 +123,7 @@ namespace TMPro
         {
             if (isFocused || !IsActive() || !IsInteractable()) return;
             isFocused = true;
+            _original = _text;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
             onSelect.Invoke(_text);
         }
@@ -147,7 +150,7 @@ namespace TMPro
         {
             if (!isFocused) return;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) { DeactivateInputField(); return; }
-            if (Input.GetKeyDown(KeyCode.Escape)) { DeactivateInputField(); return; }
+            if (Input.GetKeyDown(KeyCode.Escape)) { if (restoreOriginalTextOnEscape) text = _original; DeactivateInputField(); return; }
             string typed = Input.inputString;
             if (!string.IsNullOrEmpty(typed)) text = _text + typed;
             if (Input.GetKeyDown(KeyCode.Backspace) && _text.Length > 0) text = _text.Substring(0, _text.Length - 1);
