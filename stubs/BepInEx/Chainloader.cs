@@ -23,6 +23,7 @@ namespace BepInEx.Bootstrap
         /// <summary>The loader's start: what the game stand-in's Main hands to HostRunner.Run.</summary>
         public static void Boot(IReadOnlyList<string> assemblyPaths)
         {
+            HarmonyLib.HarmonyWrapSafe.Install();
             ManagerObject = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
 

@@ -75,6 +75,7 @@ namespace BepInEx.Unity.IL2CPP
         /// <summary>The loader's start: what the game stand-in's Main hands to HostRunner.Run.</summary>
         public static void Boot(IReadOnlyList<string> assemblyPaths)
         {
+            HarmonyLib.HarmonyWrapSafe.Install();
             Instance = new IL2CPPChainloader();
             Instance.Execute(assemblyPaths);
         }

@@ -1,6 +1,7 @@
 // Stand-in for HarmonyX's additions to Harmony: [HarmonyWrapSafe], Harmony.CreateAndPatchAll(Type),
 // PatchAll(Type) (which, unlike Lib.Harmony's class processor, also takes a class whose [HarmonyPatch] attributes
-// are on its methods only) and UnpatchSelf. The patching itself is Lib.Harmony's.
+// are on its methods only) and UnpatchSelf. The patching itself is Lib.Harmony's; [HarmonyWrapSafe] patches get a
+// finalizer that logs and swallows what they throw, once the loader has called HarmonyWrapSafe.Install().
 using System;
 using System.Linq;
 using System.Reflection;
@@ -11,6 +12,54 @@ namespace HarmonyLib
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
     public class HarmonyWrapSafeAttribute : Attribute { }
 
+    /// <summary>Makes PatchAll honour [HarmonyWrapSafe]: each marked patch method logs and swallows its exceptions
+    /// (a bool prefix that throws lets the original run).</summary>
+    public static class HarmonyWrapSafe
+    {
+        private static Harmony _wrapper;
+
+        /// <summary>Called once by the loader, before plug-ins patch.</summary>
+        public static void Install()
+        {
+            if (_wrapper != null) return;
+            _wrapper = new Harmony("HarmonyX.WrapSafe");
+            _wrapper.Patch(AccessTools.Method(typeof(Harmony), nameof(Harmony.PatchAll), new[] { typeof(Assembly) }),
+                postfix: new HarmonyMethod(typeof(HarmonyWrapSafe), nameof(AfterPatchAll)));
+        }
+
+        private static void AfterPatchAll(Assembly assembly)
+        {
+            foreach (Type type in AccessTools.GetTypesFromAssembly(assembly)) Wrap(type);
+        }
+
+        internal static void Wrap(Type type)
+        {
+            if (_wrapper == null) return;
+            bool wholeClass = type.IsDefined(typeof(HarmonyWrapSafeAttribute), false);
+            const BindingFlags all = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (MethodInfo m in type.GetMethods(all))
+            {
+                if (!wholeClass && !m.IsDefined(typeof(HarmonyWrapSafeAttribute), false)) continue;
+                if (Harmony.GetPatchInfo(m)?.Finalizers.Any(f => f.owner == _wrapper.Id) == true) continue;
+                if (!Harmony.GetAllPatchedMethods().Any(o => Harmony.GetPatchInfo(o).Prefixes.Concat(Harmony.GetPatchInfo(o).Postfixes)
+                        .Any(p => p.PatchMethod == m))) continue;
+                _wrapper.Patch(m, finalizer: new HarmonyMethod(typeof(HarmonyWrapSafe), m.ReturnType == typeof(bool) ? nameof(SwallowBool) : nameof(Swallow)));
+            }
+        }
+
+        private static Exception Swallow(Exception __exception, MethodBase __originalMethod)
+        {
+            if (__exception != null) Console.WriteLine($"[HarmonyX] Exception in patch {__originalMethod.DeclaringType?.FullName}.{__originalMethod.Name}: {__exception}");
+            return null;
+        }
+
+        private static Exception SwallowBool(Exception __exception, MethodBase __originalMethod, ref bool __result)
+        {
+            if (__exception != null) __result = true;
+            return Swallow(__exception, __originalMethod);
+        }
+    }
+
     public static partial class HarmonyXExtensions
     {
         extension(Harmony)
@@ -20,6 +69,7 @@ namespace HarmonyLib
             {
                 var harmony = new Harmony(harmonyInstanceId ?? "harmony-auto-" + Guid.NewGuid());
                 harmony.PatchAll(type);
+                HarmonyWrapSafe.Wrap(type);
                 return harmony;
             }
         }
