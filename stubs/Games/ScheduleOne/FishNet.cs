@@ -7,9 +7,6 @@ namespace Il2CppFishNet.Object
     public partial class NetworkBehaviour : MonoBehaviour
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
-        public bool IsServer => true;
-        public bool IsHost => true;
-        public bool IsOwner => true;
     }
 
     /// <summary>An object known to the network once spawned.</summary>
@@ -34,8 +31,5 @@ namespace Il2CppFishNet.Managing
     /// <summary>The network manager; the stand-in game is its own server.</summary>
     public partial class NetworkManager : MonoBehaviour
     {
-        public bool IsServer => true;
-        public bool IsClient => true;
-        public bool IsHost => true;
     }
 }
