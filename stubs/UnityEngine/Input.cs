@@ -40,8 +40,6 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta { get; private set; }
         public static string inputString { get; private set; } = "";
         public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
-        public static bool mousePresent => true;
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
@@ -50,10 +48,6 @@ namespace UnityEngine
         public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
         public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => Down.Contains(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => Up.Contains(KeyCode.Mouse0 + b);
-        public static bool GetButton(string name) => false;
-        public static bool GetButtonDown(string name) => false;
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
         public static float GetAxisRaw(string axis)
         {
             switch (axis)
@@ -83,7 +77,6 @@ namespace UnityEngine
         public static void SetMouse(float guiX, float guiY) => _mouseGui = new Vector2(guiX, guiY);
         /// <summary>Keys pressed, released and typed that this frame reports; set at frame start.</summary>
         public static event Action<KeyCode, bool> KeyEvent;
-        public static string TypedThisFrame => inputString;
 
         internal static void BeginFrame()
         {

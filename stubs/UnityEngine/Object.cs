@@ -62,10 +62,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.Find(typeof(T), includeInactive).OfType<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => Engine.Find(type, false).ToArray();
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Engine.Find(type, includeInactive).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false);
@@ -115,7 +111,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => _scene;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
@@ -182,8 +177,6 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) => _transform.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _transform.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => _transform.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => _transform.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _transform.GetComponentsInParent<T>();
         public Component GetComponentInParent(Type type) => _transform.GetComponentInParent(type);
 
         public static GameObject Find(string name)
@@ -202,8 +195,6 @@ namespace UnityEngine
             return Engine.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
         public static GameObject FindWithTag(string tag) => Engine.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
         public void SendMessage(string methodName) => SendMessage(methodName, null);
         public void SendMessage(string methodName, object value)
         {
@@ -220,13 +211,10 @@ namespace UnityEngine
         public Component(IntPtr pointer) : base(pointer) { }
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
-        public bool CompareTag(string t) => _gameObject.tag == t;
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public Component GetComponent(string type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
@@ -242,7 +230,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) => transform.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => transform.GetComponentsInParent<T>();
-        public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
     }
 
     public partial class Transform : Component, IEnumerable
@@ -292,8 +279,6 @@ namespace UnityEngine
             _parent._children.Insert(Math.Clamp(i, 0, _parent._children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void DetachChildren() { foreach (Transform c in _children.ToArray()) c.SetParent(null); }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public Transform Find(string n)
         {
@@ -305,7 +290,6 @@ namespace UnityEngine
             }
             return cur;
         }
-        public Transform FindChild(string n) => Find(n);
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
         public Vector3 localPosition
@@ -342,8 +326,6 @@ namespace UnityEngine
             return new Vector3(s.x != 0 ? l.x / s.x : 0, s.y != 0 ? l.y / s.y : 0, s.z != 0 ? l.z / s.z : 0);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public void Translate(Vector3 d) => Translate(d, Space.Self);
         public void Translate(Vector3 d, Space space) => position += space == Space.Self ? TransformDirection(d) : d;
         public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
@@ -436,7 +418,6 @@ namespace UnityEngine
     {
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(routine, this);
         public Coroutine StartCoroutine(string methodName)
         {
@@ -447,10 +428,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(routine);
         public void StopAllCoroutines() => Engine.StopCoroutines(this);
         public void Invoke(string methodName, float time) => Engine.StartCoroutine(Engine.InvokeLater(this, methodName, time, -1f), this);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.StartCoroutine(Engine.InvokeLater(this, methodName, time, repeatRate), this);
-        public void CancelInvoke() => Engine.StopCoroutines(this);
-        public bool IsInvoking(string methodName) => Engine.HasCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -16,17 +16,9 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => Engine.Frame;
         public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
-        public static float timeSinceLevelLoad => time - _levelLoadTime;
-        public static double timeAsDouble => time;
-        public static double unscaledTimeAsDouble => unscaledTime;
-        public static float smoothDeltaTime => deltaTime;
-        private static float _levelLoadTime;
-        internal static void LevelLoaded() => _levelLoadTime = time;
         internal static void Advance(float seconds)
         {
             unscaledDeltaTime = seconds;
@@ -78,12 +70,7 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed { add => value(this); remove { } }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -91,15 +78,8 @@ namespace UnityEngine
         public static void Log(object message, Object context) => Write("", message);
         public static void LogWarning(object message) => Write("[Warning] ", message);
         public static void LogWarning(object message, Object context) => Write("[Warning] ", message);
-        public static void LogError(object message) => Write("[Error] ", message);
-        public static void LogError(object message, Object context) => Write("[Error] ", message);
         public static void LogException(Exception ex) => Write("[Exception] ", ex);
         public static void LogException(Exception ex, Object context) => Write("[Exception] ", ex);
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write("[Warning] ", string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write("[Error] ", string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c) { }
         private static void Write(string prefix, object message) => HostRunner.Log("[Unity] " + prefix + message);
     }
 
@@ -107,39 +87,20 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
         public static string dataPath => Path.Combine(HostRunner.RunFolder, "Game_Data");
-        public static string persistentDataPath => Path.Combine(HostRunner.RunFolder, "persistent");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Studio";
-        public static string version { get; set; } = "1.0.0";
-        public static string unityVersion => "2022.3.0f1";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = 60;
-        public static bool runInBackground { get; set; } = true;
         public static readonly List<string> OpenedUrls = new();
         public static void OpenURL(string url) { OpenedUrls.Add(url); HostRunner.Log("[Unity] OpenURL " + url); }
         public static void Quit() => HostRunner.RequestQuit();
         public static void Quit(int code) => HostRunner.RequestQuit();
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived { add { } remove { } }
-        public static event Action quitting { add { } remove { } }
     }
-
-    public struct Resolution { public int width, height; public int refreshRate; }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Rect safeArea => new Rect(0, 0, width, height);
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -155,8 +116,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; } = 14;
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 
     public static partial class Resources
@@ -174,6 +133,5 @@ namespace UnityEngine
         }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.AllObjects().OfType<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Engine.AllObjects().Where(type.IsInstanceOfType).ToArray();
-        public static T Load<T>(string path) where T : Object => Engine.AllObjects().OfType<T>().FirstOrDefault(o => o.name == Path.GetFileName(path));
     }
 }

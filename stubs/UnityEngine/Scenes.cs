@@ -16,7 +16,6 @@ namespace UnityEngine.SceneManagement
         public Scene(string name, int buildIndex) { _name = name; _index = buildIndex; }
         public string name => _name;
         public int buildIndex => _index;
-        public bool isLoaded => _name != null;
         public bool IsValid() => _name != null;
         public int handle => _index;
         public string path => "Assets/Scenes/" + _name + ".unity";
@@ -39,14 +38,8 @@ namespace UnityEngine.SceneManagement
         public static readonly List<string> BuildOrder = new();
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => BuildOrder.Count;
 
         public static Scene GetActiveScene() => Engine.ActiveScene;
-        public static Scene GetSceneAt(int index) => Engine.ActiveScene;
-        public static Scene GetSceneByName(string name) => Engine.ActiveScene.name == name ? Engine.ActiveScene : default;
-        public static bool SetActiveScene(Scene s) => true;
 
         public static void LoadScene(int buildIndex) => LoadScene(BuildOrder[buildIndex]);
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
@@ -56,13 +49,8 @@ namespace UnityEngine.SceneManagement
             var next = new Scene(name, Math.Max(BuildOrder.IndexOf(name), 0));
             Engine.ReplaceScene(next);
             if (old.IsValid()) sceneUnloaded?.Invoke(old);
-            activeSceneChanged?.Invoke(old, next);
-            Time.LevelLoaded();
             if (Builders.TryGetValue(name, out Action build)) build();
             sceneLoaded?.Invoke(next, mode);
         }
-        public static AsyncOperation LoadSceneAsync(string name) { LoadScene(name); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) { LoadScene(name, mode); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(int buildIndex) { LoadScene(buildIndex); return new AsyncOperation(); }
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public partial class RectTransform : Transform
     {
@@ -72,9 +70,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public Canvas rootCanvas => GetComponentsInParent<Canvas>().LastOrDefault() ?? this;
     }
 
     public partial class Sprite : Object { }
@@ -97,10 +92,6 @@ namespace UnityEngine.Events
     public abstract partial class UnityEventBase : ICloneOnInstantiate
     {
         internal readonly List<(Object target, string method, UnityEventCallState state)> Persistent = new();
-        public int GetPersistentEventCount() => Persistent.Count;
-        public string GetPersistentMethodName(int index) => Persistent[index].method;
-        public Object GetPersistentTarget(int index) => Persistent[index].target;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) => Persistent[index] = (Persistent[index].target, Persistent[index].method, state);
         /// <summary>Stand-in only: the game's scene setup wires a serialized (persistent) call, as the editor would.</summary>
         public void AddPersistentListener(Object target, string method) => Persistent.Add((target, method, UnityEventCallState.RuntimeOnly));
         protected void InvokePersistent(object[] args)
@@ -126,7 +117,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
         public void Invoke()
         {
@@ -139,7 +129,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _calls = new();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0)
         {
@@ -163,11 +152,8 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = null; }
-        public object currentInputModule { get; }
-        public GameObject selectedObject { get; set; }
+        public BaseEventData(EventSystem eventSystem) { }
         public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public class PointerEventData : BaseEventData
@@ -176,7 +162,6 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public int clickCount { get; set; } = 1;
         public GameObject pointerPress { get; set; }
         public GameObject pointerEnter { get; set; }
     }
@@ -192,7 +177,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get => _current != null ? _current : (_current = FindObjectOfType<EventSystem>()); set => _current = value; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public bool IsPointerOverGameObject() => UiInput.HitAt(Input._mouseGui) != null;
     }
 
     public static class ExecuteEvents
@@ -223,9 +207,7 @@ namespace UnityEngine.UI
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public void SetAllDirty() { }
         public virtual void SetVerticesDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
     }
     public partial class MaskableGraphic : Graphic { }
 
@@ -236,13 +218,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; }
-        public int resizeTextMaxSize { get; set; }
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
         string ITextSource.DisplayText => text;
     }
 
@@ -251,20 +226,16 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public partial class RawImage : MaskableGraphic
     {
-        public Texture texture { get; set; }
     }
 
     public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable() => interactable;
         public virtual void Select() { EventSystem.current?.SetSelectedGameObject(gameObject); }
         public virtual void OnPointerDown(PointerEventData eventData) { if (IsActive() && IsInteractable()) Select(); }
