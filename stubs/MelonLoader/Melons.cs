@@ -98,8 +98,6 @@ namespace MelonLoader
             public void Msg(string txt) => Write("", _name, txt);
             public void Msg(object obj) => Write("", _name, obj?.ToString());
             public void Msg(string txt, params object[] args) => Write("", _name, Fmt(txt, args));
-            public void Warning(string txt) => Write("WARNING", _name, txt);
-            public void Warning(object obj) => Write("WARNING", _name, obj?.ToString());
             public void Error(string txt) => Write("ERROR", _name, txt);
             public void Error(object obj) => Write("ERROR", _name, obj?.ToString());
             public void Error(string txt, Exception ex) => Write("ERROR", _name, txt + "\n" + ex);
@@ -131,10 +129,6 @@ namespace MelonLoader.Utils
 {
     public static class MelonEnvironment
     {
-        public static string GameRootDirectory => HostRunner.RunFolder;
         public static string UserDataDirectory => System.IO.Path.Combine(HostRunner.RunFolder, "UserData");
-        public static string ModsDirectory => System.IO.Path.Combine(HostRunner.RunFolder, "Mods");
-        public static string UserLibsDirectory => System.IO.Path.Combine(HostRunner.RunFolder, "UserLibs");
-        public static string MelonLoaderDirectory => System.IO.Path.Combine(HostRunner.RunFolder, "MelonLoader");
     }
 }

@@ -55,10 +55,7 @@ namespace MelonLoader
         public static MelonPreferences_Category GetCategory(string identifier) =>
             Categories.FirstOrDefault(c => string.Equals(c.Identifier, identifier, StringComparison.Ordinal));
 
-        public static MelonPreferences_Entry<T> CreateEntry<T>(string category, string identifier, T default_value, string display_name = null, string description = null, bool is_hidden = false) =>
-            CreateCategory(category).CreateEntry(identifier, default_value, display_name, description, is_hidden);
 
-        public static MelonPreferences_Entry<T> GetEntry<T>(string category, string identifier) => GetCategory(category)?.GetEntry<T>(identifier);
 
         public static void Save()
         {
@@ -117,7 +114,6 @@ namespace MelonLoader
 
         public MelonPreferences_Entry GetEntry(string identifier) => Entries.FirstOrDefault(e => e.Identifier == identifier);
         public MelonPreferences_Entry<T> GetEntry<T>(string identifier) => GetEntry(identifier) as MelonPreferences_Entry<T>;
-        public bool HasEntry(string identifier) => GetEntry(identifier) != null;
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null, bool is_hidden = false, bool dont_save_default = false, object validator = null)
         {
@@ -133,7 +129,6 @@ namespace MelonLoader
             return entry;
         }
 
-        public void SaveToFile(bool printmsg = true) => MelonPreferences.Save();
     }
 
     public abstract class MelonPreferences_Entry
@@ -147,7 +142,6 @@ namespace MelonLoader
         public abstract object DefaultValue_Boxed { get; }
         public abstract Type GetReflectedType();
         public abstract void ResetToDefault();
-        public string GetValueAsString() => MelonPreferences.Encode(BoxedValue);
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
@@ -161,14 +155,8 @@ namespace MelonLoader
         public T Value
         {
             get => _value;
-            set
-            {
-                T old = _value;
-                _value = value;
-                if (!EqualityComparer<T>.Default.Equals(old, value)) OnEntryValueChanged?.Invoke(old, value);
-            }
+            set => _value = value;
         }
-        public event Action<T, T> OnEntryValueChanged;
         public override object BoxedValue { get => _value; set => Value = (T)value; }
         public override object DefaultValue_Boxed => DefaultValue;
         public override Type GetReflectedType() => typeof(T);
