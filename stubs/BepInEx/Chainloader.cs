@@ -27,13 +27,21 @@ namespace BepInEx.Bootstrap
             ManagerObject = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
 
+            var ordered = FindInOrder(assemblyPaths, typeof(BaseUnityPlugin), Log);
+            StartAll(ordered, PluginInfos, (type, info) => ManagerObject.AddComponent(type), Log);
+        }
+
+        /// <summary>The [BepInPlugin] classes deriving from pluginBase in the named assemblies, dependencies first (hard
+        /// and soft alike, when present), otherwise in the order found.</summary>
+        internal static List<(PluginInfo info, Type type)> FindInOrder(IReadOnlyList<string> assemblyPaths, Type pluginBase, ManualLogSource log)
+        {
             // Every named assembly is loaded before any is scanned, so a plug-in that references another one named
             // on the command line binds to that one.
             var loaded = new List<(Assembly asm, string path)>();
             foreach (string path in assemblyPaths)
             {
                 try { loaded.Add((Assembly.LoadFrom(path), path)); }
-                catch (Exception ex) { Log.LogError("Failed to load " + path + ": " + ex.Message); }
+                catch (Exception ex) { log.LogError("Failed to load " + path + ": " + ex.Message); }
             }
             var found = new List<(PluginInfo info, Type type)>();
             foreach (var (asm, path) in loaded)
@@ -41,49 +49,49 @@ namespace BepInEx.Bootstrap
                 Type[] types;
                 try { types = asm.GetTypes(); }
                 catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-                foreach (Type t in types.Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
+                foreach (Type t in types.Where(t => !t.IsAbstract && pluginBase.IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
                     found.Add((PluginInfo.FromType(t, path), t));
             }
-            Log.LogInfo($"{found.Count} plugin{(found.Count == 1 ? "" : "s")} to load");
+            log.LogInfo($"{found.Count} plugin{(found.Count == 1 ? "" : "s")} to load");
 
-            // Dependencies first (hard and soft alike, when present), otherwise in the order found.
             var byGuid = found.GroupBy(f => f.info.Metadata.GUID).ToDictionary(g => g.Key, g => g.First());
             var ordered = new List<(PluginInfo info, Type type)>();
             var visiting = new HashSet<string>();
             void Visit((PluginInfo info, Type type) p)
             {
-                if (ordered.Contains(p) || !visiting.Add(p.info.Metadata.GUID)) return;
+                if (!visiting.Add(p.info.Metadata.GUID)) return;
                 foreach (BepInDependency d in p.info.Dependencies)
                     if (byGuid.TryGetValue(d.DependencyGUID, out var dep)) Visit(dep);
                 ordered.Add(p);
             }
             foreach (var p in byGuid.Values) Visit(p);
+            return ordered;
+        }
 
+        /// <summary>Creates each plug-in in order, recording it in infos; one whose hard dependency did not load is skipped.</summary>
+        internal static void StartAll(List<(PluginInfo info, Type type)> ordered, Dictionary<string, PluginInfo> infos, Func<Type, PluginInfo, object> create, ManualLogSource log)
+        {
             foreach (var (info, type) in ordered)
             {
-                PluginInfos[info.Metadata.GUID] = info;
+                infos[info.Metadata.GUID] = info;
                 string[] missing = info.Dependencies
                     .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0)
-                    .Where(d => !PluginInfos.TryGetValue(d.DependencyGUID, out PluginInfo dep) || dep.Instance == null)
+                    .Where(d => !infos.TryGetValue(d.DependencyGUID, out PluginInfo dep) || dep.Instance == null)
                     .Select(d => d.DependencyGUID).ToArray();
                 if (missing.Length > 0)
                 {
-                    Log.LogError($"Could not load [{info}] because it has missing dependencies: {string.Join(", ", missing)}");
+                    log.LogError($"Could not load [{info}] because it has missing dependencies: {string.Join(", ", missing)}");
                     continue;
                 }
-                Log.LogInfo($"Loading [{info}]");
-                try
-                {
-                    var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);
-                    info.Instance = plugin;
-                }
+                log.LogInfo($"Loading [{info}]");
+                try { info.Instance = create(type, info); }
                 catch (Exception ex)
                 {
                     info.Instance = null;
-                    Log.LogError($"Error loading [{info}]: {(ex as TargetInvocationException)?.InnerException ?? ex}");
+                    log.LogError($"Error loading [{info}]: {(ex as TargetInvocationException)?.InnerException ?? ex}");
                 }
             }
-            Log.LogMessage("Chainloader startup complete");
+            log.LogMessage("Chainloader startup complete");
         }
     }
 }

@@ -82,59 +82,14 @@ namespace BepInEx.Unity.IL2CPP
 
         private void Execute(IReadOnlyList<string> assemblyPaths)
         {
-            var found = new List<(PluginInfo info, Type type)>();
-            foreach (string path in assemblyPaths)
+            var ordered = BepInEx.Bootstrap.Chainloader.FindInOrder(assemblyPaths, typeof(BasePlugin), Log);
+            BepInEx.Bootstrap.Chainloader.StartAll(ordered, Plugins, (type, info) =>
             {
-                Assembly asm;
-                try { asm = Assembly.LoadFrom(path); }
-                catch (Exception ex) { Log.LogError("Failed to load " + path + ": " + ex.Message); continue; }
-                Type[] types;
-                try { types = asm.GetTypes(); }
-                catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-                foreach (Type t in types.Where(t => !t.IsAbstract && typeof(BasePlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
-                    found.Add((PluginInfo.FromType(t, path), t));
-            }
-            Log.LogInfo($"{found.Count} plugin{(found.Count == 1 ? "" : "s")} to load");
-
-            // Dependencies first (hard and soft alike, when present), otherwise in the order found.
-            var byGuid = found.GroupBy(f => f.info.Metadata.GUID).ToDictionary(g => g.Key, g => g.First());
-            var ordered = new List<(PluginInfo info, Type type)>();
-            var visiting = new HashSet<string>();
-            void Visit((PluginInfo info, Type type) p)
-            {
-                if (!visiting.Add(p.info.Metadata.GUID)) return;
-                foreach (BepInDependency d in p.info.Dependencies)
-                    if (byGuid.TryGetValue(d.DependencyGUID, out var dep)) Visit(dep);
-                ordered.Add(p);
-            }
-            foreach (var p in byGuid.Values) Visit(p);
-
-            foreach (var (info, type) in ordered)
-            {
-                Plugins[info.Metadata.GUID] = info;
-                string[] missing = info.Dependencies
-                    .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0)
-                    .Where(d => !Plugins.TryGetValue(d.DependencyGUID, out PluginInfo dep) || dep.Instance == null)
-                    .Select(d => d.DependencyGUID).ToArray();
-                if (missing.Length > 0)
-                {
-                    Log.LogError($"Could not load [{info}] because it has missing dependencies: {string.Join(", ", missing)}");
-                    continue;
-                }
-                Log.LogInfo($"Loading [{info}]");
-                try
-                {
-                    var plugin = (BasePlugin)Activator.CreateInstance(type, true);
-                    info.Instance = plugin;
-                    plugin.Load();
-                }
-                catch (Exception ex)
-                {
-                    info.Instance = null;
-                    Log.LogError($"Error loading [{info}]: {(ex as TargetInvocationException)?.InnerException ?? ex}");
-                }
-            }
-            Log.LogMessage("Chainloader startup complete");
+                var plugin = (BasePlugin)Activator.CreateInstance(type, true);
+                info.Instance = plugin;
+                plugin.Load();
+                return plugin;
+            }, Log);
         }
     }
 }
