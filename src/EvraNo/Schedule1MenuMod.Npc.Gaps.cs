@@ -382,14 +382,52 @@ namespace EvraNo
         }
         #endregion
 
+        #region [-------- Manual hostile NPCs --------]
+        /// <summary>The selected NPC and its combat behaviour; null when it has none.</summary>
+        private Il2CppScheduleOne.Combat.CombatBehaviour GetSelectedNpcCombat(out Il2CppScheduleOne.NPCs.NPC npc)
+        {
+            NpcEntry? selected = GetSelectedNpcEntry();
+            npc = selected.HasValue ? selected.Value.Npc as Il2CppScheduleOne.NPCs.NPC : null;
+            if (npc == null && selected.HasValue && selected.Value.Npc is UnityEngine.Object unity)
+                npc = unity.TryCast<Il2CppScheduleOne.NPCs.NPC>();
+            return npc != null && npc.Behaviour != null ? npc.Behaviour.CombatBehaviour : null;
+        }
+
+        private bool IsSelectedNpcHostile()
+        {
+            Il2CppScheduleOne.Combat.CombatBehaviour combat = GetSelectedNpcCombat(out _);
+            return combat != null && npcManualHostilePointers.Contains(combat.Pointer);
+        }
+
+        /// <summary>
+        /// Marking hands the NPC to UpdateManualNpcHostiles, which turns it on the local player from
+        /// the next frame; unmarking stops its combat at once.
+        /// </summary>
+        private void SetSelectedNpcHostile(bool hostile)
+        {
+            NpcEntry? selected = GetSelectedNpcEntry();
+            if (!selected.HasValue) { status = "NPC: select an NPC first."; return; }
+            Il2CppScheduleOne.Combat.CombatBehaviour combat = GetSelectedNpcCombat(out Il2CppScheduleOne.NPCs.NPC npc);
+            if (combat == null) { status = "Hostile is only available for NPCs that can fight: " + selected.Value.Name; return; }
+            if (hostile)
+            {
+                npcManualHostilePointers.Add(combat.Pointer);
+                nextNpcManualHostileAt = 0f;
+            }
+            else if (npcManualHostilePointers.Remove(combat.Pointer))
+                ForceStopNpcCombatImmediate(npc, combat);
+            status = (hostile ? "NPC hostile: " : "NPC no longer hostile: ") + selected.Value.Name;
+        }
+        #endregion
+
         #region [-------- Host side of relayed requests --------]
         /// <summary>
         /// Runs a client's relayed tab request (properties, events, vehicles, quests) on the host,
         /// through the same method the host's own button calls. False for other commands.
         /// </summary>
-        private bool ExecuteHostRelayedTabCommand(string command, string payload)
+        private bool ExecuteHostRelayedTabCommand(string senderCode, string command, string payload)
         {
-            if (ExecuteHostRelayedPropertyCommand(command, payload))
+            if (ExecuteHostRelayedPropertyCommand(senderCode, command, payload))
                 return true;
             switch (command)
             {

@@ -567,8 +567,20 @@ namespace EvraNo
 
         /// <summary>
         /// Host side of the property requests: finds the property (and employee) by the keys the
-        /// client sent and runs the same action the host's own button runs.
+        /// client sent and runs the same action the host's own button runs. "Here" is the
+        /// requesting client: while the action runs, GetLocalPlayerTransform answers with the
+        /// sender's player, found by its code.
         /// </summary>
+        private bool ExecuteHostRelayedPropertyCommand(string senderCode, string command, string payload)
+        {
+            Il2CppScheduleOne.PlayerScripts.Player requester = FindPlayerByHostCommandCode(senderCode);
+            Transform hostTransform = cachedLocalPlayerTransform;
+            if (requester != null && requester.transform != null)
+                cachedLocalPlayerTransform = requester.transform;
+            try { return ExecuteHostRelayedPropertyCommand(command, payload); }
+            finally { cachedLocalPlayerTransform = hostTransform; }
+        }
+
         private bool ExecuteHostRelayedPropertyCommand(string command, string payload)
         {
             string[] parts = (payload ?? string.Empty).Split('\n');

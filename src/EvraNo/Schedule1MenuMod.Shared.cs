@@ -1417,7 +1417,7 @@ namespace EvraNo
                         RunCommand(payload);
                         return;
                     default:
-                        if (!ExecuteHostRelayedTabCommand(command, payload))
+                        if (!ExecuteHostRelayedTabCommand(senderCode, command, payload))
                             ExecuteHostRelayedWorldCommand(command, payload);
                         return;
                 }

@@ -114,7 +114,7 @@ namespace EvraNo
         }
 
         private static readonly string[] SpawnerWeaponWords = { "gun", "pistol", "revolver", "shotgun", "rifle", "m1911", "knife", "machete", "bat", "axe", "weapon" };
-        private static readonly string[] SpawnerPlantFurnitureWords = { "pot", "tent", "drying", "rack", "sprinkler", "pourer", "mushroombed", "mushroom bed", "planter", "grow light", "growlight" };
+        private static readonly string[] SpawnerPlantFurnitureWords = { "pot", "tent", "drying", "sprinkler", "pourer", "mushroombed", "mushroom bed", "planter", "grow light", "growlight" };
         private static readonly string[] SpawnerPlantEnhancerWords = { "fertilizer", "fertiliser", "pgr", "speedgrow", "speed grow", "soil", "spore", "additive" };
         private static readonly string[] SpawnerPlantToolWords = { "trimmer", "clipper", "shears", "watering", "trowel", "spray" };
 

@@ -183,7 +183,13 @@ namespace EvraNo
             RunFramePart("WorldMoneyFeatures", UpdateWorldMoneyFeatures);
             RunFramePart("NoClipSync", SyncNoClipStateFromCamera);
             RunFramePart("NoClipKeybind", MaintainNoClipKeybindRetry);
-            RunFramePart("NoClipHud", EnsureNoClipHudVisible);
+            // Only while no-clip flies, twice a second; the game's own HUD hiding holds otherwise.
+            RunFramePart("NoClipHud", () =>
+            {
+                if (!playerNoClip || Time.unscaledTime < noClipNextHudEnsure) return;
+                noClipNextHudEnsure = Time.unscaledTime + 0.5f;
+                EnsureNoClipHudVisible();
+            });
             RunFramePart("NoClipBody", UpdateNoClipBodyFollower);
         }
 

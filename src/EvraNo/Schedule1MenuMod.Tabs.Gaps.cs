@@ -220,7 +220,7 @@ namespace EvraNo
         #region [-------- Misc --------]
         /// <summary>
         /// Extra Storage pages plus the game actions the console route implements: grow plants,
-        /// clear trash, save and sleep.
+        /// clear trash, save, sleep, and the held product's quality and packaging.
         /// </summary>
         private void RenderMiscTab()
         {
@@ -263,6 +263,27 @@ namespace EvraNo
             GUILayout.Space(8f);
             if (DrawCleanActionGUILayout("FORCE SLEEP" + suffix, false, 36f)) RunCommand("forcesleep");
             GUILayout.EndHorizontal();
+            // The held product's quality (the game's quality names) and packaging (the registry's
+            // packaging items).
+            DrawCleanSectionLabel("EQUIPPED PRODUCT");
+            object held = GetEquippedItemInstance();
+            object quality;
+            if (held == null || !TryGetMember(held, "Quality", out quality) || quality == null || !quality.GetType().IsEnum)
+                DrawCleanInfoText("Hold a product to set its quality or packaging.");
+            else
+            {
+                GUILayout.BeginHorizontal();
+                foreach (string name in Enum.GetNames(quality.GetType()))
+                    if (DrawCleanActionGUILayout(name.ToUpperInvariant() + suffix, name == quality.ToString(), 36f)) RunCommand("setquality " + name);
+                GUILayout.EndHorizontal();
+                GUILayout.Space(8f);
+                RefreshSpawnerItemsFromRegistry();
+                GUILayout.BeginHorizontal();
+                for (int i = 0; i < Items.Length; i++)
+                    if (string.Equals(Items[i].Category, "Packaging", StringComparison.OrdinalIgnoreCase) && DrawCleanActionGUILayout("PACK IN " + Items[i].Name.ToUpperInvariant() + suffix, false, 36f))
+                        RunCommand("packageproduct " + Items[i].Id);
+                GUILayout.EndHorizontal();
+            }
             EndHostCommandUiLock(lockOldEnabled, lockOldColor);
 
             GUILayout.Space(12f);
@@ -466,6 +487,11 @@ namespace EvraNo
             bool newFiending = DrawModernToggleCard(new Rect(x + half + 8f, y - 2f, half, bh + 4f), "Fein mode", fiending);
             if (newFiending != fiending)
                 RunForSelectedNpcs(() => SetSelectedNpcFiending(newFiending));
+            y += step;
+            bool hostile = IsSelectedNpcHostile();
+            bool newHostile = DrawModernToggleCard(new Rect(x, y - 2f, half, bh + 4f), "Hostile", hostile);
+            if (newHostile != hostile)
+                RunForSelectedNpcs(() => SetSelectedNpcHostile(newHostile));
             DrawModernTabStatus(new Rect(x, y + step, w, 40f));
         }
         #endregion

@@ -101,6 +101,18 @@ namespace EvraNo.Tests
         }
 
         [Fact]
+        public void ClientsTpHereRequestBringsTheEmployeeToTheClient()
+        {
+            // Bob asks the host (at the origin) for Jo Chemist "here": Jo lands beside Bob at (50,50).
+            string output = StartTests.Run("wait 3\nloadgame\nwait 5\nlobby host\nlobby player Bob 50 50\nwait 60\n"
+                + "lobby set UGLYMENU_HC_Bob_1 UGLYMENU_HC|REQ|Qm9i|1|PROPERTY_EMPLOYEE_TP|c3dlYXRzaG9wCnN3ZWF0c2hvcHxlbXAwMw==\nwait 20\nnpcs\nquit\n");
+            // From there Jo starts walking back to the idle point; 20 frames take Jo only a few centimetres.
+            string[] at = GameRun.Section(output, "[npc] emp03 at (", 0).Split(')')[0].Split(',');
+            Assert.InRange(float.Parse(at[0], System.Globalization.CultureInfo.InvariantCulture), 49.5f, 50.5f);
+            Assert.InRange(float.Parse(at[2], System.Globalization.CultureInfo.InvariantCulture), 51f, 52f);
+        }
+
+        [Fact]
         public void EmployeeControlsTeleportScaleWorkForFreeAndFire()
         {
             string output = StartTests.Run(Open + Select("sweat") + "click \"Kim Cleaner  •  Cleaner\"\nwait 2\nclick \"TP HERE\"\nwait 1\nstate\nclick \"SET IDLE\"\nwait 2\n"

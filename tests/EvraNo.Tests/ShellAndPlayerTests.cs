@@ -151,6 +151,21 @@ namespace EvraNo.Tests
         }
 
         [Fact]
+        public void MiscSetsTheHeldProductsQualityAndPackaging()
+        {
+            string output = Run(InWorld + "key Alpha1\nwait 1\nkey Insert\nwait 2\nclick \"Misc\"\nwait 2\nclick \"HEAVENLY\"\nwait 1\nclick \"PACK IN JAR\"\nwait 1\ninventory\n");
+            Assert.Contains("[inventory] 1:ogkushx5 quality=Heavenly packaging=jar", output);
+        }
+
+        [Fact]
+        public void NoClipKeepsTheHudOnOnlyWhileItFlies()
+        {
+            string output = Run(PlayerTab + "hud off\nwait 30\nhud\nclick \"No Clip\"\nwait 30\nhud\nclick \"No Clip\"\nwait 5\nhud off\nwait 30\nhud\n");
+            string[] hud = output.Split('\n').Where(l => l.StartsWith("[hud]", System.StringComparison.Ordinal)).Select(l => l.Trim()).ToArray();
+            Assert.Equal(new[] { "[hud] crosshair=False", "[hud] crosshair=False", "[hud] crosshair=True", "[hud] crosshair=False", "[hud] crosshair=False" }, hud);
+        }
+
+        [Fact]
         public void EspLabelsNpcsAndPlayersNearestFirstUpToMaxLabels()
         {
             // A mouse move before the cursor is ever captured does not turn the view away from the labels.

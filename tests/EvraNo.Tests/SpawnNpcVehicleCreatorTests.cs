@@ -40,8 +40,10 @@ namespace EvraNo.Tests
             Assert.DoesNotContain("Button \"Meth\"", mixing);
             Assert.Contains("Button \"Huge Storage Closet\"", furniture);
             Assert.DoesNotContain("Button \"Plastic Pot\"", furniture);
+            Assert.Contains("Button \"Small Storage Rack\"", furniture);
             Assert.Contains("Button \"Plastic Pot\"", plant);
             Assert.DoesNotContain("Button \"Huge Storage Closet\"", plant);
+            Assert.DoesNotContain("Button \"Small Storage Rack\"", plant);
             Assert.Contains("Button \"M1911\"", GameRun.Section(output, "[screen]", 4));
             Assert.Contains("\"1 matching item(s)\"", GameRun.Section(output, "[screen]", 4));
             Assert.Contains("Button \"Fertilizer\"", GameRun.Section(output, "[screen]", 5));
@@ -88,6 +90,19 @@ namespace EvraNo.Tests
             Assert.Contains("jessi_waters at (-6.0,0.0,12.0) rel=2.00 unlocked=True health=100 addiction=1.00 requesting=True", on);
             Assert.Contains("jessi_waters at (-6.0,0.0,12.0) rel=2.00 unlocked=True health=100 addiction=0.50 requesting=False", off);
             Assert.Contains("[state] player=(6.30,0.20,8.00)", output);
+        }
+
+        [Fact]
+        public void HostileNpcClosesInOnThePlayerAndStopsWhenUnmarked()
+        {
+            string output = Run("click \"NPC\"\nwait 2\nclick \"Kyle Cooley   9 m\"\nwait 1\nclick \"Hostile\"\nwait 60\nnpcs\n"
+                + "click \"Hostile\"\nwait 30\nnpcs\n");
+            string on = GameRun.Section(output, "[npc] kyle_cooley", 0).Split('\n')[0], off = GameRun.Section(output, "[npc] kyle_cooley", 1).Split('\n')[0];
+            Assert.Contains("fighting=Player_Local speed=0.6", on);
+            Assert.DoesNotContain("at (5.0,0.0,8.0)", on);
+            // Unmarked, the NPC stops at once where it stood.
+            Assert.DoesNotContain("fighting", off);
+            Assert.Equal(on.Substring(0, on.IndexOf(" rel=")), off.Substring(0, off.IndexOf(" rel=")));
         }
 
         [Fact]

@@ -142,6 +142,9 @@ namespace Il2CppScheduleOne.StandIn
                     sb.Append(FormattableString.Invariant($" walkingTo=({npc.Movement.Destination.Value.x:F1},{npc.Movement.Destination.Value.z:F1})"));
                 if (npc.Avatar?.CurrentEquippable != null) sb.Append(" holding=").Append(npc.Avatar.CurrentEquippable.AssetPath);
                 if (npc.VoiceOverEmitter != null && npc.VoiceOverEmitter.PlayCount > 0) sb.Append(" spoke=").Append(npc.VoiceOverEmitter.PlayCount);
+                Il2CppScheduleOne.Combat.CombatBehaviour combat = npc.Behaviour?.CombatBehaviour;
+                if (combat != null && combat.Active)
+                    sb.Append(" fighting=").Append(combat.Target != null ? combat.Target.name : "-").Append(FormattableString.Invariant($" speed={combat.MovementSpeed:F1}"));
                 if (npc.AnimationTriggers.Count > 0) sb.Append(" gestures=").Append(string.Join("/", npc.AnimationTriggers.OrderBy(t => t)));
                 Customer customer = npc.GetComponent<Customer>();
                 if (customer != null)

@@ -30,6 +30,14 @@ namespace Il2CppScheduleOne.StandIn
                 var fists = Il2CppScheduleOne.PlayerScripts.Player.Local != null ? Il2CppScheduleOne.PlayerScripts.Player.Local.GetComponent<Il2CppScheduleOne.Combat.PunchController>() : null;
                 Console.WriteLine("[punches] " + (fists != null ? fists.PunchCount : 0));
             };
+            // `hud off` hides the crosshair as the game's own cut-scenes and menus do; `hud` shows whether it is visible.
+            HostRunner.Commands["hud"] = arg =>
+            {
+                Il2CppScheduleOne.UI.HUD hud = Il2CppScheduleOne.UI.HUD.Instance;
+                if (hud == null) { Console.WriteLine("[hud] none"); return; }
+                if (arg.Trim() == "off") hud.SetCrosshairVisible(false);
+                Console.WriteLine("[hud] crosshair=" + hud.CrosshairVisible);
+            };
             SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == "Main") BuildColoniesAndTrash(); };
         }
 

@@ -231,6 +231,16 @@ namespace Il2CppScheduleOne.Combat
             PlayerVisible = false;
             Deactivate();
         }
+
+        /// <summary>While active with a target, the NPC closes in on it (to 1.5 m) at its walk speed times MovementSpeed.</summary>
+        private void Update()
+        {
+            if (!Active || Target == null) return;
+            Vector3 goal = Target.transform.position;
+            if ((transform.position - goal).sqrMagnitude <= 2.25f) return;
+            float walk = GetComponent<Il2CppScheduleOne.NPCs.NPCMovement>()?.WalkSpeed ?? 1.8f;
+            transform.position = Vector3.MoveTowards(transform.position, goal, walk * MovementSpeed * Time.deltaTime);
+        }
     }
 }
 

@@ -35,6 +35,7 @@ namespace Il2CppScheduleOne.UI
     public partial class HUD : Singleton<HUD>
     {
         public bool CrosshairVisible = true;
+        public void SetCrosshairVisible(bool visible) => CrosshairVisible = visible;
     }
 
     /// <summary>A quest entry shown on the HUD.</summary>
