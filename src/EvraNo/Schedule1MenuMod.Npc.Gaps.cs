@@ -383,19 +383,16 @@ namespace EvraNo
         #endregion
 
         #region [-------- Manual hostile NPCs --------]
-        /// <summary>The selected NPC and its combat behaviour; null when it has none.</summary>
-        private Il2CppScheduleOne.Combat.CombatBehaviour GetSelectedNpcCombat(out Il2CppScheduleOne.NPCs.NPC npc)
+        /// <summary>The entry's NPC and its combat behaviour; null when it has none.</summary>
+        private Il2CppScheduleOne.Combat.CombatBehaviour GetNpcCombat(NpcEntry? entry, out Il2CppScheduleOne.NPCs.NPC npc)
         {
-            NpcEntry? selected = GetSelectedNpcEntry();
-            npc = selected.HasValue ? selected.Value.Npc as Il2CppScheduleOne.NPCs.NPC : null;
-            if (npc == null && selected.HasValue && selected.Value.Npc is UnityEngine.Object unity)
-                npc = unity.TryCast<Il2CppScheduleOne.NPCs.NPC>();
+            npc = entry.HasValue ? ResolveNpcForTeleport(entry.Value) : null;
             return npc != null && npc.Behaviour != null ? npc.Behaviour.CombatBehaviour : null;
         }
 
         private bool IsSelectedNpcHostile()
         {
-            Il2CppScheduleOne.Combat.CombatBehaviour combat = GetSelectedNpcCombat(out _);
+            Il2CppScheduleOne.Combat.CombatBehaviour combat = GetNpcCombat(GetSelectedNpcEntry(), out _);
             return combat != null && npcManualHostilePointers.Contains(combat.Pointer);
         }
 
@@ -407,7 +404,7 @@ namespace EvraNo
         {
             NpcEntry? selected = GetSelectedNpcEntry();
             if (!selected.HasValue) { status = "NPC: select an NPC first."; return; }
-            Il2CppScheduleOne.Combat.CombatBehaviour combat = GetSelectedNpcCombat(out Il2CppScheduleOne.NPCs.NPC npc);
+            Il2CppScheduleOne.Combat.CombatBehaviour combat = GetNpcCombat(selected, out Il2CppScheduleOne.NPCs.NPC npc);
             if (combat == null) { status = "Hostile is only available for NPCs that can fight: " + selected.Value.Name; return; }
             if (hostile)
             {
