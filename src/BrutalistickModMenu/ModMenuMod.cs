@@ -338,17 +338,28 @@ namespace BrutalistickModMenu
             string[] lifecycleNames = { "OnUpdate", "OnFixedUpdate", "OnLateUpdate", "OnGUI", "OnSceneWasLoaded", "OnSceneWasInitialized", "Update", "FixedUpdate", "LateUpdate" };
             try
             {
-                foreach (Type type in asm.GetTypes())
+                Type[] types;
+                try { types = asm.GetTypes(); }
+                catch (ReflectionTypeLoadException rtle) { types = rtle.Types; }
+                foreach (Type type in types)
                 {
+                    if (type == null) continue;
                     foreach (string name in lifecycleNames)
                     {
                         MethodInfo mi = type.GetMethod(name,
                             BindingFlags.Public | BindingFlags.NonPublic |
                             BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                        if (mi != null && mi.ReturnType == typeof(void))
+                        if (mi != null && !mi.IsAbstract && mi.ReturnType == typeof(void))
                         {
-                            ModMenuMod.SharedHarmony.Patch(mi,
-                                prefix: new HarmonyMethod(guard));
+                            try
+                            {
+                                ModMenuMod.SharedHarmony.Patch(mi,
+                                    prefix: new HarmonyMethod(guard));
+                            }
+                            catch (Exception pex)
+                            {
+                                MelonLogger.Warning($"{ModMenuMod.Tag} Could not hook {type.FullName}.{name}: {pex.Message}");
+                            }
                         }
                     }
                 }

@@ -10,6 +10,12 @@ namespace SampleMelon
 {
     public enum Corner { TopLeft, TopRight, BottomLeft, BottomRight }
 
+    /// <summary>Base of HUD widgets: an abstract lifecycle method with no body to hook.</summary>
+    public abstract class HudWidget
+    {
+        protected abstract void Update();
+    }
+
     public class SpeedrunTimer : MelonMod
     {
         private Text _hud;
