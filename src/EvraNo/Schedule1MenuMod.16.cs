@@ -223,7 +223,7 @@ namespace EvraNo
                     {
                         if (!(int.TryParse(parts[9], NumberStyles.Integer, CultureInfo.InvariantCulture, out int memberRoleOrdinal) &&
                               TryParseInvariant(parts[15], out float memberHomeX) &&
-                              TryParseInvariant(parts[FT_FALLBACK_GRID], out float memberHomeY) &&
+                              TryParseInvariant(parts[16], out float memberHomeY) &&
                               TryParseInvariant(parts[17], out float memberHomeZ)))
                         {
                             continue;
