@@ -514,6 +514,8 @@ namespace EvraNo
 
         private void FinalizeNativeWorldModelScan()
         {
+            NativeWorldModelEntry selectedBeforeSort = nativeWorldModelSelected >= 0 && nativeWorldModelSelected < nativeWorldModels.Count ? nativeWorldModels[nativeWorldModelSelected] : null;
+
             // Sorts by name and then by path, both case-insensitive, so entries with the same name
             // get a stable order.
             nativeWorldModels.Sort(delegate(NativeWorldModelEntry a, NativeWorldModelEntry b)
@@ -531,8 +533,12 @@ namespace EvraNo
             nativeWorldModelsScanning = false;
             nativeWorldModelsLoaded = true;
 
-            // Sorting can reorder the list. Here the selection is only kept within range, not
-            // matched to an entry.
+            // Sorting can reorder the list. The selection follows the same entry to its new index.
+            if (selectedBeforeSort != null)
+            {
+                nativeWorldModelSelected = nativeWorldModels.IndexOf(selectedBeforeSort);
+            }
+
             if (nativeWorldModelSelected >= nativeWorldModels.Count)
             {
                 nativeWorldModelSelected = -1;

@@ -95,6 +95,10 @@ namespace EvraNo.Tests
             string output = Run(WorldEdit + "click \"SELECT LOOKED AT\"\nwait 2\nscreen\nquit\n");
             Assert.Contains("World Edit selected crosshair model: Billboard", output);
             Assert.Contains("[gui] Label \"Selected: Billboard\"", output);
+            // Picked while the scan still runs, it stays selected when the finished scan sorts the list.
+            string early = Run("wait 2\nloadgame\nwait 3\nkey Insert\nwait 2\nclick \"World Edit\"\nclick \"SELECT LOOKED AT\"\nwait 30\nscreen\nquit\n");
+            Assert.Contains("World Edit: scan complete - 6 individual world models.", early);
+            Assert.Contains("[gui] Label \"Selected: Billboard\"", early);
         }
 
         [Fact]
