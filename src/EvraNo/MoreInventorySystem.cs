@@ -996,7 +996,7 @@ namespace EvraNo
             if (component == null) return false;
             try
             {
-                var type = component.GetType();
+                var type = component.GetIl2CppType();
                 string full = type.FullName ?? string.Empty;
                 if (string.Equals(full, "UnityEngine.UI.Button", StringComparison.Ordinal) || full.EndsWith(".Button", StringComparison.Ordinal))
                     return ReadMember(component, "onClick") != null;

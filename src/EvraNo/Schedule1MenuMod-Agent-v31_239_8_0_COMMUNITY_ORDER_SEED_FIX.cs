@@ -1023,11 +1023,11 @@ namespace EvraNo
                         string typeName = string.Empty;
                         try
                         {
-                            typeName = component.GetType().FullName ?? component.GetType().Name;
+                            typeName = component.GetIl2CppType().FullName ?? component.GetIl2CppType().Name;
                         }
                         catch { }
                         // Accepts the type name on its own or with a namespace prefix, so both
-                        // name forms returned by GetType match.
+                        // name forms returned by GetIl2CppType match.
                         if (string.Equals(typeName, "EmployeeHome", StringComparison.OrdinalIgnoreCase)
                             || typeName.EndsWith(".EmployeeHome", StringComparison.OrdinalIgnoreCase))
                         {

@@ -590,7 +590,7 @@ public sealed partial class Schedule1MenuMod : MelonMod
 
             ghost = candidate;
             handler = component;
-            var typeName = component.GetType().FullName ?? component.GetType().Name ?? string.Empty;
+            var typeName = component.GetIl2CppType().FullName ?? component.GetIl2CppType().Name ?? string.Empty;
             surfacePlacement = typeName.IndexOf("Surface", StringComparison.OrdinalIgnoreCase) >= 0;
             if (TryGetMember(component, "ItemInstance", out var itemMember) && itemMember != null)
             {

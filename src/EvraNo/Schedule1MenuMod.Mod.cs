@@ -146,7 +146,7 @@ namespace EvraNo
                     Component component = components[i];
                     if (component == null)
                         continue;
-                    string typeName = component.GetType().FullName ?? component.GetType().Name ?? string.Empty;
+                    string typeName = component.GetIl2CppType().FullName ?? component.GetIl2CppType().Name ?? string.Empty;
                     if (typeName.IndexOf("BuildUpdate_Surface", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         surfaceController = component;

@@ -70,7 +70,7 @@ namespace EvraNo
             Component pickup = null;
             foreach (Component component in spawned.GetComponentsInChildren<Component>(true))
             {
-                if (component != null && component.GetType().Name == "CashPickup") { pickup = component; break; }
+                if (component != null && component.GetIl2CppType().Name == "CashPickup") { pickup = component; break; }
             }
             if (pickup == null || !(TrySetMember(pickup, "Value", amount) || TrySetMember(pickup, "value", amount)))
                 SilentLog("[CASH] spawned object has no cash value to set.");
