@@ -17,9 +17,10 @@ namespace EvraNo
         private static readonly object gate = new object();
         /// <summary>
         /// The file is read only once per process. Later outside edits are not seen, and a failed
-        /// read leaves an empty store with no retry.
+        /// read is retried on the next access.
         /// </summary>
         private static bool loaded;
+        private static bool lastSaveOk;
         private static readonly Dictionary<string, string> sections = new Dictionary<string, string>(StringComparer.Ordinal);
 
         internal static string FilePath
@@ -45,12 +46,13 @@ namespace EvraNo
         {
             if (loaded)
                 return;
-            loaded = true;
-            sections.Clear();
             try
             {
                 if (!File.Exists(FilePath))
+                {
+                    loaded = true;
                     return;
+                }
                 string[] lines = File.ReadAllLines(FilePath);
                 for (int i = 0; i < lines.Length; i++)
                 {
@@ -68,19 +70,24 @@ namespace EvraNo
                     // value is kept.
                     string key = Decode(encoded.Substring(0, split));
                     string value = Decode(encoded.Substring(split + 1));
-                    if (!string.IsNullOrWhiteSpace(key))
+                    if (!string.IsNullOrWhiteSpace(key) && !sections.ContainsKey(key))
                         sections[key] = value ?? string.Empty;
                 }
+                loaded = true;
             }
             catch { }
         }
 
         /// <summary>
         /// Rewrites the whole file with keys sorted ordinally, so the output order is stable. A
-        /// failed write is swallowed and the change stays in memory only.
+        /// failed write is swallowed and the change stays in memory only. Nothing is written
+        /// until the file has been read, so a failed read never overwrites it.
         /// </summary>
         private static void SaveAll()
         {
+            lastSaveOk = false;
+            if (!loaded)
+                return;
             try
             {
                 List<string> lines = new List<string>();
@@ -95,6 +102,7 @@ namespace EvraNo
                         lines.Add(Prefix + Encode(key) + "|" + Encode(value ?? string.Empty));
                 }
                 File.WriteAllLines(FilePath, lines.ToArray());
+                lastSaveOk = true;
             }
             catch { }
         }
@@ -190,6 +198,11 @@ namespace EvraNo
                             value = File.ReadAllText(path);
                             sections[key] = value ?? string.Empty;
                             SaveAll();
+                            if (!lastSaveOk)
+                            {
+                                sections.Remove(key);
+                                return value ?? string.Empty;
+                            }
                             DeleteLegacyFiles(legacyPaths);
                             return value ?? string.Empty;
                         }
@@ -235,7 +248,8 @@ namespace EvraNo
                 }
                 sections[key] = normalized;
                 SaveAll();
-                DeleteLegacyFiles(legacyPaths);
+                if (lastSaveOk)
+                    DeleteLegacyFiles(legacyPaths);
             }
         }
 

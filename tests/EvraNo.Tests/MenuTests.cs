@@ -1,6 +1,7 @@
 // The menu's jobs (issues 8 and 9): the menu key, the sidebar pages, Settings, the input block while typing, and
 // the NPC, Spawnitems, Vehicle Spawner, Quests and Properties/Business actions, each driven through the runner.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using Mods.Tests;
@@ -140,6 +141,31 @@ namespace EvraNo.Tests
             string output = Run(InWorld + "click \"Spawnitems\"\nwait 3\nclick \"Favourites\"\nwait 1\nscreen\nquit\n", dir);
             Assert.Contains("[gui] Button \"Meth\"", output);
             Assert.Contains("1 matching item(s)", output);
+        }
+
+        [Fact]
+        public void FavouriteSavedAfterALockedFirstReadKeepsTheOtherSavedSections()
+        {
+            // The store's file is held locked while the menu first reads it at start, and freed before the favourite is saved.
+            string dir = GameRun.NewRunDir(), file = Path.Combine(dir, "Sched1Menu_SaveData.txt");
+            static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+            File.WriteAllText(file, "S1MENU_SAVE_DATA_V1\nSECTION|" + B64("GLOBAL.WorldEditBuild") + "|"
+                + B64("STUDIO|Block|3|0|4|0|45|0|2|1|2|1|0|0|1|Solid|1|1") + "\n");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { GameRun.Built("stubs/Games/ScheduleOne", "ScheduleOne"), GameRun.Built("src/EvraNo", "EvraNo"), "--run-dir", dir })
+                start.ArgumentList.Add(arg);
+            var locked = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            using Process game = Process.Start(start);
+            game.StandardInput.WriteLine("state");
+            while (game.StandardOutput.ReadLine() is string line && !line.StartsWith("[state]")) { }
+            locked.Dispose();
+            game.StandardInput.Write(InWorld + "click \"Spawnitems\"\nwait 3\nclick \"Drugs\"\nwait 1\nclick \"Meth\"\nwait 1\nclick \"FAVOURITE ITEM\"\nwait 1\nquit\n");
+            game.StandardInput.Close();
+            game.StandardOutput.ReadToEnd();
+            game.WaitForExit();
+            string saved = File.ReadAllText(file);
+            Assert.Contains("SECTION|" + B64("GLOBAL.SpawnerFavourites") + "|" + B64("meth"), saved);
+            Assert.Contains("SECTION|" + B64("GLOBAL.WorldEditBuild") + "|", saved);
         }
 
         [Fact]
