@@ -712,9 +712,9 @@ namespace ModMenu
             GUILayout.Label(ConfigModel.Format(e, ConfigModel.FromSlider(e, max)), Styles.Muted, GUILayout.Width(50f));
 
             // The slider works in float, so the value is only written when it moved by more than
-            // 1e-6. Float rounding of the stored double alone doesn't count. 0.1, for instance,
-            // comes back off by about 1.5e-9.
-            if (Math.Abs(next - current) > 1e-6)
+            // 1e-6 from the float it was given. Float rounding of the stored double alone doesn't
+            // count: 1234.56, for instance, comes back off by about 5.9e-5.
+            if (Math.Abs(next - (float)current) > 1e-6)
             {
                 SetValue(e, ConfigModel.FromSlider(e, next));
                 // The text field beside the slider then shows the new value instead of stale typed

@@ -116,8 +116,12 @@ namespace ModMenu.LethalCompany.Tests
         public void ExtraFilesShowAsGroupsAndSaveToTheirOwnFile()
         {
             string dir = GameRun.NewRunDir();
+            // A ranged double that a float slider can't hold exactly.
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllLines(Path.Combine(dir, "BepInEx", "config", "sample.betterflashlight.zoom.cfg"), new[]
+                { "[Zoom]", "# Setting type: Double", "# Default value: 1", "# Acceptable value range: From 0 to 2000", "ZoomDistance = 1234.56" });
             string output = Run(Open + Find("drain") + "screen\nmouse 1503 490\nclick\nkey Backspace\ntype \"7\"\nwait 1\nscreen\n" +
-                                "click \"Clear\"\n" + Find("glow") + "screen\n", dir);
+                                "click \"Clear\"\n" + Find("glow") + "screen\nclick \"Clear\"\n" + Find("zoom") + "mouse 1503 490\nclick\ntype \"x\"\nwait 2\nscreen\n", dir);
             string found = GameRun.Section(output, "[screen]", 0);
             Assert.Contains("\"sample.betterflashlight.legacy.cfg\"", found);
             Assert.Contains("\"read from file · changes apply after restart\"", found);
@@ -129,6 +133,8 @@ namespace ModMenu.LethalCompany.Tests
             Assert.Contains("\"sample.betterflashlight.colors.cfg\"", live);
             Assert.Contains("[gui] TextField \"0.5\"", live);
             Assert.DoesNotContain("read from file", live);
+            // Redrawing the slider keeps the text typed beside it.
+            Assert.Contains("\"1234.56x\"", GameRun.Section(output, "[screen]", 3));
         }
     }
 }
