@@ -8,7 +8,7 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// The menu shell of Schedule1MenuMod.2.cs: state, open/close, the top bar and sidebar
+    /// The menu shell that OnGUI draws: state, open/close, the top bar and sidebar
     /// controls, the legacy tab frame, key capture, typing, dragging, the settings overlay and
     /// the title-screen keybind panel.
     /// </summary>

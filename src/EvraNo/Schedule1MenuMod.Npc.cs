@@ -8,8 +8,8 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// Missing parts of the NPC, vehicle, event and quest files (Schedule1MenuMod.6.cs … .11.cs),
-    /// and the host's handling of the requests those tabs relay.
+    /// NPC, vehicle, event and quest helpers of those tabs, and the host's handling of the
+    /// requests those tabs relay.
     /// </summary>
     public sealed partial class Schedule1MenuMod : MelonMod
     {

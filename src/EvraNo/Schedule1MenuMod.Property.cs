@@ -9,9 +9,9 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// The Properties/Business parts of Schedule1MenuMod.12.cs … .18.cs that had no body: the
-    /// registry, role names, reading the game's members, employee creation and restore, and
-    /// writing the per-save employee-positions state that .16.cs reads.
+    /// The Properties/Business registry, role names, reading the game's members, employee
+    /// creation and restore, writing the per-save employee-positions state that
+    /// LoadPropertyEmployeePositionRecords reads, and the host's handling of relayed requests.
     /// </summary>
     public sealed partial class Schedule1MenuMod : MelonMod
     {

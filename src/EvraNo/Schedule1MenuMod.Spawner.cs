@@ -10,7 +10,7 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// The Spawnitems tab's missing parts (Schedule1MenuMod.19.cs): the item list from the
+    /// What the Spawnitems tab (RenderModernSpawnerTab) works with: the item list from the
     /// game's registry, category filters, product and clothing options, favourites, spawning
     /// into an inventory (own or another player's through the host relay), and the online
     /// player list.

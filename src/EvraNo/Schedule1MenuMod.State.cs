@@ -6,8 +6,7 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// The state fields Schedule1MenuMod.cs, .Mod.cs and .5.cs … .19.cs read and write, grouped
-    /// by the tab or job that owns them.
+    /// The state fields of the menu's tabs and jobs, grouped by the tab or job that owns them.
     /// </summary>
     public sealed partial class Schedule1MenuMod : MelonMod
     {

@@ -7,8 +7,8 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// The tab renderers Schedule1MenuMod.2.cs calls that had no body: each draws, in the style
-    /// of the existing tabs, controls for the features the code implements for it.
+    /// The tab renderers OnGUI calls for the Player, Online, Weapon, Region, Shops, Misc, Vehicle
+    /// Spawner, NPC and Quest tabs: each draws controls for the features implemented for it.
     /// </summary>
     public sealed partial class Schedule1MenuMod : MelonMod
     {

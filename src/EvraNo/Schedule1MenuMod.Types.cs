@@ -6,8 +6,8 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// The record types nested in Schedule1MenuMod that Schedule1MenuMod.cs, .Mod.cs and
-    /// .2.cs … .19.cs use: plain holders of the state those files read and write.
+    /// The record types nested in Schedule1MenuMod: plain holders of the state the menu's tabs
+    /// and jobs read and write.
     /// </summary>
     public sealed partial class Schedule1MenuMod : MelonMod
     {

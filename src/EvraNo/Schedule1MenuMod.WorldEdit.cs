@@ -6,7 +6,7 @@ using UnityEngine;
 namespace EvraNo
 {
     /// <summary>
-    /// World Edit state and the Studio helpers that Schedule1MenuMod.2.cs … .5.cs use: the legacy
+    /// World Edit state and the Studio helpers of the World Edit tab: the legacy
     /// mesh placer, the delete/undo bookkeeping, and the Studio primitives, materials and
     /// collision.
     /// </summary>
