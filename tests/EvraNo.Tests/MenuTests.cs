@@ -1,4 +1,4 @@
-// The menu's jobs (issues 8 and 9): the menu key, the sidebar pages, Settings, the input block while typing, and
+// The menu's jobs: the menu key, the sidebar pages, Settings, the input block while typing, and
 // the NPC, Spawnitems, Vehicle Spawner, Quests and Properties/Business actions, each driven through the runner.
 using System;
 using System.Diagnostics;

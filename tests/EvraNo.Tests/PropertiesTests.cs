@@ -8,7 +8,7 @@ using Xunit;
 namespace EvraNo.Tests
 {
     /// <summary>
-    /// Issue 11: the Events and Properties/Business tabs, the employee-positions save and Extra Storage, each driven
+    /// The Events and Properties/Business tabs, the employee-positions save and Extra Storage, each driven
     /// from the start command as a user would (open the menu, click the tab's controls, save and load the game).
     /// </summary>
     public class PropertiesTests

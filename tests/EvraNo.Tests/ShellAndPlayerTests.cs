@@ -1,4 +1,4 @@
-// Issues 8 and 9: the background parts that run after a reload, the menu shell (Settings overlay, dragging, host
+// The background parts that run after a reload, the menu shell (Settings overlay, dragging, host
 // label, title panel), the Player tab (No Clip, Third Person, move speed, wanted level), the Online and Misc pages,
 // ESP and the game input the open menu holds back; then the rules under No Clip, Third Person and the input block.
 using System.Linq;
@@ -19,7 +19,7 @@ namespace EvraNo.Tests
         private static string Line(string output, string prefix, int index = 0) =>
             output.Split('\n').Where(l => l.StartsWith(prefix)).Select(l => l.Trim()).ElementAtOrDefault(index) ?? "";
 
-        // ---- issue 8: the background parts, checked by their effect after a reload ----
+        // ---- the background parts, checked by their effect after a reload ----
 
         [Fact]
         public void DeletedWorldEditModelStaysHiddenAfterAReload()

@@ -1,4 +1,4 @@
-// Issue 13: the World Edit tab (model catalogue, placement preview, Delete Click, undo/restore, per-save persistence,
+// The World Edit tab (model catalogue, placement preview, Delete Click, undo/restore, per-save persistence,
 // the online lock) and the Teleport tab (quick teleports, saved locations, the full-screen Phone Map TP with its
 // calibration), each driven through the game stand-in with the runner's commands.
 using System;

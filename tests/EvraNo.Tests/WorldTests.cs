@@ -9,7 +9,7 @@ using Xunit;
 namespace EvraNo.Tests
 {
     /// <summary>
-    /// The World tab (issue 12): Direct Place, Grid Snap, Grid Editor, outside furniture kept with the save, RV Repair
+    /// The World tab: Direct Place, Grid Snap, Grid Editor, outside furniture kept with the save, RV Repair
     /// Mode, time, money and the host relay, each driven through the game stand-in as a player would.
     /// </summary>
     public class WorldTests
