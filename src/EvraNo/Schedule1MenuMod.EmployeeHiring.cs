@@ -341,7 +341,7 @@ namespace EvraNo
             if (infiniteEmployeesEnabled)
             {
                 // Grow the idle-slot group before every hire.
-                int desiredVisibleCount = Mathf.Max(entry.EmployeeCount + 1, Mathf.Min(InfiniteEmployeeCapacity, entry.EmployeeCount + FT_FALLBACK_GRID));
+                int desiredVisibleCount = Mathf.Max(entry.EmployeeCount + 1, Mathf.Min(InfiniteEmployeeCapacity, entry.EmployeeCount + 16));
                 if (!EnsurePropertyEmployeeIdleSlots(entry, desiredVisibleCount))
                 {
                     status = "Infinite Employee blocked this hire because the live employee slots are still at the native limit.";

@@ -286,7 +286,7 @@ namespace EvraNo
                               int.TryParse(parts[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out int assignFieldIndex) &&
                               int.TryParse(parts[10], NumberStyles.Integer, CultureInfo.InvariantCulture, out int assignTargetIndex) &&
                               TryParseInvariant(parts[15], out float assignX) &&
-                              TryParseInvariant(parts[FT_FALLBACK_GRID], out float assignY) &&
+                              TryParseInvariant(parts[16], out float assignY) &&
                               TryParseInvariant(parts[17], out float assignZ)))
                         {
                             continue;

@@ -1077,7 +1077,7 @@ namespace EvraNo
                 // as complete.
                 TrySetPropertyEmployeeCapacity(entry.Target, InfiniteEmployeeCapacity);
                 entry.EmployeeCapacity = InfiniteEmployeeCapacity;
-                EnsurePropertyEmployeeIdleSlots(entry, Mathf.Max(nativeCapacity, entry.EmployeeCount + FT_FALLBACK_GRID));
+                EnsurePropertyEmployeeIdleSlots(entry, Mathf.Max(nativeCapacity, entry.EmployeeCount + 16));
                 CaptureInfiniteEmployeeRoster(entry);
                 status = "Infinite Employee enabled for " + entry.Name + ". Save the game to persist it.";
             }

@@ -531,7 +531,7 @@ namespace EvraNo
                 float cw = pr.width - 28f;
 
                 GUIStyle titleStyle = new GUIStyle(GUI.skin.label);
-                titleStyle.fontSize = FT_FALLBACK_GRID;
+                titleStyle.fontSize = 16;
                 titleStyle.richText = true;
                 titleStyle.normal.textColor = Color.white;
                 GUI.Label(new Rect(cx, pr.y + 9f, cw, 24f), "<b>MAP TP CALIBRATION</b>", titleStyle);

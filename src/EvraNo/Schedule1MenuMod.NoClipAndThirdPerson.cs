@@ -375,9 +375,9 @@ namespace EvraNo
                 {
                     a -= transform2.right;
                 }
-                // Up uses the key cast from FT_ORIGIN_APPROX and Control goes down. Vertical moves
-                // are world-aligned, not view-aligned.
-                if (Input.GetKey((KeyCode)FT_ORIGIN_APPROX))
+                // Space goes up and Control goes down. Vertical moves are world-aligned, not
+                // view-aligned.
+                if (Input.GetKey(KeyCode.Space))
                 {
                     a += Vector3.up;
                 }

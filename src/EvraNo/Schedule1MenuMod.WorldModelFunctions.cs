@@ -673,7 +673,7 @@ namespace EvraNo
                 }
             }
 
-            budget = FT_FALLBACK_GRID;
+            budget = 16;
             while (budget-- > 0 && nativeWorldPendingFunctionalImpacts.Count > 0)
             {
                 NativeWorldPendingFunctionalImpact item = null;

@@ -966,7 +966,7 @@ namespace EvraNo
             DrawFilledRect(box, new Color(0.03f, 0.06f, 0.08f, 0.9f));
 
             GUIStyle titleStyle = new GUIStyle(GUI.skin.label);
-            titleStyle.fontSize = FT_FALLBACK_GRID;
+            titleStyle.fontSize = 16;
             titleStyle.richText = true;
             titleStyle.normal.textColor = Color.white;
             GUI.Label(new Rect(box.x + 14f, box.y + 10f, box.width - 28f, 24f), "<b>WORLD EDIT - MODEL PLACEMENT</b>", titleStyle);
