@@ -49,56 +49,56 @@ namespace EvraNo
         /// </summary>
         private bool NativeGrowPlants(bool report)
         {
-            int num = 0;
+            int grown = 0;
             try
             {
                 // Types are looked up by name at runtime, so a missing type skips that half
                 // instead of failing the whole command.
-                Type type = this.FindLoadedType("Il2CppScheduleOne.ObjectScripts.Pot", "Pot");
-                if (type != null)
+                Type potType = this.FindLoadedType("Il2CppScheduleOne.ObjectScripts.Pot", "Pot");
+                if (potType != null)
                 {
                     // FindObjectsOfTypeAll also returns prefabs and inactive assets, so each
                     // result is filtered through IsLiveSceneComponent before it is touched.
-                    UnityEngine.Object[] array = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.From(type));
-                    if (array != null)
+                    UnityEngine.Object[] pots = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.From(potType));
+                    if (pots != null)
                     {
-                        for (int i = 0; i < array.Length; i++)
+                        for (int i = 0; i < pots.Length; i++)
                         {
-                            UnityEngine.Object item = array[i];
-                            object item2;
+                            UnityEngine.Object pot = pots[i];
+                            object plant;
                             // The pot-level server setter is tried first and the plant's own
                             // setter is only a fallback, so each pot counts at most once. 1f is
                             // the full end of the normalized growth range.
-                            if (this.IsLiveSceneComponent(item) && this.TryGetMember(item, "Plant", out item2) && item2 != null && (this.TryInvokeOneArg(item, "SetGrowthProgress_Server", 1f) || this.TryInvokeOneArg(item2, "SetNormalizedGrowthProgress", 1f)))
+                            if (this.IsLiveSceneComponent(pot) && this.TryGetMember(pot, "Plant", out plant) && plant != null && (this.TryInvokeOneArg(pot, "SetGrowthProgress_Server", 1f) || this.TryInvokeOneArg(plant, "SetNormalizedGrowthProgress", 1f)))
                             {
-                                num++;
+                                grown++;
                             }
                         }
                     }
                 }
-                Type type2 = this.FindLoadedType("Il2CppScheduleOne.Growing.ShroomColony", "ShroomColony");
-                if (type2 != null)
+                Type colonyType = this.FindLoadedType("Il2CppScheduleOne.Growing.ShroomColony", "ShroomColony");
+                if (colonyType != null)
                 {
-                    UnityEngine.Object[] array2 = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.From(type2));
-                    if (array2 != null)
+                    UnityEngine.Object[] colonies = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.From(colonyType));
+                    if (colonies != null)
                     {
-                        for (int j = 0; j < array2.Length; j++)
+                        for (int j = 0; j < colonies.Length; j++)
                         {
-                            UnityEngine.Object item3 = array2[j];
-                            if (this.IsLiveSceneComponent(item3) && this.TryInvokeNoArg(item3, "SetFullyGrown"))
+                            UnityEngine.Object colony = colonies[j];
+                            if (this.IsLiveSceneComponent(colony) && this.TryInvokeNoArg(colony, "SetFullyGrown"))
                             {
-                                num++;
+                                grown++;
                             }
                         }
                     }
                 }
                 if (report)
                 {
-                    this.status = ((num > 0) ? ("Grew " + num.ToString() + " plant(s)/colony objects.") : "No active plants were found.");
+                    this.status = ((grown > 0) ? ("Grew " + grown.ToString() + " plant(s)/colony objects.") : "No active plants were found.");
                 }
                 // Pots and colonies add into one count; for example, 3 pots and 2 colonies report
                 // "Grew 5".
-                return num > 0;
+                return grown > 0;
             }
             catch (Exception ex)
             {
@@ -119,12 +119,12 @@ namespace EvraNo
             try
             {
                 object staticInstance = this.GetStaticInstance(this.FindLoadedType("Il2CppScheduleOne.Trash.TrashManager", "TrashManager"));
-                bool flag = staticInstance != null && this.TryInvokeNoArg(staticInstance, "DestroyAllTrash");
+                bool cleared = staticInstance != null && this.TryInvokeNoArg(staticInstance, "DestroyAllTrash");
                 if (report)
                 {
-                    this.status = (flag ? "Trash cleared." : "TrashManager is not ready.");
+                    this.status = (cleared ? "Trash cleared." : "TrashManager is not ready.");
                 }
-                return flag;
+                return cleared;
             }
             catch (Exception ex)
             {
@@ -144,87 +144,87 @@ namespace EvraNo
         /// </summary>
         private bool ExecuteNativeLegacyCommand(string command, bool report)
         {
-            string text = command == null ? string.Empty : command.Trim();
-            if (text.Length == 0)
+            string line = command == null ? string.Empty : command.Trim();
+            if (line.Length == 0)
             {
                 return false;
             }
             // RemoveEmptyEntries lets repeated spaces such as "settime   12" still parse; tabs are
             // not separators.
-            string[] array = text.Split(new char[]
+            string[] tokens = line.Split(new char[]
 			{
 				' '
 			}, StringSplitOptions.RemoveEmptyEntries);
-            if (array.Length == 0)
+            if (tokens.Length == 0)
             {
                 return false;
             }
-            string text2 = array[0].ToLowerInvariant();
-            if (text2 == "clearwanted")
+            string verb = tokens[0].ToLowerInvariant();
+            if (verb == "clearwanted")
             {
                 return this.NativeChangeWantedLevel(0, true, report);
             }
-            if (text2 == "lowerwanted")
+            if (verb == "lowerwanted")
             {
                 return this.NativeChangeWantedLevel(-1, false, report);
             }
-            if (text2 == "raisewanted")
+            if (verb == "raisewanted")
             {
                 return this.NativeChangeWantedLevel(1, false, report);
             }
-            if (text2 == "setpoliceignoreplayers" && array.Length >= 2)
+            if (verb == "setpoliceignoreplayers" && tokens.Length >= 2)
             {
                 // Any second token other than "true" (case-insensitive) turns the setting off,
                 // including typos.
-                return this.NativeSetNeverWanted(string.Equals(array[1], "true", StringComparison.OrdinalIgnoreCase), report);
+                return this.NativeSetNeverWanted(string.Equals(tokens[1], "true", StringComparison.OrdinalIgnoreCase), report);
             }
-            float num;
+            float moveSpeed;
             // Parsed with the invariant culture, so "1.5" works on every locale. "1,5" fails and
             // leaves the command unmatched.
-            if (text2 == "setmovespeed" && array.Length >= 2 && float.TryParse(array[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out num))
+            if (verb == "setmovespeed" && tokens.Length >= 2 && float.TryParse(tokens[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out moveSpeed))
             {
-                return this.NativeSetMoveSpeedMultiplier(num);
+                return this.NativeSetMoveSpeedMultiplier(moveSpeed);
             }
-            float num2;
-            if (text2 == "setjumpforce" && array.Length >= 2 && float.TryParse(array[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out num2))
+            float jumpForce;
+            if (verb == "setjumpforce" && tokens.Length >= 2 && float.TryParse(tokens[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out jumpForce))
             {
-                return this.NativeSetJumpMultiplier(num2, report);
+                return this.NativeSetJumpMultiplier(jumpForce, report);
             }
-            if (text2 == "settime" && array.Length >= 2)
+            if (verb == "settime" && tokens.Length >= 2)
             {
-                return this.NativeSetWorldTimeFromText(array[1], report);
+                return this.NativeSetWorldTimeFromText(tokens[1], report);
             }
-            if (text2 == "setweather" && array.Length >= 2)
+            if (verb == "setweather" && tokens.Length >= 2)
             {
-                return this.ApplyWeatherCommand(array[1], report);
+                return this.ApplyWeatherCommand(tokens[1], report);
             }
-            if (text2 == "setquality" && array.Length >= 2)
+            if (verb == "setquality" && tokens.Length >= 2)
             {
-                return this.SetEquippedProductQuality(array[1]);
+                return this.SetEquippedProductQuality(tokens[1]);
             }
-            if (text2 == "packageproduct" && array.Length >= 2)
+            if (verb == "packageproduct" && tokens.Length >= 2)
             {
-                return this.NativeSetEquippedProductPackaging(array[1], report);
+                return this.NativeSetEquippedProductPackaging(tokens[1], report);
             }
-            if (text2 == "save")
+            if (verb == "save")
             {
                 return this.NativeSaveGame(report);
             }
-            if (text2 == "forcesleep")
+            if (verb == "forcesleep")
             {
                 return this.NativeForceSleep(report);
             }
-            if (text2 == "growplants")
+            if (verb == "growplants")
             {
                 return this.NativeGrowPlants(report);
             }
-            if (text2 == "cleartrash")
+            if (verb == "cleartrash")
             {
                 return this.NativeClearTrash(report);
             }
             if (report)
             {
-                this.status = "Legacy console action has no native route: " + text2;
+                this.status = "Legacy console action has no native route: " + verb;
             }
             return false;
         }
@@ -263,10 +263,10 @@ namespace EvraNo
             }
             try
             {
-                PlayerMovement instance = PlayerSingleton<PlayerMovement>.Instance;
-                if (instance != null && instance.transform != null)
+                PlayerMovement playerMovement = PlayerSingleton<PlayerMovement>.Instance;
+                if (playerMovement != null && playerMovement.transform != null)
                 {
-                    this.cachedLocalPlayerTransform = instance.transform;
+                    this.cachedLocalPlayerTransform = playerMovement.transform;
                     return this.cachedLocalPlayerTransform;
                 }
             }
@@ -323,95 +323,95 @@ namespace EvraNo
             }
             try
             {
-                PlayerCamera instance = PlayerSingleton<PlayerCamera>.Instance;
-                PlayerMovement instance2 = PlayerSingleton<PlayerMovement>.Instance;
+                PlayerCamera playerCamera = PlayerSingleton<PlayerCamera>.Instance;
+                PlayerMovement playerMovement = PlayerSingleton<PlayerMovement>.Instance;
                 Player local = Player.Local;
-                if (instance == null)
+                if (playerCamera == null)
                 {
                     return;
                 }
-                Transform transform = null;
+                Transform body = null;
                 if (local != null && local.transform != null)
                 {
-                    transform = local.transform;
+                    body = local.transform;
                 }
-                else if (instance2 != null && instance2.transform != null)
+                else if (playerMovement != null && playerMovement.transform != null)
                 {
-                    transform = instance2.transform;
+                    body = playerMovement.transform;
                 }
-                if (transform == null)
+                if (body == null)
                 {
                     return;
                 }
-                this.cachedLocalPlayerTransform = transform;
-                Transform transform2 = instance.transform;
+                this.cachedLocalPlayerTransform = body;
+                Transform moveBasis = playerCamera.transform;
                 // In third person, movement follows the rear camera's axes, so W goes where the
                 // visible view looks.
                 if (this.playerThirdPerson)
                 {
                     if (this.thirdPersonMainCameraTransform != null)
                     {
-                        transform2 = this.thirdPersonMainCameraTransform;
+                        moveBasis = this.thirdPersonMainCameraTransform;
                     }
-                    else if (instance.Camera != null && instance.Camera.transform != null)
+                    else if (playerCamera.Camera != null && playerCamera.Camera.transform != null)
                     {
-                        transform2 = instance.Camera.transform;
+                        moveBasis = playerCamera.Camera.transform;
                     }
                 }
-                Vector3 a = Vector3.zero;
+                Vector3 move = Vector3.zero;
                 if (Input.GetKey(KeyCode.W))
                 {
-                    a += transform2.forward;
+                    move += moveBasis.forward;
                 }
                 if (Input.GetKey(KeyCode.S))
                 {
-                    a -= transform2.forward;
+                    move -= moveBasis.forward;
                 }
                 if (Input.GetKey(KeyCode.D))
                 {
-                    a += transform2.right;
+                    move += moveBasis.right;
                 }
                 if (Input.GetKey(KeyCode.A))
                 {
-                    a -= transform2.right;
+                    move -= moveBasis.right;
                 }
                 // Space goes up and Control goes down. Vertical moves are world-aligned, not
                 // view-aligned.
                 if (Input.GetKey(KeyCode.Space))
                 {
-                    a += Vector3.up;
+                    move += Vector3.up;
                 }
                 if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
                 {
-                    a -= Vector3.up;
+                    move -= Vector3.up;
                 }
-                float num = this.noClipSpeed;
+                float speed = this.noClipSpeed;
                 if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
                 {
-                    num *= 2f;
+                    speed *= 2f;
                 }
                 // Normalizing keeps diagonals from being faster; for example, W+D at noClipSpeed
                 // 10 moves 10 units per second, not about 14. Unscaled delta time keeps flight
                 // speed independent of Time.timeScale.
-                if (a.sqrMagnitude > 0.0001f)
+                if (move.sqrMagnitude > 0.0001f)
                 {
-                    a.Normalize();
-                    this.noClipCustomPosition += a * num * Time.unscaledDeltaTime;
+                    move.Normalize();
+                    this.noClipCustomPosition += move * speed * Time.unscaledDeltaTime;
                 }
                 // Written every frame even without input, so nothing else can drift the body away
                 // from the flight position.
-                transform.position = this.noClipCustomPosition;
-                if (instance2 != null && instance2.transform != null && instance2.transform != transform)
+                body.position = this.noClipCustomPosition;
+                if (playerMovement != null && playerMovement.transform != null && playerMovement.transform != body)
                 {
-                    instance2.transform.position = this.noClipCustomPosition;
+                    playerMovement.transform.position = this.noClipCustomPosition;
                 }
                 // Teleport is throttled to at most once per 0.1 s of unscaled time. Residual
                 // velocity is zeroed so no momentum carries over.
-                if (instance2 != null && Time.unscaledTime >= this.noClipNextBodyNetworkSync)
+                if (playerMovement != null && Time.unscaledTime >= this.noClipNextBodyNetworkSync)
                 {
                     this.noClipNextBodyNetworkSync = Time.unscaledTime + 0.1f;
-                    instance2.Teleport(this.noClipCustomPosition, false);
-                    instance2.SetResidualVelocity(Vector3.zero, 0f, 0f);
+                    playerMovement.Teleport(this.noClipCustomPosition, false);
+                    playerMovement.SetResidualVelocity(Vector3.zero, 0f, 0f);
                 }
             }
             catch
@@ -511,18 +511,18 @@ namespace EvraNo
             enabled = false;
             try
             {
-                PlayerCamera instance = PlayerSingleton<PlayerCamera>.Instance;
-                if (instance == null)
+                PlayerCamera playerCamera = PlayerSingleton<PlayerCamera>.Instance;
+                if (playerCamera == null)
                 {
                     return false;
                 }
                 object value;
-                if (this.TryGetMember(instance, "FreeCamEnabled", out value) && value != null)
+                if (this.TryGetMember(playerCamera, "FreeCamEnabled", out value) && value != null)
                 {
                     enabled = Convert.ToBoolean(value);
                     return true;
                 }
-                if (this.TryGetMember(instance, "<FreeCamEnabled>k__BackingField", out value) && value != null)
+                if (this.TryGetMember(playerCamera, "<FreeCamEnabled>k__BackingField", out value) && value != null)
                 {
                     enabled = Convert.ToBoolean(value);
                     return true;
@@ -595,78 +595,78 @@ namespace EvraNo
         {
             try
             {
-                PlayerCamera instance = PlayerSingleton<PlayerCamera>.Instance;
-                PlayerMovement instance2 = PlayerSingleton<PlayerMovement>.Instance;
+                PlayerCamera playerCamera = PlayerSingleton<PlayerCamera>.Instance;
+                PlayerMovement playerMovement = PlayerSingleton<PlayerMovement>.Instance;
                 Player local = Player.Local;
-                if (instance == null)
+                if (playerCamera == null)
                 {
                     this.status = "No Clip: PlayerCamera is not ready. Load into a save first.";
                     return false;
                 }
-                Transform transform = null;
+                Transform body = null;
                 if (local != null && local.transform != null)
                 {
-                    transform = local.transform;
+                    body = local.transform;
                 }
-                else if (instance2 != null && instance2.transform != null)
+                else if (playerMovement != null && playerMovement.transform != null)
                 {
-                    transform = instance2.transform;
+                    body = playerMovement.transform;
                 }
-                if (transform == null)
+                if (body == null)
                 {
                     this.status = "No Clip: Local player is not ready. Load into a save first.";
                     return false;
                 }
                 if (enabled)
                 {
-                    this.noClipCustomPosition = transform.position;
+                    this.noClipCustomPosition = body.position;
                     this.noClipCustomActive = true;
                     // A zero deadline makes the first follower frame sync immediately.
                     this.noClipNextBodyNetworkSync = 0f;
                     this.noClipBodyFollowCaptured = false;
                     this.SetNoClipControllerEnabled(false);
-                    if (instance2 != null)
+                    if (playerMovement != null)
                     {
                         // Both capitalizations are written for each flag.
-                        this.TrySetMember(instance2, "CanMove", false);
-                        this.TrySetMember(instance2, "canMove", false);
-                        this.TrySetMember(instance2, "CanJump", false);
-                        this.TrySetMember(instance2, "canJump", false);
-                        instance2.SetResidualVelocity(Vector3.zero, 0f, 0f);
+                        this.TrySetMember(playerMovement, "CanMove", false);
+                        this.TrySetMember(playerMovement, "canMove", false);
+                        this.TrySetMember(playerMovement, "CanJump", false);
+                        this.TrySetMember(playerMovement, "canJump", false);
+                        playerMovement.SetResidualVelocity(Vector3.zero, 0f, 0f);
                     }
                     object value;
-                    if (this.TryGetMember(instance, "FreeCamEnabled", out value) && value != null && Convert.ToBoolean(value))
+                    if (this.TryGetMember(playerCamera, "FreeCamEnabled", out value) && value != null && Convert.ToBoolean(value))
                     {
-                        instance.SetFreeCam(false, false);
-                        this.RestoreNormalLookInputAfterNoClip(instance);
+                        playerCamera.SetFreeCam(false, false);
+                        this.RestoreNormalLookInputAfterNoClip(playerCamera);
                     }
                     return true;
                 }
-                bool flag;
+                bool freeCamOn;
                 // The game's free cam is only switched off here when the custom mode is not the
                 // one running.
-                if (!this.noClipCustomActive && this.TryGetActualNoClipState(out flag) && flag)
+                if (!this.noClipCustomActive && this.TryGetActualNoClipState(out freeCamOn) && freeCamOn)
                 {
-                    instance.SetFreeCam(false, false);
+                    playerCamera.SetFreeCam(false, false);
                 }
                 // Read before teardown so the teleport below lands at the point where flight
                 // ended.
-                Vector3 position = transform.position;
+                Vector3 position = body.position;
                 this.noClipCustomActive = false;
                 this.noClipBodyFollowCaptured = false;
                 this.noClipNextBodyNetworkSync = 0f;
                 this.noClipNextHudEnsure = 0f;
                 this.SetNoClipControllerEnabled(true);
-                if (instance2 != null)
+                if (playerMovement != null)
                 {
-                    this.TrySetMember(instance2, "CanMove", true);
-                    this.TrySetMember(instance2, "canMove", true);
-                    this.TrySetMember(instance2, "CanJump", true);
-                    this.TrySetMember(instance2, "canJump", true);
-                    instance2.Teleport(position, false);
-                    instance2.SetResidualVelocity(Vector3.zero, 0f, 0f);
+                    this.TrySetMember(playerMovement, "CanMove", true);
+                    this.TrySetMember(playerMovement, "canMove", true);
+                    this.TrySetMember(playerMovement, "CanJump", true);
+                    this.TrySetMember(playerMovement, "canJump", true);
+                    playerMovement.Teleport(position, false);
+                    playerMovement.SetResidualVelocity(Vector3.zero, 0f, 0f);
                 }
-                this.RestoreNormalLookInputAfterNoClip(instance);
+                this.RestoreNormalLookInputAfterNoClip(playerCamera);
                 return true;
             }
             catch (Exception ex)
@@ -739,15 +739,15 @@ namespace EvraNo
             {
                 if (enabled)
                 {
-                    PlayerCamera instance = PlayerSingleton<PlayerCamera>.Instance;
+                    PlayerCamera playerCamera = PlayerSingleton<PlayerCamera>.Instance;
                     Player local = Player.Local;
-                    if (instance == null || local == null)
+                    if (playerCamera == null || local == null)
                     {
                         this.status = "Third Person: player/camera is not ready. Load into a save first.";
                         this.playerThirdPerson = false;
                         return false;
                     }
-                    this.CaptureThirdPersonState(instance, local);
+                    this.CaptureThirdPersonState(playerCamera, local);
                     if (!this.thirdPersonCameraContainerCaptured && !this.thirdPersonMainCameraCaptured)
                     {
                         this.status = "Third Person: player camera transforms were not found.";
@@ -891,13 +891,13 @@ namespace EvraNo
             }
             try
             {
-                PlayerCamera instance = PlayerSingleton<PlayerCamera>.Instance;
+                PlayerCamera playerCamera = PlayerSingleton<PlayerCamera>.Instance;
                 Player local = Player.Local;
-                if (instance == null || local == null)
+                if (playerCamera == null || local == null)
                 {
                     return;
                 }
-                this.CaptureThirdPersonState(instance, local);
+                this.CaptureThirdPersonState(playerCamera, local);
 
                 this.SetLocalPlayerAvatarVisibilityCompat(local, true);
                 local.SetThirdPersonMeshesVisibility(true);
@@ -910,10 +910,10 @@ namespace EvraNo
                     Vector3 value = this.thirdPersonOriginalInternalCameraLocalPos;
                     value.y += ThirdPersonHeight;
                     value.z -= this.thirdPersonDistance;
-                    this.TrySetMember(instance, "cameraLocalPos", value);
+                    this.TrySetMember(playerCamera, "cameraLocalPos", value);
                 }
 
-                this.ForceThirdPersonCameraPosition(instance, local);
+                this.ForceThirdPersonCameraPosition(playerCamera, local);
             }
             catch (Exception ex)
             {
