@@ -37,17 +37,17 @@ namespace EvraNo
 						continue;
 					}
 					Surface surface = value as Surface;
-					if ((Object)surface != (Object)null)
+					if (surface != null)
 					{
 						return surface;
 					}
 					UnityEngine.Object unityObject = value as UnityEngine.Object;
-					if (unityObject != (UnityEngine.Object)null)
+					if (unityObject != null)
 					{
 						// A value typed as a base UnityEngine.Object still gets an Il2Cpp TryCast
 						// before this name is given up on.
 						surface = ((Il2CppObjectBase)unityObject).TryCast<Surface>();
-						if ((Object)surface != (Object)null)
+						if (surface != null)
 						{
 							return surface;
 						}
@@ -62,13 +62,13 @@ namespace EvraNo
 
 		private bool IsDirectPlaceBackingWall(Surface surface)
 		{
-			if ((Object)surface == (Object)null)
+			if (surface == null)
 			{
 				return false;
 			}
 			try
 			{
-				if ((Object)((Component)surface).gameObject == (Object)null || !((Component)surface).gameObject.scene.IsValid())
+				if (surface.gameObject == null || !surface.gameObject.scene.IsValid())
 				{
 					return false;
 				}
@@ -79,7 +79,7 @@ namespace EvraNo
 			}
 			try
 			{
-				if ((Object)surface.ParentProperty == (Object)null)
+				if (surface.ParentProperty == null)
 				{
 					return false;
 				}
@@ -109,7 +109,7 @@ namespace EvraNo
 			float unscaledTime = Time.unscaledTime;
 			try
 			{
-				if ((Object)cachedFurnitureMotelSurface != (Object)null && IsDirectPlaceBackingWall(cachedFurnitureMotelSurface) && IsFurnitureTacoTicklersProperty(cachedFurnitureMotelSurface.ParentProperty))
+				if (cachedFurnitureMotelSurface != null && IsDirectPlaceBackingWall(cachedFurnitureMotelSurface) && IsFurnitureTacoTicklersProperty(cachedFurnitureMotelSurface.ParentProperty))
 				{
 					EnsureFurnitureTacoTicklersUnlocked(cachedFurnitureMotelSurface.ParentProperty);
 					return cachedFurnitureMotelSurface;
@@ -120,7 +120,7 @@ namespace EvraNo
 			}
 			// The scene scan is throttled only while nothing is cached. A cached surface that
 			// fails validation is searched for again at once.
-			if ((Object)cachedFurnitureMotelSurface == (Object)null && unscaledTime < nextFurnitureMotelSurfaceResolveAt)
+			if (cachedFurnitureMotelSurface == null && unscaledTime < nextFurnitureMotelSurfaceResolveAt)
 			{
 				return null;
 			}
@@ -133,7 +133,7 @@ namespace EvraNo
 					for (int i = 0; i < candidates.Length; i++)
 					{
 						UnityEngine.Object candidate = candidates[i];
-						if (!(candidate == (UnityEngine.Object)null))
+						if (!(candidate == null))
 						{
 							Surface surface = candidate.TryCast<Surface>();
 							if (IsDirectPlaceBackingWall(surface))
@@ -162,8 +162,8 @@ namespace EvraNo
 			}
 			cachedFurnitureMotelSurface = found;
 			// The next scan is allowed 0.5 s after a miss and 2 s after a hit.
-			nextFurnitureMotelSurfaceResolveAt = unscaledTime + (((Object)cachedFurnitureMotelSurface != (Object)null) ? 2f : 0.5f);
-			if ((Object)cachedFurnitureMotelSurface == (Object)null)
+			nextFurnitureMotelSurfaceResolveAt = unscaledTime + ((cachedFurnitureMotelSurface != null) ? 2f : 0.5f);
+			if (cachedFurnitureMotelSurface == null)
 			{
 				SilentLog("[FURNITURE DIRECT PLACE] Taco Ticklers native wall surface not found yet; retrying.");
 			}
@@ -172,7 +172,7 @@ namespace EvraNo
 
 		private BuildableItem InvokeCreateSurfaceItem(object manager, ItemInstance item, Surface surface, Vector3 relativePosition, Quaternion relativeRotation)
 		{
-			if (manager == null || (object)item == null || (Object)surface == (Object)null)
+			if (manager == null || item == null || surface == null)
 			{
 				return null;
 			}
@@ -203,15 +203,15 @@ namespace EvraNo
 							if (result != null)
 							{
 								BuildableItem buildable = result as BuildableItem;
-								if ((Object)buildable != (Object)null)
+								if (buildable != null)
 								{
 									return buildable;
 								}
 								UnityEngine.Object unityObject = result as UnityEngine.Object;
-								if (unityObject != (UnityEngine.Object)null)
+								if (unityObject != null)
 								{
 									buildable = ((Il2CppObjectBase)unityObject).TryCast<BuildableItem>();
-									if ((Object)buildable != (Object)null)
+									if (buildable != null)
 									{
 										return buildable;
 									}
@@ -239,7 +239,7 @@ namespace EvraNo
 				}
 				ItemInstance item = itemValue as ItemInstance;
 				GameObject ghost = ghostValue as GameObject;
-				if ((object)item == null || (Object)ghost == (Object)null)
+				if (item == null || ghost == null)
 				{
 					status = "Furniture test: invalid item/ghost wrapper.";
 					return null;
@@ -273,8 +273,8 @@ namespace EvraNo
 				Grid grid = ((!useMotelGrid) ? (useGrid ? ResolveFurnitureGridForTest(activeFurnitureGridTestMethod, position, hoveredGrid) : GetFurnitureFallbackGrid(position)) : GetFurnitureMotelGrid());
 				// Evaluated before the null check; the first operand keeps it from touching a
 				// missing grid.
-				bool isNativePropertyGrid = (Object)grid != (Object)null && IsFurnitureNativePropertyGrid(grid, position);
-				if ((Object)grid == (Object)null)
+				bool isNativePropertyGrid = grid != null && IsFurnitureNativePropertyGrid(grid, position);
+				if (grid == null)
 				{
 					status = "Furniture test: no usable backing grid found.";
 					return null;
@@ -286,12 +286,12 @@ namespace EvraNo
 					try
 					{
 						Il2CppScheduleOne.Building.BuildUpdate_Grid gridUpdate = buildUpdate as Il2CppScheduleOne.Building.BuildUpdate_Grid;
-						if ((Object)gridUpdate != (Object)null && (Object)((BuildableItem)gridUpdate.BuildableItemClass) != (Object)null && (Object)((BuildableItem)gridUpdate.BuildableItemClass).BuildPoint != (Object)null)
+						if (gridUpdate != null && gridUpdate.BuildableItemClass != null && gridUpdate.BuildableItemClass.BuildPoint != null)
 						{
 							// The offset is the ghost pivot minus its BuildPoint, so buildPoint
 							// below becomes BuildPoint.position. The offset is kept so that a
 							// snapped build point moves the whole ghost by the same amount.
-							buildPointOffset = position - ((BuildableItem)gridUpdate.BuildableItemClass).BuildPoint.position;
+							buildPointOffset = position - gridUpdate.BuildableItemClass.BuildPoint.position;
 							buildPoint = position - buildPointOffset;
 						}
 					}
@@ -329,13 +329,13 @@ namespace EvraNo
 				// A quantity-1 copy is what gets built. The stack the player holds is reduced
 				// separately by ConsumePlacedFurnitureFromInventory further down.
 				ItemInstance singleItem = CreateSingleFurnitureItemInstance(item);
-				if ((object)singleItem == null)
+				if (singleItem == null)
 				{
 					status = "Direct Place: could not create quantity-1 furniture item.";
 					return null;
 				}
 				GridItem placed = InvokeCreateGridItem(furnitureBuildManager, singleItem, grid, origin, furniturePlacementRotation);
-				if ((Object)placed == (Object)null)
+				if (placed == null)
 				{
 					status = "Furniture test: CreateGridItem returned null.";
 					return null;
@@ -351,7 +351,7 @@ namespace EvraNo
 				{
 					try
 					{
-						if ((Object)grid.ParentProperty != (Object)null)
+						if (grid.ParentProperty != null)
 						{
 							// Both the property and its backing field are written, so either path
 							// of reading it sees the grid's property.
@@ -367,8 +367,8 @@ namespace EvraNo
 				{
 					try
 					{
-						((Component)placed).transform.position = position;
-						((Component)placed).transform.rotation = rotation;
+						placed.transform.position = position;
+						placed.transform.rotation = rotation;
 					}
 					catch
 					{
@@ -455,7 +455,7 @@ namespace EvraNo
 
 		private void PlayDirectFurniturePlacementSound(ItemInstance itemInstance, Vector3 point)
 		{
-			if ((object)itemInstance == null)
+			if (itemInstance == null)
 			{
 				return;
 			}
@@ -467,17 +467,17 @@ namespace EvraNo
 					return;
 				}
 				ItemDefinition item = Registry.GetItem(itemId);
-				if ((Object)item == (Object)null)
+				if (item == null)
 				{
 					return;
 				}
 				BuildableItemDefinition buildableDefinition = ((Il2CppObjectBase)item).TryCast<BuildableItemDefinition>();
-				if ((Object)buildableDefinition == (Object)null)
+				if (buildableDefinition == null)
 				{
 					return;
 				}
 				BuildManager furnitureBuildManagerTyped = GetFurnitureBuildManagerTyped();
-				if (!((Object)furnitureBuildManagerTyped == (Object)null))
+				if (!(furnitureBuildManagerTyped == null))
 				{
 					furnitureBuildManagerTyped.PlayBuildSound(buildableDefinition.BuildSoundType, point);
 				}
@@ -492,24 +492,24 @@ namespace EvraNo
 			Schedule1MenuMod mod = Instance;
 			// The game's pot list is replaced only for tools placed through direct place. Any
 			// other sprinkler keeps its original result.
-			if (!((object)mod == null) && !((Object)__instance == (Object)null) && mod.IsOutsideFurnitureItem(__instance))
+			if (!(mod == null) && !(__instance == null) && mod.IsOutsideFurnitureItem(__instance))
 			{
-				__result = mod.GetNearestOutsidePotForGrowTool(((Component)__instance).transform.position);
+				__result = mod.GetNearestOutsidePotForGrowTool(__instance.transform.position);
 			}
 		}
 
 		private static void DirectPlaceSoilPourerGetPotsPostfix(SoilPourer __instance, ref Il2CppSystem.Collections.Generic.List<Pot> __result)
 		{
 			Schedule1MenuMod mod = Instance;
-			if (!((object)mod == null) && !((Object)__instance == (Object)null) && mod.IsOutsideFurnitureItem(__instance))
+			if (!(mod == null) && !(__instance == null) && mod.IsOutsideFurnitureItem(__instance))
 			{
-				__result = mod.GetNearestOutsidePotForGrowTool(((Component)__instance).transform.position);
+				__result = mod.GetNearestOutsidePotForGrowTool(__instance.transform.position);
 			}
 		}
 
 		private bool IsOutsideFurnitureItem(GridItem item)
 		{
-			if ((Object)item == (Object)null)
+			if (item == null)
 			{
 				return false;
 			}
@@ -552,18 +552,18 @@ namespace EvraNo
 				for (int i = 0; i < candidates.Length; i++)
 				{
 					UnityEngine.Object candidate = candidates[i];
-					if (candidate == (UnityEngine.Object)null)
+					if (candidate == null)
 					{
 						continue;
 					}
 					Pot pot = candidate.TryCast<Pot>();
-					if (!((Object)pot == (Object)null) && !((Object)((Component)pot).gameObject == (Object)null))
+					if (!(pot == null) && !(pot.gameObject == null))
 					{
-						if (!((Component)pot).gameObject.scene.IsValid() || !IsOutsideFurnitureItem(pot))
+						if (!pot.gameObject.scene.IsValid() || !IsOutsideFurnitureItem(pot))
 						{
 							continue;
 						}
-						float distance = Vector3.Distance(toolPosition, ((Component)pot).transform.position);
+						float distance = Vector3.Distance(toolPosition, pot.transform.position);
 						// Only pots within 2.5 units are considered. On a tie, the pot found first
 						// is kept because equal distances are skipped.
 						if (!(distance > 2.5f) && !(distance >= nearestDistance))
@@ -573,7 +573,7 @@ namespace EvraNo
 						}
 					}
 				}
-				if ((Object)nearest != (Object)null)
+				if (nearest != null)
 				{
 					result.Add(nearest);
 				}
@@ -596,7 +596,7 @@ namespace EvraNo
 		{
 			try
 			{
-				if ((Object)cachedFurnitureBuildManager != (Object)null)
+				if (cachedFurnitureBuildManager != null)
 				{
 					return cachedFurnitureBuildManager;
 				}
@@ -617,12 +617,12 @@ namespace EvraNo
 				for (int i = 0; i < candidates.Length; i++)
 				{
 					UnityEngine.Object candidate = candidates[i];
-					if (candidate == (UnityEngine.Object)null)
+					if (candidate == null)
 					{
 						continue;
 					}
 					BuildManager manager = candidate.TryCast<BuildManager>();
-					if (!((Object)manager == (Object)null) && !((Object)((Component)manager).gameObject == (Object)null) && ((Component)manager).gameObject.scene.IsValid())
+					if (!(manager == null) && !(manager.gameObject == null) && manager.gameObject.scene.IsValid())
 					{
 						cachedFurnitureBuildManager = manager;
 						return manager;
@@ -633,10 +633,10 @@ namespace EvraNo
 				for (int j = 0; j < candidates.Length; j++)
 				{
 					UnityEngine.Object candidate = candidates[j];
-					if (!(candidate == (UnityEngine.Object)null))
+					if (!(candidate == null))
 					{
 						BuildManager manager = candidate.TryCast<BuildManager>();
-						if ((Object)manager != (Object)null)
+						if (manager != null)
 						{
 							cachedFurnitureBuildManager = manager;
 							return manager;
@@ -652,7 +652,7 @@ namespace EvraNo
 
 		private GridItem InvokeCreateGridItem(object manager, ItemInstance item, Grid grid, Vector2 origin, int rotation)
 		{
-			if (manager == null || (object)item == null || (Object)grid == (Object)null)
+			if (manager == null || item == null || grid == null)
 			{
 				return null;
 			}
@@ -679,15 +679,15 @@ namespace EvraNo
 							if (result != null)
 							{
 								GridItem gridItem = result as GridItem;
-								if ((Object)gridItem != (Object)null)
+								if (gridItem != null)
 								{
 									return gridItem;
 								}
 								UnityEngine.Object unityObject = result as UnityEngine.Object;
-								if (unityObject != (UnityEngine.Object)null)
+								if (unityObject != null)
 								{
 									gridItem = ((Il2CppObjectBase)unityObject).TryCast<GridItem>();
-									if ((Object)gridItem != (Object)null)
+									if (gridItem != null)
 									{
 										return gridItem;
 									}
@@ -706,7 +706,7 @@ namespace EvraNo
 
 		private Vector2 GetFurnitureInternalOrigin(Grid grid, Vector3 worldPoint, int flags)
 		{
-			if ((Object)grid == (Object)null)
+			if (grid == null)
 			{
 				return Vector2.zero;
 			}
@@ -731,7 +731,7 @@ namespace EvraNo
 				try
 				{
 					Transform container = grid.Container;
-					if ((Object)container == (Object)null)
+					if (container == null)
 					{
 						return Vector2.zero;
 					}
@@ -764,11 +764,11 @@ namespace EvraNo
 			try
 			{
 				Transform reference = null;
-				if ((Object)grid != (Object)null)
+				if (grid != null)
 				{
-					reference = (((Object)grid.Container != (Object)null) ? grid.Container : ((Component)grid).transform);
+					reference = ((grid.Container != null) ? grid.Container : grid.transform);
 				}
-				float referenceYaw = (((Object)reference != (Object)null) ? reference.rotation.eulerAngles.y : 0f);
+				float referenceYaw = ((reference != null) ? reference.rotation.eulerAngles.y : 0f);
 				float relativeYaw = Mathf.Repeat(desiredRotation.eulerAngles.y - referenceYaw, 360f);
 				// Example: a desired yaw of 100 against a grid yaw of 10 gives a relative 90,
 				// which stays 90. A relative 350 gives 3.89 quarter turns, which rounds to 4, and
@@ -790,7 +790,7 @@ namespace EvraNo
 
 		private void RegisterDirectPlaceRotationLock(BuildableItem item, Quaternion rotation)
 		{
-			if ((Object)item == (Object)null)
+			if (item == null)
 			{
 				return;
 			}
@@ -800,9 +800,9 @@ namespace EvraNo
 				// item replaces its lock.
 				directPlaceRotationLocks[((Il2CppObjectBase)item).Pointer] = rotation;
 				directPlaceRotationItems[((Il2CppObjectBase)item).Pointer] = item;
-				if ((Object)((Component)item).transform != (Object)null)
+				if (item.transform != null)
 				{
-					((Component)item).transform.rotation = rotation;
+					item.transform.rotation = rotation;
 				}
 				try
 				{
@@ -832,9 +832,9 @@ namespace EvraNo
 				foreach (KeyValuePair<IntPtr, BuildableItem> directPlaceRotationItem in directPlaceRotationItems)
 				{
 					BuildableItem item = directPlaceRotationItem.Value;
-					if (!((Object)item == (Object)null) && !((Object)((Component)item).transform == (Object)null) && directPlaceRotationLocks.TryGetValue(directPlaceRotationItem.Key, out var lockedRotation))
+					if (!(item == null) && !(item.transform == null) && directPlaceRotationLocks.TryGetValue(directPlaceRotationItem.Key, out var lockedRotation))
 					{
-						((Component)item).transform.rotation = lockedRotation;
+						item.transform.rotation = lockedRotation;
 					}
 				}
 			}
@@ -861,7 +861,7 @@ namespace EvraNo
 
 		private void ApplyFurnitureNativeGridRefresh(Il2CppScheduleOne.Building.BuildUpdate_Grid buildUpdate, int method)
 		{
-			if ((Object)buildUpdate == (Object)null || method <= 0)
+			if (buildUpdate == null || method <= 0)
 			{
 				return;
 			}
