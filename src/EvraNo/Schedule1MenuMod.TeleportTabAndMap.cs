@@ -390,9 +390,9 @@ namespace EvraNo
                     if (controller != null) return controller;
                 }
 
-                if (((Component)player).gameObject != null)
+                if (player.gameObject != null)
                 {
-                    PunchController controller = ((Component)player).gameObject.GetComponentInChildren<PunchController>(true);
+                    PunchController controller = player.gameObject.GetComponentInChildren<PunchController>(true);
                     if (controller != null) return controller;
                 }
             }
