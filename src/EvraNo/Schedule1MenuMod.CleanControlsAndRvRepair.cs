@@ -119,7 +119,7 @@ private bool DrawCleanModifierCard(string title, bool enabled, string inputId, r
     // The title is narrowed by 120 px so it stays clear of this 80 px toggle set 94 px from the
     // right edge.
     Rect toggleRect = new Rect(r.x + r.width - 94f, r.y + 8f, 80f, 24f);
-    DrawFilledRect(toggleRect, enabled ? new Color(0.22f, 0.22f, 0.22f, 1f) : new Color(MinMenuVisibility, MinMenuVisibility, MinMenuVisibility, 1f));
+    DrawFilledRect(toggleRect, enabled ? new Color(0.22f, 0.22f, 0.22f, 1f) : new Color(0.20f, 0.20f, 0.20f, 1f));
 
     GUIStyle toggleStyle = new GUIStyle(GUI.skin.button);
     toggleStyle.fontSize = 11;
@@ -186,7 +186,7 @@ private bool DrawCleanSliderModifierCard(string title, bool enabled, ref string 
     GUI.Label(new Rect(r.x + 14f, r.y + 8f, r.width - 120f, 20f), "<b>" + title + "</b>", titleStyle);
 
     Rect toggleRect = new Rect(r.x + r.width - 94f, r.y + 7f, 80f, 24f);
-    DrawFilledRect(toggleRect, enabled ? new Color(0.22f, 0.22f, 0.22f, 1f) : new Color(MinMenuVisibility, MinMenuVisibility, MinMenuVisibility, 1f));
+    DrawFilledRect(toggleRect, enabled ? new Color(0.22f, 0.22f, 0.22f, 1f) : new Color(0.20f, 0.20f, 0.20f, 1f));
     GUIStyle toggleStyle = new GUIStyle(GUI.skin.button);
     toggleStyle.fontSize = 11;
     toggleStyle.normal.textColor = Color.white;

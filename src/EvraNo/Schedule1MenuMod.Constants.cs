@@ -32,7 +32,6 @@ namespace EvraNo
         // Menu and player.
         private const float ThirdPersonHeight = 0.3f;
         private const float MinMenuScale = 0.6f;
-        private const float WeaponOneHitPunchDamage = 1000f;
 
         // Properties and employees.
         private const int InfiniteEmployeeCapacity = 999;

@@ -318,7 +318,7 @@ namespace EvraNo
                     standaloneMapRenderCamera.clearFlags = CameraClearFlags.SolidColor;
                     standaloneMapRenderCamera.backgroundColor = Color.black;
                     standaloneMapRenderCamera.cullingMask = int.MinValue; // layer 31 only
-                    standaloneMapRenderCamera.depth = WeaponOneHitPunchDamage;
+                    standaloneMapRenderCamera.depth = 1000f;
                     standaloneMapRenderCamera.nearClipPlane = 0.01f;
                     standaloneMapRenderCamera.farClipPlane = 100f;
                     // The camera sits at z -10 looking along +z. The sprite at the origin

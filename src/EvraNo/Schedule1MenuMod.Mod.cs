@@ -61,7 +61,7 @@ namespace EvraNo
             // applies, so one held press cannot retry every frame.
             if (ghost == null || !ghost.activeInHierarchy || string.IsNullOrWhiteSpace(itemId))
             {
-                nextDirectPlaceClientGridManualClickAt = Time.unscaledTime + MinMenuVisibility;
+                nextDirectPlaceClientGridManualClickAt = Time.unscaledTime + 0.20f;
                 return;
             }
 
@@ -82,7 +82,7 @@ namespace EvraNo
             }
 
             // If the host bridge rejects this, keep the local client untouched.
-            nextDirectPlaceClientGridManualClickAt = Time.unscaledTime + MinMenuVisibility;
+            nextDirectPlaceClientGridManualClickAt = Time.unscaledTime + 0.20f;
         }
 
         private void ProcessDirectPlaceSurfacePlacementClick()

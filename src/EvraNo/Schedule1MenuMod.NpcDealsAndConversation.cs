@@ -247,14 +247,14 @@ namespace EvraNo
             try
             {
                 // Each timer is set through both its property name and its backing-field name, so
-                // whichever member the type exposes receives InfiniteEmployeeCapacity before the
+                // whichever member the type exposes receives 999 before the
                 // offer is forced.
-                TrySetMember(customer, "TimeSinceLastDealOffered", InfiniteEmployeeCapacity);
-                TrySetMember(customer, "<TimeSinceLastDealOffered>k__BackingField", InfiniteEmployeeCapacity);
-                TrySetMember(customer, "TimeSinceLastDealCompleted", InfiniteEmployeeCapacity);
-                TrySetMember(customer, "<TimeSinceLastDealCompleted>k__BackingField", InfiniteEmployeeCapacity);
-                TrySetMember(customer, "TimeSincePlayerApproached", InfiniteEmployeeCapacity);
-                TrySetMember(customer, "<TimeSincePlayerApproached>k__BackingField", InfiniteEmployeeCapacity);
+                TrySetMember(customer, "TimeSinceLastDealOffered", 999);
+                TrySetMember(customer, "<TimeSinceLastDealOffered>k__BackingField", 999);
+                TrySetMember(customer, "TimeSinceLastDealCompleted", 999);
+                TrySetMember(customer, "<TimeSinceLastDealCompleted>k__BackingField", 999);
+                TrySetMember(customer, "TimeSincePlayerApproached", 999);
+                TrySetMember(customer, "<TimeSincePlayerApproached>k__BackingField", 999);
 
                 bool ok = TryInvokeZeroArg(customer, "ForceDealOffer");
                 if (!ok)

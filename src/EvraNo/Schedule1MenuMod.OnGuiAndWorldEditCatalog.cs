@@ -296,7 +296,7 @@ namespace EvraNo
 			// its final place.
 			float progress = Mathf.Clamp01((Time.realtimeSinceStartup - tabSwitchStartedAt) / 0.18f);
 			float offsetX = (1f - progress) * 28f;
-			float fadeAlpha = 0.7f + (ThirdPersonHeight * progress);
+			float fadeAlpha = 0.7f + (0.3f * progress);
 
 			// The page takes no click that lands on the Settings overlay drawn over it.
 			bool contentWasEnabled = GUI.enabled;

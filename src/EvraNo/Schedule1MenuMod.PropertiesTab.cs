@@ -112,7 +112,7 @@ namespace EvraNo
                 // Keys are compared without regard to case everywhere in this tab.
                 bool isSelected = string.Equals(entry.Key, propertyBusinessSelectedKey, StringComparison.OrdinalIgnoreCase);
                 Rect row = new Rect(4f, y, content.width - 12f, propertyRowHeight);
-                DrawFilledRect(row, isSelected ? new Color(MinMenuVisibility, MinMenuVisibility, MinMenuVisibility, 1f) : new Color(0.110f, 0.110f, 0.110f, 1f));
+                DrawFilledRect(row, isSelected ? new Color(0.20f, 0.20f, 0.20f, 1f) : new Color(0.110f, 0.110f, 0.110f, 1f));
 
                 string rowText = "<b>" + entry.Name + "</b>\n" + entry.Kind + "   •   " + FormatPropertyBusinessPrice(entry.Price) + "   •   Employees " + entry.EmployeeCount + "/" + entry.EmployeeCapacity;
                 if (GUI.Button(row, rowText, propertyRowStyle))
@@ -529,7 +529,7 @@ namespace EvraNo
                             string.Equals(employeeKey, propertyBusinessSelectedEmployeeKey, StringComparison.OrdinalIgnoreCase);
                         Color rowColor = GetPropertyBusinessRoleColor(displayRole);
                         Color highlightColor = selectedEmployee
-                            ? new Color(MinMenuVisibility, MinMenuVisibility, MinMenuVisibility, 1f)
+                            ? new Color(0.20f, 0.20f, 0.20f, 1f)
                             : new Color(0.11f, 0.11f, 0.11f, 1f);
                         Rect rowRect = new Rect(2f, rowY, registerContent.width - 6f, rowHeight);
                         DrawFilledRect(rowRect, highlightColor);

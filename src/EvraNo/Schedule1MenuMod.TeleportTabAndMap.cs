@@ -189,7 +189,7 @@ namespace EvraNo
                 DrawFilledRect(emptyRow, new Color(0.075f, 0.075f, 0.075f, 1f));
                 GUIStyle emptyStyle = new GUIStyle(GUI.skin.label);
                 emptyStyle.fontSize = 11;
-                emptyStyle.normal.textColor = new Color(MinMenuScale, MinMenuScale, MinMenuScale, 1f);
+                emptyStyle.normal.textColor = new Color(0.6f, 0.6f, 0.6f, 1f);
                 string emptyText = "No locations match this filter.";
                 Vector2 emptySize = emptyStyle.CalcSize(new GUIContent(emptyText));
                 GUI.Label(new Rect(emptyRow.x + Mathf.Max(0f, (emptyRow.width - emptySize.x) * 0.5f), emptyRow.y + Mathf.Max(0f, (emptyRow.height - emptySize.y) * 0.5f), Mathf.Min(emptyRow.width, emptySize.x + 2f), Mathf.Min(emptyRow.height, emptySize.y + 2f)), emptyText, emptyStyle);
