@@ -442,7 +442,7 @@ namespace EvraNo
                 {
                     // If the manager is gone, this retries at the probe interval, but the expiry
                     // still applies.
-                    pendingNativeEventNextAt = Time.unscaledTime + CompatibilityProbeIntervalSeconds;
+                    pendingNativeEventNextAt = Time.unscaledTime + 0.25f;
                     return;
                 }
                 TrySetMemberIncludingStatic(manager, "_debugMode", false);
@@ -545,7 +545,7 @@ namespace EvraNo
 
                 // Any other phase just keeps polling at the probe interval until arrival or
                 // expiry.
-                pendingNativeEventNextAt = Time.unscaledTime + CompatibilityProbeIntervalSeconds;
+                pendingNativeEventNextAt = Time.unscaledTime + 0.25f;
             }
             catch (System.Exception ex)
             {

@@ -794,7 +794,7 @@ namespace EvraNo
             }
             // The save manager search uses the shared probe interval, not the 0.10 s used for the
             // load manager.
-            nextOutsideFurnitureSaveManagerLookupAt = now + CompatibilityProbeIntervalSeconds;
+            nextOutsideFurnitureSaveManagerLookupAt = now + 0.25f;
 
             try
             {

@@ -914,10 +914,10 @@ namespace EvraNo
 
             if (member.HomePositionValid && exactId != null)
             {
-                // The closest same-named home is accepted only within
-                // CompatibilityProbeIntervalSeconds of the saved position. Beyond that the method
-                // returns null and does not fall back to a name-only match.
-                if (closestDistance <= CompatibilityProbeIntervalSeconds)
+                // The closest same-named home is accepted only within 0.25 m of the saved
+                // position. Beyond that the method returns null and does not fall back to a
+                // name-only match.
+                if (closestDistance <= 0.25f)
                 {
                     UglyMenuQuietLog.Msg("[EMP ASSIGN RESTORE] FOUND HOME/LOCKER BY CLOSEST POSITION name=" + (GetBestObjectName(ResolveInfiniteEmployeeHomeBuildable(exactId) ?? exactId) ?? string.Empty) + " distance=" + closestDistance.ToString("0.000") + " sameNameCandidates=" + sameNameCount);
                     if (claimedHomes != null)

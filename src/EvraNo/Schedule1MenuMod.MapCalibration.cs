@@ -432,7 +432,7 @@ namespace EvraNo
                 GUIStyle loadingStyle = new GUIStyle(GUI.skin.label);
                 loadingStyle.fontSize = 22;
                 loadingStyle.normal.textColor = Color.white;
-                GUI.Label(new Rect(30f, Screen.height * 0.45f, Screen.width - 60f, RemoteHirePropertyDistance), "Map is not ready yet. Press " + GetKeybindDisplayName(mapTeleportToggleKey) + " to close and try again after the save finishes loading.", loadingStyle);
+                GUI.Label(new Rect(30f, Screen.height * 0.45f, Screen.width - 60f, 80f), "Map is not ready yet. Press " + GetKeybindDisplayName(mapTeleportToggleKey) + " to close and try again after the save finishes loading.", loadingStyle);
                 return;
             }
 
@@ -541,10 +541,10 @@ namespace EvraNo
                 GUIStyle modeStyle = new GUIStyle(GUI.skin.label);
                 modeStyle.fontSize = 10;
                 modeStyle.richText = true;
-                modeStyle.normal.textColor = standaloneMapRecalibrationMode ? new Color(1f, 0.78f, CompatibilityProbeIntervalSeconds, 1f) : new Color(0.72f, 0.92f, 1f, 1f);
+                modeStyle.normal.textColor = standaloneMapRecalibrationMode ? new Color(1f, 0.78f, 0.25f, 1f) : new Color(0.72f, 0.92f, 1f, 1f);
                 string modeText = "<b>" + modeName + "</b>";
                 Vector2 modeSize = modeStyle.CalcSize(new GUIContent(modeText));
-                GUI.Label(new Rect(cx + Mathf.Max(0f, cw - modeSize.x), pr.y + ThirdPersonMaxInteractionRange, modeSize.x + 2f, 22f), modeText, modeStyle);
+                GUI.Label(new Rect(cx + Mathf.Max(0f, cw - modeSize.x), pr.y + 10f, modeSize.x + 2f, 22f), modeText, modeStyle);
 
                 DrawFilledRect(new Rect(cx, pr.y + 38f, cw, 1f), new Color(1f, 1f, 1f, 0.13f));
 

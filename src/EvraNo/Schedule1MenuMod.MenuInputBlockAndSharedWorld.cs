@@ -606,7 +606,7 @@ namespace EvraNo
                     {
                         // Retry the same host snapshot soon; do not advance the local revision
                         // while the native state is still unknown.
-                        nextSharedWorldSyncAt = Mathf.Min(nextSharedWorldSyncAt, Time.unscaledTime + CompatibilityProbeIntervalSeconds);
+                        nextSharedWorldSyncAt = Mathf.Min(nextSharedWorldSyncAt, Time.unscaledTime + 0.25f);
                         return;
                     }
                     if (actual != wanted)

@@ -491,10 +491,10 @@ public sealed partial class Schedule1MenuMod : MelonMod
         {
             object oboxX;
             if (TryGetMember(buildUpdate.BuildableItemClass, "FootprintXSize", out oboxX) && oboxX != null)
-                xSize = Mathf.Clamp(Convert.ToInt32(oboxX), 1, (int)StandaloneMapCalibrationAttemptCount);
+                xSize = Mathf.Clamp(Convert.ToInt32(oboxX), 1, 12);
             object oboxY;
             if (TryGetMember(buildUpdate.BuildableItemClass, "FootprintYSize", out oboxY) && oboxY != null)
-                ySize = Mathf.Clamp(Convert.ToInt32(oboxY), 1, (int)StandaloneMapCalibrationAttemptCount);
+                ySize = Mathf.Clamp(Convert.ToInt32(oboxY), 1, 12);
         }
         catch { }
         ApplyFurnitureRendererFootprintFallback(ghost, ref xSize, ref ySize);

@@ -710,7 +710,7 @@ namespace EvraNo
                 }
 
                 dealerReloadDealRefreshPhase = 2;
-                dealerReloadDealRefreshAt = now + SharedWorldPollInterval;
+                dealerReloadDealRefreshAt = now + 1.25f;
                 return;
             }
 
@@ -958,7 +958,7 @@ namespace EvraNo
                 {
                     // The time is measured in unscaled time, so game time scaling does not stretch
                     // the phone use.
-                    existing.EndAt = Time.unscaledTime + ThirdPersonMaxInteractionRange;
+                    existing.EndAt = Time.unscaledTime + 10f;
                     status = "Use Phone: " + selectedNpcEntry.Value.Name + " restarted for 10s.";
                     return;
                 }
@@ -1053,7 +1053,7 @@ namespace EvraNo
             {
                 Npc = npc,
                 Name = selectedNpcEntry.Value.Name,
-                EndAt = Time.unscaledTime + ThirdPersonMaxInteractionRange,
+                EndAt = Time.unscaledTime + 10f,
                 PreviousEquippablePath = previousEquippablePath
             });
             status = "Use Phone: " + selectedNpcEntry.Value.Name + " for 10s.";

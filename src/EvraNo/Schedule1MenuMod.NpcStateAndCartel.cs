@@ -1177,7 +1177,7 @@ public sealed partial class Schedule1MenuMod : MelonMod
             return benzieCartelUiStatus;
         }
 
-        nextBenzieCartelUiStatusAt = now + CompatibilityProbeIntervalSeconds;
+        nextBenzieCartelUiStatusAt = now + 0.25f;
 
         try
         {
@@ -1215,7 +1215,7 @@ public sealed partial class Schedule1MenuMod : MelonMod
             if (string.Equals(currentStatus, newStatus, StringComparison.OrdinalIgnoreCase))
             {
                 benzieCartelUiStatus = newStatus;
-                nextBenzieCartelUiStatusAt = UnityEngine.Time.unscaledTime + CompatibilityProbeIntervalSeconds;
+                nextBenzieCartelUiStatusAt = UnityEngine.Time.unscaledTime + 0.25f;
                 status = "Benzie Cartel: already " + newStatus + ".";
                 return;
             }

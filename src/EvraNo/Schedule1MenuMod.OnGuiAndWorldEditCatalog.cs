@@ -255,7 +255,7 @@ namespace EvraNo
 			string[] tabLabels = { "Player", "Online", "Weapon", "Spawnitems", "NPC", "Properties/Business", "Region", "Shops", "Vehicle Spawner", "Product Creator", "World", "World Edit", "Events", "Misc", "Teleport", "Quests" };
 			// Maps sidebar position to tab id, so the two arrays must stay the same length and
 			// order. tabButtonAnim is indexed by sidebar position, not by tab id.
-			int[] tabIndices = { 0, 14, 1, 2, 3, 13, 15, 4, 5, 6, 7, 8, StandaloneMapCalibrationAttemptCount, 9, 10, 11 };
+			int[] tabIndices = { 0, 14, 1, 2, 3, 13, 15, 4, 5, 6, 7, 8, 12, 9, 10, 11 };
 			float tabY = sidebarRect.y + 14f;
 			float tabSpacing = 6f;
 			// Splits the sidebar height, minus 14 px top and bottom, among the tabs and their 6 px
@@ -330,7 +330,7 @@ namespace EvraNo
 					RenderLegacyTabShell("World Edit", RenderWorldEditTab, contentRect.width - offsetX, contentRect.height);
 				}
 			}
-			else if (currentTab == StandaloneMapCalibrationAttemptCount) { RenderModernEventTab(contentRect.width - offsetX, contentRect.height); }
+			else if (currentTab == 12) { RenderModernEventTab(contentRect.width - offsetX, contentRect.height); }
 			else if (currentTab == 9) { RenderLegacyTabShell("Misc", RenderMiscTab, contentRect.width - offsetX, contentRect.height); }
 			else if (currentTab == 10) { RenderLegacyTabShell("Teleport", RenderTeleportTab, contentRect.width - offsetX, contentRect.height); }
 			else if (currentTab == 11) { RenderModernQuestTab(contentRect.width - offsetX, contentRect.height); }

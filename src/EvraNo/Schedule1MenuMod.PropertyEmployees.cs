@@ -785,10 +785,9 @@ namespace EvraNo
         private bool ApplyEmployeeTimeScale(object employee, float scale)
         {
             if (employee == null) return false;
-            // Rounds to a whole multiplier and keeps it within 1..10, the upper bound coming from
-            // ThirdPersonMaxInteractionRange. For example 3.6 becomes 4, 0.4 becomes 1 and 25
-            // becomes 10. Values below 1 can never slow an employee down.
-            scale = Mathf.Clamp(Mathf.Round(scale), 1f, ThirdPersonMaxInteractionRange);
+            // Rounds to a whole multiplier and keeps it within 1..10. For example 3.6 becomes 4,
+            // 0.4 becomes 1 and 25 becomes 10. Values below 1 can never slow an employee down.
+            scale = Mathf.Clamp(Mathf.Round(scale), 1f, 10f);
             bool any = false;
 
             // Employee stations consume this value in process durations.
@@ -843,7 +842,7 @@ namespace EvraNo
         private float GetEmployeeRuntimeTimeScale(PropertyBusinessEntry entry, object employee)
         {
             EmployeeRuntimeControlRecord record = GetEmployeeRuntimeControl(entry, employee, false);
-            return record == null ? 1f : Mathf.Clamp(record.TimeScale, 1f, ThirdPersonMaxInteractionRange);
+            return record == null ? 1f : Mathf.Clamp(record.TimeScale, 1f, 10f);
         }
 
         private bool GetEmployeeRuntimeWorkForFree(PropertyBusinessEntry entry, object employee)
@@ -856,7 +855,7 @@ namespace EvraNo
         {
             EmployeeRuntimeControlRecord record = GetEmployeeRuntimeControl(entry, employee, true);
             if (record == null) return;
-            record.TimeScale = Mathf.Clamp(Mathf.Round(scale), 1f, ThirdPersonMaxInteractionRange);
+            record.TimeScale = Mathf.Clamp(Mathf.Round(scale), 1f, 10f);
             ApplyEmployeeTimeScale(employee, record.TimeScale);
             status = GetPropertyBusinessEmployeeDisplayName(employee) + " time scale: " + record.TimeScale.ToString("0") + "x.";
         }
@@ -885,7 +884,7 @@ namespace EvraNo
             if (now < nextEmployeeRuntimeControlTick) return;
             // Runs at most every 0.25 s of unscaled time, so the interval holds even when the
             // game's time scale changes.
-            nextEmployeeRuntimeControlTick = now + CompatibilityProbeIntervalSeconds;
+            nextEmployeeRuntimeControlTick = now + 0.25f;
 
             // Keys are collected during the loop and removed afterwards, because a Dictionary
             // cannot be changed while it is being enumerated.

@@ -79,7 +79,7 @@ namespace EvraNo
             GUIStyle modernLabel = new GUIStyle(GUI.skin.label);
             modernLabel.fontSize = 10;
             modernLabel.normal.textColor = new Color(0.58f, 0.58f, 0.58f, 1f);
-            GUI.Label(new Rect(rect.x + 12f, rect.y + 4f, Mathf.Max(RemoteHirePropertyDistance, rect.width - 238f), rect.height - 4f), "LOCATION", modernLabel);
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 4f, Mathf.Max(80f, rect.width - 238f), rect.height - 4f), "LOCATION", modernLabel);
             GUIStyle typeHeadStyle = new GUIStyle(modernLabel);
             string typeHeadText = "TYPE";
             Vector2 typeHeadSize = typeHeadStyle.CalcSize(new GUIContent(typeHeadText));
@@ -741,12 +741,12 @@ namespace EvraNo
                     y = v * h * 0.5f;
                     break;
                 case 5:
-                    x = centeredU * w * CompatibilityProbeIntervalSeconds;
-                    y = centeredV * h * CompatibilityProbeIntervalSeconds;
+                    x = centeredU * w * 0.25f;
+                    y = centeredV * h * 0.25f;
                     break;
                 case 6:
-                    x = u * w * CompatibilityProbeIntervalSeconds;
-                    y = v * h * CompatibilityProbeIntervalSeconds;
+                    x = u * w * 0.25f;
+                    y = v * h * 0.25f;
                     break;
                 case 7:
                     x = centeredU * w * 2f;

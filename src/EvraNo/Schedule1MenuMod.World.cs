@@ -101,8 +101,8 @@ namespace EvraNo
             }
             // Read as the slider card reads it: text that does not parse is the card's maximum.
             float scale;
-            if (!float.TryParse(worldTimeScaleText, out scale)) scale = ThirdPersonMaxInteractionRange;
-            scale = Mathf.Clamp(scale, 0.05f, ThirdPersonMaxInteractionRange);
+            if (!float.TryParse(worldTimeScaleText, out scale)) scale = 10f;
+            scale = Mathf.Clamp(scale, 0.05f, 10f);
             Time.timeScale = scale;
             worldTimeScaleText = scale.ToString("0.##");
             status = "Time Scale: " + worldTimeScaleText;
@@ -210,7 +210,7 @@ namespace EvraNo
                     if (component == null) continue;
                     Vector3 point;
                     if (!TryGetNativeWorldFunctionalSpawnPoint(machine, "CashSpawnPoint", component.gameObject, out point)) point = component.transform.position + Vector3.up;
-                    SpawnWorldCash(machine, point, ThirdPersonMaxInteractionRange);
+                    SpawnWorldCash(machine, point, 10f);
                 }
             }
             if (worldCashRain)

@@ -495,7 +495,7 @@ namespace EvraNo
                 item.RetryCount++;
                 // A failure to build the ghost uses a different retry limit from an unresolved
                 // source.
-                if (item.RetryCount < StandaloneMapCalibrationAttemptCount)
+                if (item.RetryCount < 12)
                 {
                     nativeWorldPendingSavedPlacements.Add(item);
                     return;

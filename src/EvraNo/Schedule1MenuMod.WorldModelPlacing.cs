@@ -148,7 +148,7 @@ namespace EvraNo
 
                 if (spawned == null) return false;
                 spawned.SetActive(true);
-                ApplyCashAmountToSpawnedObject(spawned, ThirdPersonMaxInteractionRange);
+                ApplyCashAmountToSpawnedObject(spawned, 10f);
 
                 // The cash amount is applied before the network spawn, so the spawned object
                 // already carries it.

@@ -138,9 +138,9 @@ namespace EvraNo
 
                 if (materials != null)
                 {
-                    // At most StandaloneMapCalibrationAttemptCount slots are logged per renderer.
+                    // At most 12 slots are logged per renderer.
                     // materialCount still reports the full slot count.
-                    for (int i = 0; i < materials.Length && i < StandaloneMapCalibrationAttemptCount; i++)
+                    for (int i = 0; i < materials.Length && i < 12; i++)
                     {
                         LogNativeWorldEditAction(prefix + "_MAT", "index=" + i.ToString() + " " + DescribeNativeWorldMaterial(materials[i]));
                     }

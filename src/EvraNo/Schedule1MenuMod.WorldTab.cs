@@ -625,14 +625,13 @@ public sealed partial class Schedule1MenuMod : MelonMod
             Color oldTimeScaleGuiColor = GUI.color;
             GUI.enabled = false;
             GUI.color = new Color(0.58f, 0.58f, 0.58f, 1f);
-            // The slider's upper bound is taken from ThirdPersonMaxInteractionRange (10.0).
-            DrawCleanSliderActionCard("Time Scale (Offline Only)", ref worldTimeScaleText, 0.05f, ThirdPersonMaxInteractionRange, false, "SET", RequestOrApplyTimeScale);
+            DrawCleanSliderActionCard("Time Scale (Offline Only)", ref worldTimeScaleText, 0.05f, 10f, false, "SET", RequestOrApplyTimeScale);
             GUI.color = oldTimeScaleGuiColor;
             GUI.enabled = oldTimeScaleGuiEnabled;
         }
         else
         {
-            DrawCleanSliderActionCard("Time Scale", ref worldTimeScaleText, 0.05f, ThirdPersonMaxInteractionRange, false, "SET", RequestOrApplyTimeScale);
+            DrawCleanSliderActionCard("Time Scale", ref worldTimeScaleText, 0.05f, 10f, false, "SET", RequestOrApplyTimeScale);
         }
         GUILayout.Space(8);
         bool timeSetLocked = BeginHostCommandUiLock(out bool timeSetOldEnabled, out Color timeSetOldColor);
