@@ -151,11 +151,8 @@ namespace EvraNo.Tests
             static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
             File.WriteAllText(file, "S1MENU_SAVE_DATA_V1\nSECTION|" + B64("GLOBAL.WorldEditBuild") + "|"
                 + B64("STUDIO|Block|3|0|4|0|45|0|2|1|2|1|0|0|1|Solid|1|1") + "\n");
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string arg in new[] { GameRun.Built("stubs/Games/ScheduleOne", "ScheduleOne"), GameRun.Built("src/EvraNo", "EvraNo"), "--run-dir", dir })
-                start.ArgumentList.Add(arg);
             var locked = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-            using Process game = Process.Start(start);
+            using Process game = GameRun.Start(GameRun.Built("stubs/Games/ScheduleOne", "ScheduleOne"), new[] { GameRun.Built("src/EvraNo", "EvraNo") }, dir);
             game.StandardInput.WriteLine("state");
             while (game.StandardOutput.ReadLine() is string line && !line.StartsWith("[state]")) { }
             locked.Dispose();

@@ -36,20 +36,26 @@ namespace Mods.Tests
             runDir ??= NewRunDir();
             string scriptFile = Path.Combine(runDir, "script-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(scriptFile, script);
-            var psi = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false,
-            };
-            psi.ArgumentList.Add(gameDll);
-            foreach (string m in mods) psi.ArgumentList.Add(m);
-            psi.ArgumentList.Add("--script"); psi.ArgumentList.Add(scriptFile);
-            psi.ArgumentList.Add("--run-dir"); psi.ArgumentList.Add(runDir);
-            using var p = Process.Start(psi);
+            using var p = Start(gameDll, mods.Concat(new[] { "--script", scriptFile }).ToArray(), runDir);
             p.StandardInput.Close();
             var err = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
             if (!p.WaitForExit(timeoutMs)) { p.Kill(true); throw new TimeoutException("game did not quit:\n" + output); }
             return output + err.Result;
+        }
+
+        /// <summary>Starts the game with the mods (and any further arguments) in runDir; with no script it reads its commands
+        /// from standard input.</summary>
+        public static Process Start(string gameDll, string[] args, string runDir)
+        {
+            var psi = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false,
+            };
+            psi.ArgumentList.Add(gameDll);
+            foreach (string a in args) psi.ArgumentList.Add(a);
+            psi.ArgumentList.Add("--run-dir"); psi.ArgumentList.Add(runDir);
+            return Process.Start(psi);
         }
 
         /// <summary>The lines after the n-th (0-based) occurrence of a marker line, up to the next marker or the end.</summary>
